@@ -1782,7 +1782,7 @@ namespace VALMELIN
 		{
 			// 日記未作成ならば新規作成後に表示する
 			Diary dia = new Diary(inDate);
-			if ((inType != CommandType.EditTodayEmpty) && EnableAutoTemplate)
+			if ((inType != CommandType.EditTodayEmpty) && (inType != CommandType.NewEditQueryWO) && EnableAutoTemplate)
 			{
 				Template tpl = templates.Find(x => x.name.StartsWith("##"));
 				dia.CONTENT = (tpl != null) ? tpl.content : string.Empty;

@@ -57,6 +57,7 @@ namespace VALMELIN
         {
             this.clouds = new List<TagData>();
             this.rex_media = new Regex(@"(<{2,3}|>{2,3})\{(.+?)(?<!\\)\}");
+            SQLiteFunction.RegisterFunction(typeof(RegexpsFunction));
 
             //データベースを開く
             this.Open(Constants.NLSPC, !File.Exists(PrefTool.path_file_db));

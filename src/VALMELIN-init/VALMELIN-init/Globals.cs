@@ -138,6 +138,9 @@ namespace VALMELIN
 
         SubEdit = 89,
         SubRemove = 90,
+
+        NewEditQuery = 91,
+        NewEditQueryWO = 92,
     }
 
     public enum DispMode : int

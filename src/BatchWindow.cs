@@ -74,7 +74,7 @@ namespace VALMELIN
 				using (System.IO.StreamReader theSR = new System.IO.StreamReader(batch_path)) {
 					string a = theSR.ReadLine();
 					if (a.Contains("VALMELIN JOB DATA") && a.Contains("Ver.1.02")) {
-						string template_dir = this.html.ReplacePathUrlEnvironments("@@path_parts@@" + "\\templates");
+						string template_dir = this.html.ReplacePathUrlEnvironments(System.IO.Path.Combine("@@path_parts@@", "templates"));
 						WriteLine("テンプレートフォルダ：" + template_dir);
 						string output_dir = theSR.ReadLine();
 						WriteLine("出力フォルダ：" + output_dir);

@@ -739,7 +739,7 @@ namespace VALMELIN
 				// setup list of templates to export
 				List<string> templates = new List<string>();
 				List<string> filters = new List<string>();
-				foreach (string path in Directory.GetFiles(html.ReplacePathUrlEnvironments("@@path_parts@@\\templates"), "*.html"))
+				foreach (string path in Directory.GetFiles(html.ReplacePathUrlEnvironments(Path.Combine("@@path_parts@@", "templates")), "*.html"))
 				{
 					if (path.Contains("export"))
 					{
@@ -1636,11 +1636,14 @@ namespace VALMELIN
 			ToolStripTool.ClearContextMenuStrip();
 
 			NativeContextMenuStrip nativeMenu = new NativeContextMenuStrip(skip);
-			dropdown.HandleCreated += new EventHandler((s, e) =>
+			EventHandler attach = new EventHandler((s, e) =>
 			{
 				nativeMenu.AssignHandle(dropdown.Handle);
 				nativeMenu.ShowContextMenu += f => { f.ContextMenuToShow = subMenu; };
 			});
+			// Monoではドロップダウンのハンドルが既に生成されている
+			if (dropdown.IsHandleCreated) attach(dropdown, EventArgs.Empty);
+			else dropdown.HandleCreated += attach;
 			nativeMenu.SendSourceItem += f => { sourceItem = f; };
 		}
 

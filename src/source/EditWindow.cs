@@ -1019,12 +1019,19 @@ namespace VALMELIN
             ToolStripTool.ClearContextMenuStrip();
 
             NativeContextMenuStrip nativeMenu = new NativeContextMenuStrip(skip);
-            dropdown.HandleCreated += (s, e) => {
+            EventHandler attach = (s, e) => {
                 nativeMenu.AssignHandle(dropdown.Handle);
                 nativeMenu.ShowContextMenu += (NativeContextMenuStrip.ShowContextMenuEventArgs ev) => {
                     ev.ContextMenuToShow = subMenu;
                 };
             };
+            // Monoではドロップダウンのハンドルが既に生成されている
+            if (dropdown.IsHandleCreated) {
+                attach(dropdown, EventArgs.Empty);
+            }
+            else {
+                dropdown.HandleCreated += attach;
+            }
             nativeMenu.SendSourceItem += (item) => {
                 sourceItem = item;
             };

@@ -21,7 +21,7 @@ namespace Sgry.Azuki.Highlighter
 	public class KeywordHighlighter : IHighlighter
 	{
 		/// <summary>One rule as it was added.</summary>
-		public class Rule
+		internal sealed class Rule
 		{
 			public string[] Keywords;
 			public string Open, Close;
@@ -31,7 +31,7 @@ namespace Sgry.Azuki.Highlighter
 			public char EscapeChar;
 		}
 
-		public List<Rule> Rules { get; } = new List<Rule>();
+		internal List<Rule> Rules { get; } = new List<Rule>();
 
 		public bool HighlightsNumericLiterals { get; set; } = true;
 

@@ -376,7 +376,7 @@ namespace VALMELIN
 				}
 				else
 				{
-					path_dir_user = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.prefID + @"\" + UserId);
+					path_dir_user = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constants.prefID, UserId);
 				}
 			}
 

@@ -135,7 +135,7 @@ namespace VALMELIN
                                 if (Math.Abs((date - other_date).Days) <= PrefTool.main_ts_history_overlap_gap)
                                 {
                                     hList.RemoveAt(index);
-                                    selected--;
+                                    if (index <= selected) selected--;
                                     continue;
                                 }
                             }

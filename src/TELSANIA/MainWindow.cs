@@ -739,7 +739,7 @@ namespace VALMELIN
 				// setup list of templates to export
 				List<string> templates = new List<string>();
 				List<string> filters = new List<string>();
-				foreach (string path in Directory.GetFiles(html.ReplacePathUrlEnvironments(Path.Combine("@@path_parts@@", "templates")), "*.html"))
+				foreach (string path in Directory.GetFiles(html.ReplacePathUrlEnvironments(Path.Combine("@@path_parts@@", "templates")), "*.html").OrderBy(s => s, StringComparer.OrdinalIgnoreCase))
 				{
 					if (path.Contains("export"))
 					{
@@ -1928,7 +1928,7 @@ namespace VALMELIN
 				// 定型文が変更されたらEditWindowごとのメニューを更新
 				if (win.b_template)
 				{
-					foreach (EditWindow w in edwins) w.SetupTemplateMenu();
+					foreach (EditWindow w in edwins.FindAll(x => x.editContent == EditContent.Diary)) w.SetupTemplateMenu();
 				}
 				// 追加修正・並び替えが行われたらメインウィンドウのお気に入りを更新
 				if (win.b_bookmark)

@@ -675,7 +675,8 @@ namespace VALMELIN
 					int CONTINUE = 1;
 					if(hWnd != IntPtr.Zero) {
 						uint n = GetWindowThreadProcessId(hWnd, out var procID);
-						if((procID != myProc.Id) && Process.GetProcessById(procID).ProcessName.Equals(myProc.ProcessName)) {
+						// Monoでは他プロセスの名前がランタイム名(mono-sgen)になるので、利用者設定のプロパティでも見分ける
+						if((procID != myProc.Id) && (Process.GetProcessById(procID).ProcessName.Equals(myProc.ProcessName) || GetProp(hWnd, PrefTool.path_file_pref) != 0)) {
 							if(!check || (GetProp(hWnd, PrefTool.path_file_pref) != 0)) {
 								thePtr = hWnd;
 								CONTINUE = 0;

@@ -213,6 +213,6 @@ namespace VALMELIN
             else return 0;
         }
 
-        static DateTime enforce_date = new DateTime(1973, 7, 12);
+        static DateTime enforce_date = new DateTime(1973, 4, 12);
     }
 }

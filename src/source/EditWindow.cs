@@ -362,7 +362,7 @@ namespace VALMELIN
                         int caret = ui.Document.CaretIndex;
                         (string text, int start, int line) = outline_parameters.Find(q => q.Item2 > caret);
                         if (text == null || text.Length == 0) {
-                            (text, start, line) = outline_parameters.Find(q => q.Item2 > 0);
+                            (text, start, line) = outline_parameters.Find(q => q.Item2 >= 0);
                         }
                         ScrollToSelection(line, start);
                     }
@@ -484,7 +484,7 @@ namespace VALMELIN
             ResetPrevCaretIndex();
             DispCaretPosition();
             Application.Idle += OnApplicationIdle;
-            Owner = null;
+            if (Type.GetType("Mono.Runtime") == null) Owner = null;     // Monoでは隠れた親ウィンドウの下に移され、表示されなくなる
         }
 
 
@@ -574,10 +574,6 @@ namespace VALMELIN
          * </summary>*/
         private void OnOutlineButtonDropDownOpening(object sender, EventArgs e)
         {
-            if (!update_outline) {
-                return;
-            }
-
             UpdateOutlineParameters();
 
             EventHandler xEvent = (ss, ee) => {
@@ -1980,8 +1976,9 @@ namespace VALMELIN
                     PrefTool.imemode = this.prev_ime;
                 }
             }
-            if (init || prev_ins != Form.IsKeyLocked(Keys.Insert)) {
-                prev_ins = Form.IsKeyLocked(Keys.Insert);
+            bool ins = Type.GetType("Mono.Runtime") == null && Form.IsKeyLocked(Keys.Insert);    // MonoはInsertキーの状態を取得できない
+            if (init || prev_ins != ins) {
+                prev_ins = ins;
                 StatIns.Text = prev_ins ? "上書" : "挿入";
             }
             if (init || prev_caps != Form.IsKeyLocked(Keys.CapsLock)) {

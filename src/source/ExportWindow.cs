@@ -194,7 +194,7 @@ private async void OnGoButton1Click( object sender, EventArgs e )
 	GoButton1.Enabled = GoButton2.Enabled = false;
 	busy = true;
 
-	bool b = await exportDiary( FolderPath.Text, Range.Checked, DTP1.Value, DTP2.Value );
+	bool b = await exportDiary( FolderPath.Text, Range.Checked, DTP1.Value.Date, DTP2.Value.Date );
 
 	busy = false;
 	if(b) {

@@ -255,7 +255,7 @@ private async void OnGoButton1Click( object sender, EventArgs e )
 	GoButton1.Enabled = GoButton2.Enabled = false;
 	busy = true;
 
-	bool b = await importDiary( (ImportMode)Mode.SelectedIndex, FolderPath.Text, Range.Checked, DTP1.Value, DTP2.Value, PW.Text );
+	bool b = await importDiary( (ImportMode)Mode.SelectedIndex, FolderPath.Text, Range.Checked, DTP1.Value.Date, DTP2.Value.Date, PW.Text );
 
 	busy = false;
 	if(b) {

@@ -182,13 +182,13 @@ namespace Sgry.Azuki.WinForms
 				if (first < 0 || !IsHandleCreated) {
 					return;
 				}
+				int begin, end;
+				document.GetSelection(out begin, out end);	// before the text box's selection moves
 				// scroll to the end, then back up to the line, which leaves it at the top
 				box.Select(document.Length, 0);
 				box.ScrollToCaret();
 				box.Select(first, 0);
 				box.ScrollToCaret();
-				int begin, end;
-				document.GetSelection(out begin, out end);
 				box.Select(begin, end - begin);
 			}
 		}
@@ -334,6 +334,15 @@ namespace Sgry.Azuki.WinForms
 					action(owner);
 					return true;
 				}
+				// the editor's own menu first, as .NET gives the focused control's menu its shortcuts
+				// (Mono gives them to the first menu of the form that has the key)
+				ToolStripMenuItem item = owner.ContextMenuStrip == null ? null : FindShortcut(owner.ContextMenuStrip.Items, keyData);
+				if (item != null) {
+					if (item.Enabled) {
+						item.PerformClick();
+					}
+					return true;
+				}
 				if (base.ProcessCmdKey(ref msg, keyData)) {
 					return true;
 				}
@@ -356,6 +365,17 @@ namespace Sgry.Azuki.WinForms
 					return true;
 				}
 				return false;
+			}
+
+			static ToolStripMenuItem FindShortcut(ToolStripItemCollection items, Keys keyData)
+			{
+				foreach (ToolStripItem i in items) {
+					var menu = i as ToolStripMenuItem;
+					if (menu != null && (menu.ShortcutKeys == keyData || (menu = FindShortcut(menu.DropDownItems, keyData)) != null)) {
+						return menu;
+					}
+				}
+				return null;
 			}
 		}
 

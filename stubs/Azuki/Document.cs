@@ -200,7 +200,7 @@ namespace Sgry.Azuki
 		internal void SyncSelection()
 		{
 			int s = box.SelectionStart;
-			int e = s + box.SelectionLength;
+			int e = s + box.SelectedText.Length;	// Mono's SelectionLength counts each line break it spans 3 times
 			if (s == Math.Min(anchor, caret) && e == Math.Max(anchor, caret)) {
 				return;
 			}

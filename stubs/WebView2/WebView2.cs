@@ -25,6 +25,11 @@ namespace Microsoft.Web.WebView2.WinForms
 		{
 			view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
 			Controls.Add(view);
+			// what the page's script posts (Browser adds it): keys and right-clicks in the page
+			view.KeyDown += (s, e) => CoreWebView2?.PostMessage("keydown," + e.Control.ToString().ToLower() + "-" + e.Alt.ToString().ToLower() + "-"
+				+ e.Shift.ToString().ToLower() + "-" + (e.KeyCode >= Keys.A && e.KeyCode <= Keys.Z ? "Key" : e.KeyCode >= Keys.Left && e.KeyCode <= Keys.Down ? "Arrow" : "") + e.KeyCode);
+			view.MouseUp += (s, e) => { if (e.Button == MouseButtons.Right) CoreWebView2?.PostMessage("contextmenu," + e.X + "," + e.Y); };
+			view.ContextMenu = new ContextMenu();	// an empty one: no TextBox menu of Mono's own
 		}
 
 		public bool AllowExternalDrop { get; set; }
@@ -112,8 +117,8 @@ namespace Microsoft.Web.WebView2.Core
 #pragma warning disable CS0067 // kept as subscribed: the stand-in has no page that could raise them
 		public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
 		public event EventHandler<object> StatusBarTextChanged;
-		public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 #pragma warning restore CS0067
+		public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 
 		public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind)
 		{
@@ -132,6 +137,11 @@ namespace Microsoft.Web.WebView2.Core
 		internal void Stop()
 		{
 			if (current != null && current.started) Cancel(current);
+		}
+
+		internal void PostMessage(string message)
+		{
+			WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message));
 		}
 
 		public Task AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)

@@ -4,146 +4,157 @@
  * ShellFile in src/source/ShellFile.cs); app.config maps user32, user32.dll,
  * shell32 and shell32.dll to this library (libwin32stub.so).
  * It exports only the functions the program calls, with the managed signatures:
- *   - SetProp/GetProp/RemoveProp keep window properties per window handle and name;
- *   - EnumWindows calls back for the windows of this process that carry properties,
- *     GetWindowThreadProcessId gives this process's id, so a second instance finds
- *     no other instance's window;
+ *   - SetProp/GetProp/RemoveProp keep window properties per window handle and name, in
+ *     files under /tmp shared by the processes of this user on this display;
+ *   - EnumWindows calls back for the windows that carry properties, GetWindowThreadProcessId
+ *     gives the id of the process that set them, so a second start finds the first one;
  *   - IsIconic is false, ShowWindowAsync/SetForegroundWindow succeed without effect;
  *   - SHFileOperation with FO_DELETE removes the files listed in pFrom.
  * Win32api's strings come from Mono as UTF-8 (CharSet.Auto is ANSI under Mono on Linux);
  * ShellFile's come as UTF-16 (CharSet.Unicode).
  * Build: gcc -shared -fPIC -O2 -o libwin32stub.so win32.c
  */
-#define _POSIX_C_SOURCE 200809L	/* strdup */
+#define _POSIX_C_SOURCE 200809L	/* kill */
+#include <dirent.h>
 #include <errno.h>
-#include <pthread.h>
+#include <signal.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 typedef int BOOL;
 typedef void *HWND;
 typedef int (*WNDENUMPROC)(HWND hWnd, int lParam);
 
-/* window properties: one node per (window handle, name) */
-struct prop {
-	struct prop *next;
-	HWND hwnd;
-	char *name;
+/* window properties: one file per (process, window handle, name) in a folder of this
+ * user and display, so that a second start of the program sees the first one's windows.
+ * X window ids (Mono's handles) are unique on one display. */
+static void prop_folder(char *buf, size_t size)
+{
+	const char *display = getenv("DISPLAY");
+	char *c;
+	snprintf(buf, size, "/tmp/win32stub-%u-%s", (unsigned)getuid(), display != NULL ? display : "");
+	for (c = buf + 5; *c != '\0'; c++) {
+		if (*c == '/')
+			*c = '_';
+	}
+	mkdir(buf, 0700);
+}
+
+/* FNV-1a of the property name, for the file name */
+static unsigned long long name_hash(const char *name)
+{
+	unsigned long long h = 14695981039346656037ULL;
+	for (; *name != '\0'; name++)
+		h = (h ^ (unsigned char)*name) * 1099511628211ULL;
+	return h;
+}
+
+struct found {
+	HWND hwnd;	/* wanted window, NULL for any */
+	unsigned long long hash;	/* wanted name, 0 for any */
+	int remove;
+	int pid;
 	int data;
+	HWND *list;	/* EnumWindows: the windows found, each once */
+	size_t count;
 };
 
-static struct prop *props = NULL;
-static pthread_mutex_t props_lock = PTHREAD_MUTEX_INITIALIZER;
-
-static struct prop **find_prop(HWND hwnd, const char *name)
+/* the property files of living processes that match f; returns the number of matches */
+static int find_props(struct found *f)
 {
-	struct prop **p;
-	for (p = &props; *p != NULL; p = &(*p)->next) {
-		if ((*p)->hwnd == hwnd && strcmp((*p)->name, name) == 0)
-			break;
+	char folder[256], path[512];
+	DIR *dir;
+	struct dirent *e;
+	int pid, n = 0;
+	unsigned long hwnd;
+	unsigned long long hash;
+	size_t i;
+
+	prop_folder(folder, sizeof(folder));
+	if ((dir = opendir(folder)) == NULL)
+		return 0;
+	while ((e = readdir(dir)) != NULL) {
+		if (sscanf(e->d_name, "%d-%lx-%llx", &pid, &hwnd, &hash) != 3)
+			continue;
+		snprintf(path, sizeof(path), "%s/%s", folder, e->d_name);
+		if (kill(pid, 0) != 0 && errno == ESRCH) {
+			unlink(path);	/* left by a process that has ended */
+			continue;
+		}
+		if ((f->hwnd != NULL && (HWND)hwnd != f->hwnd) || (f->hash != 0 && hash != f->hash))
+			continue;
+		n++;
+		f->pid = pid;
+		if (f->hash != 0) {
+			FILE *fp = fopen(path, "r");
+			if (fp != NULL) {
+				if (fscanf(fp, "%d", &f->data) != 1)
+					f->data = 0;
+				fclose(fp);
+			}
+			if (f->remove)
+				unlink(path);
+		}
+		if (f->list != NULL) {
+			for (i = 0; i < f->count && f->list[i] != (HWND)hwnd; i++)
+				;
+			if (i == f->count && f->count < 256)
+				f->list[f->count++] = (HWND)hwnd;
+		}
 	}
-	return p;
+	closedir(dir);
+	return n;
 }
 
 BOOL SetProp(HWND hWnd, const char *lpString, int hData)
 {
-	struct prop **p;
-	BOOL ok = 1;
-	pthread_mutex_lock(&props_lock);
-	p = find_prop(hWnd, lpString);
-	if (*p != NULL) {
-		(*p)->data = hData;
-	} else {
-		struct prop *n = malloc(sizeof(*n));
-		if (n != NULL && (n->name = strdup(lpString)) != NULL) {
-			n->hwnd = hWnd;
-			n->data = hData;
-			n->next = NULL;
-			*p = n;
-		} else {
-			free(n);
-			ok = 0;
-		}
-	}
-	pthread_mutex_unlock(&props_lock);
-	return ok;
+	char folder[256], path[512];
+	FILE *fp;
+	prop_folder(folder, sizeof(folder));
+	snprintf(path, sizeof(path), "%s/%d-%lx-%llx", folder, (int)getpid(), (unsigned long)hWnd, name_hash(lpString));
+	if ((fp = fopen(path, "w")) == NULL)
+		return 0;
+	fprintf(fp, "%d\n", hData);
+	return fclose(fp) == 0;
 }
 
 int GetProp(HWND hWnd, const char *lpString)
 {
-	struct prop **p;
-	int data = 0;
-	pthread_mutex_lock(&props_lock);
-	p = find_prop(hWnd, lpString);
-	if (*p != NULL)
-		data = (*p)->data;
-	pthread_mutex_unlock(&props_lock);
-	return data;
+	struct found f = { hWnd, name_hash(lpString), 0, 0, 0, NULL, 0 };
+	return find_props(&f) > 0 ? f.data : 0;
 }
 
 int RemoveProp(HWND hWnd, const char *lpString)
 {
-	struct prop **p;
-	int data = 0;
-	pthread_mutex_lock(&props_lock);
-	p = find_prop(hWnd, lpString);
-	if (*p != NULL) {
-		struct prop *n = *p;
-		*p = n->next;
-		data = n->data;
-		free(n->name);
-		free(n);
-	}
-	pthread_mutex_unlock(&props_lock);
-	return data;
+	struct found f = { hWnd, name_hash(lpString), 1, 0, 0, NULL, 0 };
+	return find_props(&f) > 0 ? f.data : 0;
 }
 
-/* the windows of this process: those that carry properties, each once */
+/* the windows of this display that carry properties, each once */
 int EnumWindows(WNDENUMPROC lpEnumFunc, int lParam)
 {
-	HWND *list = NULL;
-	size_t count = 0, cap = 0, i;
-	struct prop *p, *q;
-	int result = 1;
-
-	pthread_mutex_lock(&props_lock);
-	for (p = props; p != NULL; p = p->next) {
-		for (q = props; q != p && q->hwnd != p->hwnd; q = q->next)
-			;
-		if (q != p)
-			continue;	/* handle already listed */
-		if (count == cap) {
-			size_t ncap = cap ? cap * 2 : 8;
-			HWND *nlist = realloc(list, ncap * sizeof(*nlist));
-			if (nlist == NULL)
-				break;
-			list = nlist;
-			cap = ncap;
-		}
-		list[count++] = p->hwnd;
+	HWND list[256];
+	struct found f = { NULL, 0, 0, 0, 0, list, 0 };
+	size_t i;
+	find_props(&f);
+	for (i = 0; i < f.count; i++) {
+		if (lpEnumFunc(list[i], lParam) == 0)
+			return 0;
 	}
-	pthread_mutex_unlock(&props_lock);
-
-	/* called without the lock: the callback may call GetProp */
-	for (i = 0; i < count; i++) {
-		if (lpEnumFunc(list[i], lParam) == 0) {
-			result = 0;
-			break;
-		}
-	}
-	free(list);
-	return result;
+	return 1;
 }
 
-/* every window here belongs to this process; its main thread's id is the pid */
+/* the process that set the window's properties; its main thread's id is the pid */
 unsigned int GetWindowThreadProcessId(HWND hWnd, int *lpdwProcessId)
 {
-	(void)hWnd;
+	struct found f = { hWnd, 0, 0, (int)getpid(), 0, NULL, 0 };
+	find_props(&f);
 	if (lpdwProcessId != NULL)
-		*lpdwProcessId = (int)getpid();
-	return (unsigned int)getpid();
+		*lpdwProcessId = f.pid;
+	return (unsigned int)f.pid;
 }
 
 BOOL IsIconic(HWND hWnd)

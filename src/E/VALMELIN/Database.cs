@@ -121,7 +121,22 @@ namespace VALMELIN
         /// </summary>
         public void ChangePassword(string pw)
         {
-            this.hDB.ChangePassword(pw);
+            //SQLCipherは暗号化の設定・解除ができないので、新しいパスワードのデータベースへ書き出して差し替える
+            string path = PrefTool.path_file_db + ".NEW";
+            File.Delete(path);
+            this.Execute("attach database " + SQLiteString(path) + " as newdb key " + SQLiteString(pw));
+            this.Execute("select sqlcipher_export('newdb')");
+            this.Execute("detach database newdb");
+            this.hDB.Close();
+            File.Copy(path, PrefTool.path_file_db, true);
+            File.Delete(path);
+
+            SQLiteConnectionStringBuilder builder = new SQLiteConnectionStringBuilder();
+            builder.DataSource = PrefTool.path_file_db;
+            if (pw.Length > 0)
+                builder.Password = pw;
+            this.hDB = new SQLiteConnection(builder.ToString());
+            this.hDB.Open();
         }
 
 

@@ -122,7 +122,7 @@ namespace VALMELIN
                 Font = this.nFont,
                 Text = inText,
                 AutoSize = false,
-                Size = new Size(DefTool.calendar_size_cellx, DefTool.calendar_size_cellx),
+                Size = new Size(DefTool.calendar_size_cellx, DefTool.calendar_size_celly),
                 TextAlign = ContentAlignment.MiddleCenter,
                 ImageAlign = ContentAlignment.MiddleCenter,
                 Padding = new Padding(0),
@@ -384,7 +384,7 @@ namespace VALMELIN
                     }
                     else if (mDB.IsAnnualDay(theDate))
                     {
-                        label.BackColor = Color.WhiteSmoke;
+                        label.BackColor = DefTool.calendar_bg_annualday;
                     }
                     else
                     {

@@ -627,6 +627,7 @@ namespace VALMELIN
             if (this.editContent == EditContent.Diary) {
                 TagMenu.DropDownItems.Clear();
                 TagMenu.DropDownItems.AddRange(CreateTagsMenu(mDB.GetTagClouds(0), true));
+                OnOutlineButtonDropDownOpening(sender, e);     // 項目が無いと見出しのサブメニューが開かれない
             }
         }
 

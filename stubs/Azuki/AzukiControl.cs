@@ -307,6 +307,7 @@ namespace Sgry.Azuki.WinForms
 		protected override void OnContextMenuStripChanged(EventArgs e)
 		{
 			box.ContextMenuStrip = ContextMenuStrip;
+			box.ContextMenu = null;	// Mono's TextBox shows its own menu before a ContextMenuStrip
 			base.OnContextMenuStripChanged(e);
 		}
 

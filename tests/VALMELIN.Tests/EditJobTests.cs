@@ -73,12 +73,15 @@ namespace VALMELIN.Tests
 			t.Start();
 		}
 
-		/// <summary>Closes the main window (after its edit windows, discarding their edits) and waits until it is gone.</summary>
+		/// <summary>Closes the edit windows (discarding their edits) and the main window.</summary>
 		static void Quit(MainWindow win, bool discard = false)
 		{
-			if (discard) Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
+			foreach (var ed in Editors(win).ToArray())
+			{
+				if (discard) Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
+				ed.Close();
+			}
 			win.Close();
-			TestEnv.Pump(() => win.IsDisposed);
 		}
 
 		[Fact]
@@ -185,8 +188,10 @@ namespace VALMELIN.Tests
 			Assert.Equal("Hello '''you'''!", Editor(ed).Text);
 
 			Editor(ed).Text = "";
-			TestEnv.Get<ToolStripDropDownButton>(ed, "TagButton").ShowDropDown();
-			Find(TestEnv.Get<ToolStripDropDownButton>(ed, "TagButton").DropDownItems, i => i.Tag is TagData t && t.name == "はじめに").PerformClick();
+			var tags = TestEnv.Get<ToolStripDropDownButton>(ed, "TagButton");
+			tags.ShowDropDown();
+			Find(tags.DropDownItems, i => i.Tag is TagData t && t.name == "はじめに").PerformClick();
+			tags.HideDropDown();
 			Click(ed, CommandType.SetOuterLink);
 			Select(ed, Editor(ed).Document.Length, Editor(ed).Document.Length);
 			Click(ed, CommandType.SetInnerLink);
@@ -215,7 +220,7 @@ namespace VALMELIN.Tests
 			Link(win, "edit=0");
 			var ed = WaitEditor(win);
 			var box = Editor(ed).Controls[0];
-			Action<Keys> key = k => TestEnv.Call(box, "ProcessCmdKey", new Message(), k);
+			Action<Keys> key = k => TestEnv.Call(box, "ProcessCmdKey", Message.Create(box.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), k);	// WM_KEYDOWN
 			var caret = TestEnv.Get<ToolStripStatusLabel>(ed, "CaretPosition");
 			int len = Editor(ed).Document.Length;
 			Select(ed, len, len);
@@ -228,10 +233,15 @@ namespace VALMELIN.Tests
 			Assert.Equal("(7, 1)", caret.Text);
 			Assert.Equal("!!!書き方の例", Editor(ed).GetSelectedText().TrimEnd());
 
+			var menu = Editor(ed).ContextMenuStrip;
+			menu.Show(Editor(ed), new System.Drawing.Point(5, 5));
+			Assert.Equal(3, TestEnv.Get<ToolStripMenuItem>(ed, "OutlineMenu").DropDownItems.Count);
+			menu.Close();
 			var button = TestEnv.Get<ToolStripDropDownButton>(ed, "OutlineButton");
 			button.ShowDropDown();
 			Assert.Equal(new[] { "[はじめに]", "!!!!VALMELIN へようこそ", "!!!書き方の例" }, button.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
 			button.DropDownItems[1].PerformClick();
+			button.HideDropDown();
 			Assert.Equal("(2, 1)", caret.Text);
 			key(Keys.Alt | Keys.B);
 			Assert.StartsWith("[はじめに]\n'''!!!!VALMELIN", Editor(ed).Text.Replace("\r", ""));
@@ -277,10 +287,12 @@ namespace VALMELIN.Tests
 			drop(new DataObject(DataFormats.UnicodeText, "x[y]"));
 			Assert.Equal("x((lb))y((rb))", editor.Text);
 			editor.Text = "";
-			var url = new DataObject();
-			url.SetData("text/x-moz-url", new MemoryStream(Encoding.Unicode.GetBytes("https://example.com/\nExample")));
-			drop(url);
+			Action<string> dropUrl = s => { var url = new DataObject(); url.SetData("text/x-moz-url", new MemoryStream(Encoding.Unicode.GetBytes(s))); drop(url); };
+			dropUrl("https://example.com/\nExample");
 			Assert.Equal("[Example|https://example.com/]", editor.Text);
+			editor.Text = "";
+			dropUrl("http://valmelin/?page=0\nNew Year");	// the page's own date link
+			Assert.Equal("[[New Year|+2026-01-01]]", editor.Text);
 			editor.Text = "";
 			string file = Path.Combine(PrefTool.path_dir_user, "photo.jpg");
 			File.WriteAllText(file, "jpg");
@@ -361,6 +373,7 @@ namespace VALMELIN.Tests
 			var button = TestEnv.Get<ToolStripDropDownButton>(ed, "OutlineButton");
 			button.ShowDropDown();
 			Assert.Equal(new[] { "> one", "# two", "[tag] three" }, button.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
+			button.HideDropDown();
 			Quit(win, true);
 		}
 	}

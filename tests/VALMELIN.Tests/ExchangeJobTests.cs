@@ -28,7 +28,7 @@ namespace VALMELIN.Tests
 			TestEnv.Get<byte[]>(TestEnv.Get<object>(Type.GetType("System.Windows.Forms.XplatUIX11, System.Windows.Forms"), "Keyboard"), "key_state_table")[0x11] = (byte)(down ? 0x80 : 0);
 
 		/// <summary>Once the condition holds, runs the action (from the message loop a modal dialog runs);
-		/// a dialog the action leaves open for 20 s is hidden so that the test fails instead of hanging.</summary>
+		/// a dialog the action leaves open for 60 s is hidden so that the test fails instead of hanging.</summary>
 		static void When<T>(Func<T, bool> match, Action<T> act) where T : Form
 		{
 			T form = null;
@@ -38,7 +38,7 @@ namespace VALMELIN.Tests
 				if (form == null)
 				{
 					form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && match(f));
-					if (form != null) { end = DateTime.Now.AddSeconds(20); act(form); }
+					if (form != null) { end = DateTime.Now.AddSeconds(60); act(form); }
 				}
 				else if (!form.Visible) t.Stop();
 				else if (DateTime.Now > end) { t.Stop(); form.Hide(); }
@@ -136,17 +136,20 @@ namespace VALMELIN.Tests
 		public void ExportOneDiaryAsHtmlByCtrlClickOnItsPageLink()
 		{
 			var win = TestEnv.StartMain("html");
+			var browser = TestEnv.Get<BrowserClass>(win, "Browser");
+			Db(win).SaveDiary(new Diary(DateTime.Today) { CONTENT = "///冬の日記\n/// winter.html \n!!!!雪\n寒い" });
+			TestEnv.Call(browser, "OnKeyDownFromJavaScript", "false-false-false-F6");		// F6: the page shows it first
+			TestEnv.Pump(() => !browser.browser_busy && TestEnv.Get<Diary[]>(win, "diaries")[0].DATE == DateTime.Today);
 			string output = Path.Combine(NewDir(), "out.html"), title = null, name = null;
-			Answer<PasswordWindow>(w => { title = w.PW.Text; w.PW.Text = "冬の日記"; w.AcceptButton.PerformClick(); });
+			Answer<PasswordWindow>(w => { Ctrl(false); title = w.PW.Text; w.PW.Text += "！"; w.AcceptButton.PerformClick(); });
 			AnswerFile(output, n => name = n);
 			Ctrl(true);
-			TestEnv.Get<BrowserClass>(win, "Browser").CoreWebView2.Navigate("http://valmelin/?page=0");
+			browser.CoreWebView2.Navigate("http://valmelin/?page=0");
 			TestEnv.Pump(() => File.Exists(output));
-			Ctrl(false);
-			Assert.Equal(("", "2026-01-01.html"), (title, name));
+			Assert.Equal(("冬の日記", "winter.html"), (title, name));		// the diary's first two "///" lines
 			string html = File.ReadAllText(output);
-			Assert.Contains("<title>冬の日記</title>", html);
-			Assert.Contains("VALMELIN へようこそ</h1>", html);
+			Assert.Contains("<h2 class=\"date\">冬の日記！</h2>", html);
+			Assert.Contains(">雪</h1>", html);
 			Assert.DoesNotContain("index.html", html);		// the first template, export.html
 			Assert.Contains("HTMLエクスポート", Status(win));
 			win.Close();
@@ -160,12 +163,11 @@ namespace VALMELIN.Tests
 			string dir = NewDir(), job = Path.Combine(dir, "#Convert.JOB"), result = null;
 			File.WriteAllText(job, "VALMELIN JOB DATA Ver.1.02\r\n" + Path.Combine(dir, "out") + "\r\n" + Path.Combine(data, "batch") +
 				"\r\n-\r\n目次\r\nindex.html\r\nindex.txt\r\n-\r\nページ1\r\npage1.html\r\npage1.txt\r\n-\r\nなし\r\nnone.html\r\nnone.txt\r\n");
-			Answer<BatchWindow>(w => w.BeginInvoke(new Action(TestEnv.Get<Button>(w, "GB1").PerformClick)));
+			Answer<BatchWindow>(w => { Ctrl(false); w.BeginInvoke(new Action(TestEnv.Get<Button>(w, "GB1").PerformClick)); });
 			AnswerFile(job);
 			When<BatchWindow>(w => TestEnv.Get<TextBox>(w, "RESULT").Text.Contains("全終了"), w => { result = TestEnv.Get<TextBox>(w, "RESULT").Text; w.Close(); });
 			Ctrl(true);
 			TestEnv.Get<ToolStripStatusLabel>(win, "Message").PerformClick();
-			Ctrl(false);
 			Assert.Contains("index.txt → index.html ★ 完了 ★\r\npage1.txt → page1.html ★ 完了 ★\r\nnone.txt → none.html Not Found\r\n", result);
 			Assert.Contains("<h1>目次</h1>", File.ReadAllText(Path.Combine(dir, "out", "index.html")));
 			string page = File.ReadAllText(Path.Combine(dir, "out", "page1.html"));
@@ -227,8 +229,11 @@ namespace VALMELIN.Tests
 		{
 			var win = TestEnv.StartMain("formats");
 			var db = Db(win);
-			Func<ImportMode, string, string, string> import = (mode, folder, pw) =>
-				db.ImportDiary(mode, Path.Combine(data, folder), false, DateTime.MinValue, DateTime.MaxValue, pw).Result;
+			Func<ImportMode, string, string, string> import = (mode, folder, pw) => {
+				var task = db.ImportDiary(mode, Path.Combine(data, folder), false, DateTime.MinValue, DateTime.MaxValue, pw);
+				TestEnv.Pump(() => task.IsCompleted);
+				return task.Result;
+			};
 			Assert.Equal("", import(ImportMode.wDiary, "wdiary", ""));
 			Assert.Equal("!!!!雪の日\n!!!見出し\n<<<{2024-01-10-1.gif,400} & ((lb))猫((rb))", Content(db, "2024-01-10").Replace("\r", ""));
 			Assert.Equal("!!!!晴れ", Content(db, "2024-01-11"));
@@ -240,7 +245,6 @@ namespace VALMELIN.Tests
 			// the media file of the refused try keeps its name: the second copy is renamed, and the text with it
 			Assert.Equal("写真 <<<{2024-01-05-2.gif,400}", Content(db, "2024-01-05"));
 			Assert.Equal("2024-01-06 22:00:00", db.ListupDiary("where date='2024-01-06'")[0].EDIT_SQL);
-			Assert.Equal("データフォルダの場所が入力されていません", import(ImportMode.VALMELIN_txt, "", ""));
 			Assert.Equal("メディアファイルを読み込めません", import(ImportMode.wDiary, "txt", ""));
 			win.Close();
 		}

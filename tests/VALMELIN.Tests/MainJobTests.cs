@@ -32,7 +32,12 @@ namespace VALMELIN.Tests
 		}
 
 		static void Click(MainWindow w, CommandType c) => Shows(w, () => Tool(w, c).PerformClick());
-		static void Link(MainWindow w, string query) => Shows(w, () => Browser(w).CoreWebView2.Navigate("http://valmelin/?" + query));
+		/// <summary>A link the shown page holds: the browser goes to it and the program takes it as its command.</summary>
+		static void Link(MainWindow w, string query)
+		{
+			Assert.Contains("\"http://valmelin/?" + query + "\"", File.ReadAllText(PrefTool.path_file_html));
+			Shows(w, () => Browser(w).CoreWebView2.Navigate("http://valmelin/?" + query));
+		}
 		static void Key(Control c, char ch) => TestEnv.Call(c, "OnKeyPress", new KeyPressEventArgs(ch));
 
 		/// <summary>Answers Yes to the next AskWindow, from a timer that ticks in its modal loop.</summary>
@@ -49,13 +54,13 @@ namespace VALMELIN.Tests
 			timer.Start();
 		}
 
-		/// <summary>The main window on 2025-01-01..20 (even days tagged [even], every fifth with a picture) and today, beside the first diary.</summary>
+		/// <summary>The main window on 2025-01-01..20 (even days tagged [even], every fifth with a picture, 12th linking the 15th) and today, beside the first diary.</summary>
 		static MainWindow StartWithDiaries(string user)
 		{
 			var win = TestEnv.StartMain(user);
 			for (int n = 1; n <= 20; n++)
 			{
-				string text = (n % 2 == 0 ? "[even]" : "[odd]") + "caption " + n + "\nday" + n + " apple" + (n % 5 == 0 ? "\n<<{pic" + n + ".png}" : "");
+				string text = (n % 2 == 0 ? "[even]" : "[odd]") + "caption " + n + "\nday" + n + " apple" + (n % 5 == 0 ? "\n<<{pic" + n + ".png}" : "") + (n == 12 ? " [[2025-01-15]]" : "");
 				Assert.True(Db(win).SaveDiary(new Diary(-1, new DateTime(2025, 1, n), new DateTime(2025, 1, n, 12, 0, 0), text)));
 			}
 			Db(win).SaveDiary(new Diary(DateTime.Today) { CONTENT = "today" });
@@ -197,10 +202,10 @@ namespace VALMELIN.Tests
 		public void TagCaptionMediaHistoryAndQueryPages()
 		{
 			var win = StartWithDiaries("pages");
-			Link(win, "tag=even");
+			Link(win, "tag=even&date=2025-01-20");
 			Assert.Equal(new[] { D(20), D(18), D(16), D(14), D(12), D(10), D(8) }, Shown(win));
 			Assert.Equal("10 件", Status(win, "Hit"));
-			Link(win, "caption=odd");
+			Shows(win, () => Browser(win).CoreWebView2.Navigate("http://valmelin/?caption=odd&date=2025-01-19"));	// right-click on a tag link
 			Assert.Equal(10, Shown(win).Length);
 			Assert.Contains("caption 19", File.ReadAllText(PrefTool.path_file_html));
 			Click(win, CommandType.MediaPage);
@@ -252,7 +257,7 @@ namespace VALMELIN.Tests
 			Assert.DoesNotContain("?go=next", File.ReadAllText(PrefTool.path_file_html));
 
 			// a search pages only through its hits: 7 newest, then the 3 older ones
-			Link(win, "tag=odd");
+			Link(win, "tag=odd&date=2025-01-19");
 			Assert.False(Tool(win, CommandType.NextPage).Enabled);
 			Link(win, "go=prev");
 			Assert.Equal(new[] { D(5), D(3), D(1) }, Shown(win));

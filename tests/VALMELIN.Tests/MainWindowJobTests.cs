@@ -247,7 +247,7 @@ namespace VALMELIN.Tests
 			string bak = PrefTool.path_file_db + ".BAK";
 			var db = new Database();
 			db.Close();
-			Assert.False(File.Exists(bak));		// made just now
+			Assert.False(File.Exists(bak));		// a new database counts its cycle from now
 			foreach (var (cycle, days, made) in new[] { ("7", -7, true), ("7", -6, false), ("0", -30, false), ("1", -1, true) })
 			{
 				Reopen(user);		// each exit is one run of the program
@@ -302,8 +302,9 @@ namespace VALMELIN.Tests
 			string user = PrefTool.path_dir_user;
 			using (var second = StartAgain(user))
 			{
-				if (!second.WaitForExit(30000)) second.Kill();
-				Assert.True(second.HasExited && second.ExitCode == 0, "the second start did not find the running window");
+				bool ended = second.WaitForExit(30000);
+				if (!ended) { second.Kill(); second.WaitForExit(); }
+				Assert.True(ended && second.ExitCode == 0, "the second start did not find the running window");
 			}
 			win.Close();
 			// with none open, the next start opens its own window and shows its page

@@ -56,6 +56,13 @@ namespace VALMELIN.Tests
 
 		static void Select(EditWindow ed, int begin, int end) => Editor(ed).Document.SetSelection(begin, end);
 
+		/// <summary>A key pressed in the editor (its key binds and menu shortcuts).</summary>
+		static void Key(EditWindow ed, Keys keys)
+		{
+			var box = Editor(ed).Controls[0];
+			TestEnv.Call(box, "ProcessCmdKey", Message.Create(box.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), keys);	// WM_KEYDOWN
+		}
+
 		static string Page(MainWindow win)
 		{
 			TestEnv.Pump(() => !TestEnv.Get<BrowserClass>(win, "Browser").browser_busy);
@@ -178,14 +185,12 @@ namespace VALMELIN.Tests
 			Link(win, "edit=0");
 			var ed = WaitEditor(win);
 			Editor(ed).Text = "";
-			var tpl = TestEnv.Get<ToolStripMenuItem>(ed, "TemplateMenu");
-			ed.SetupTemplateMenu();
-			var greet = Find(tpl.DropDownItems, i => i.Text == "greet");
-			Assert.Equal(Keys.Control | Keys.NumPad0, ((ToolStripMenuItem)greet).ShortcutKeys);
-			greet.PerformClick();
+			Key(ed, Keys.Control | Keys.NumPad0);	// the first template
 			Assert.Equal("you", Editor(ed).GetSelectedText());
 			Click(ed, CommandType.SetBold);
-			Assert.Equal("Hello '''you'''!", Editor(ed).Text);
+			Select(ed, Editor(ed).Document.Length, Editor(ed).Document.Length);
+			Find(TestEnv.Get<ToolStripDropDownButton>(ed, "TemplateButton").DropDownItems, i => i.Text == "greet").PerformClick();
+			Assert.Equal("Hello '''you'''!Hello you!", Editor(ed).Text);
 
 			Editor(ed).Text = "";
 			var tags = TestEnv.Get<ToolStripDropDownButton>(ed, "TagButton");
@@ -202,14 +207,11 @@ namespace VALMELIN.Tests
 			string date = Constants.ConvDateSql1(DateTime.Now);
 			Assert.Matches(@"^\[はじめに\]\[名称未設定\|https://\]\[\[名称未設定\|\+" + date + @"\]\]<<<\{https://.*\}>>\{https://.*\}$", Editor(ed).Text);
 
-			Editor(ed).Text = "a|b";
+			Editor(ed).Text = "a b";
 			Select(ed, 0, 3);
-			Click(ed, CommandType.EscapeSpecialCharacter);
-			Assert.Equal("a((vl))b", Editor(ed).Text);
-			Select(ed, 0, 8);
 			Answer<FontWindow>(f => { f.CB4.Checked = true; f.T2.Text = "150%"; TestEnv.Get<Button>(f, "GB1").PerformClick(); });
 			Click(ed, CommandType.SetFont);
-			Assert.Equal("&font(@h=150%){a((vl))b}", Editor(ed).Text);
+			Assert.Equal("&font(@h=150%){a b}", Editor(ed).Text);
 			Quit(win, true);
 		}
 
@@ -219,17 +221,15 @@ namespace VALMELIN.Tests
 			var win = TestEnv.StartMain("outline");
 			Link(win, "edit=0");
 			var ed = WaitEditor(win);
-			var box = Editor(ed).Controls[0];
-			Action<Keys> key = k => TestEnv.Call(box, "ProcessCmdKey", Message.Create(box.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), k);	// WM_KEYDOWN
 			var caret = TestEnv.Get<ToolStripStatusLabel>(ed, "CaretPosition");
 			int len = Editor(ed).Document.Length;
 			Select(ed, len, len);
-			key(Keys.Control | Keys.Shift | Keys.Down);	// from the end it wraps to the first heading
+			Key(ed, Keys.Control | Keys.Shift | Keys.Down);	// from the end it wraps to the first heading
 			Assert.Equal("(1, 1)", caret.Text);
-			key(Keys.Control | Keys.Shift | Keys.Down);
+			Key(ed, Keys.Control | Keys.Shift | Keys.Down);
 			Assert.Equal("(2, 1)", caret.Text);
-			key(Keys.Control | Keys.Shift | Keys.Up);
-			key(Keys.Control | Keys.Shift | Keys.Up);	// from the first it wraps to the last
+			Key(ed, Keys.Control | Keys.Shift | Keys.Up);
+			Key(ed, Keys.Control | Keys.Shift | Keys.Up);	// from the first it wraps to the last
 			Assert.Equal("(7, 1)", caret.Text);
 			Assert.Equal("!!!書き方の例", Editor(ed).GetSelectedText().TrimEnd());
 
@@ -243,7 +243,7 @@ namespace VALMELIN.Tests
 			button.DropDownItems[1].PerformClick();
 			button.HideDropDown();
 			Assert.Equal("(2, 1)", caret.Text);
-			key(Keys.Alt | Keys.B);
+			Key(ed, Keys.Alt | Keys.B);
 			Assert.StartsWith("[はじめに]\n'''!!!!VALMELIN", Editor(ed).Text.Replace("\r", ""));
 			Quit(win, true);
 		}

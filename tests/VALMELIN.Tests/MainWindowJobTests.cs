@@ -158,10 +158,11 @@ namespace VALMELIN.Tests
 			db.SaveDiary(new Diary(new DateTime(2026, 1, 2)) { CONTENT = "[gone] two" });
 			db.SaveDiary(new Diary(new DateTime(2026, 1, 3)) { CONTENT = "[kept] three" });
 			db.DeleteDiary(db.ListupDiary("where date = '2026-01-02'")[0]);
+			bool redrawn = false;
+			Browser(win).CoreWebView2.NavigationCompleted += (s, e) => redrawn = true;
 			Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
 			ItemOf(TestEnv.Get<ToolStripSplitButton>(win, "OptionButton").DropDownItems, CommandType.OptimizeDB).PerformClick();
-			TestEnv.Pump(() => db.MaxID("diaries") == 2);
-			TestEnv.Pump(() => !Browser(win).browser_busy);
+			TestEnv.Pump(() => redrawn);		// the page is shown again when it is done
 			var d = db.ListupDiary("where id = 2").Single();
 			Assert.Equal(new DateTime(2026, 1, 3), d.DATE);
 			Assert.Equal("[kept] three", d.CONTENT);

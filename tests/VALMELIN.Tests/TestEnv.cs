@@ -18,6 +18,14 @@ namespace VALMELIN.Tests
 	{
 		static readonly string root = Path.Combine(Path.GetTempPath(), "valmelin-tests-" + Guid.NewGuid().ToString("N"));
 
+		static TestEnv()
+		{
+			// Mono's system sounds spin a thread for ever where ALSA finds no sound card: give them a null device
+			Directory.CreateDirectory(root);
+			File.WriteAllText(Path.Combine(root, "asound.conf"), "pcm.!default { type null }\n");
+			Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", Path.Combine(root, "asound.conf"));
+		}
+
 		/// <summary>PrefTool.SetupPrefPath and PrefTool.Setup for a fresh user; returns the user folder.</summary>
 		public static string Setup(string user)
 		{

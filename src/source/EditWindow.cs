@@ -91,6 +91,7 @@ namespace VALMELIN
         private ImeMode prev_ime;
         /**<summary>挿入／上書きモードのフラグ。</summary>*/
         private bool prev_ins;
+        private static readonly bool on_mono = Type.GetType("Mono.Runtime") != null;   // Monoでは一部のWindowsの操作ができない
         /**<summary>CapsLockのフラグ。</summary>*/
         private bool prev_caps;
         /**<summary>NumLockのフラグ。</summary>*/
@@ -484,7 +485,7 @@ namespace VALMELIN
             ResetPrevCaretIndex();
             DispCaretPosition();
             Application.Idle += OnApplicationIdle;
-            if (Type.GetType("Mono.Runtime") == null) Owner = null;     // Monoでは隠れた親ウィンドウの下に移され、表示されなくなる
+            if (!on_mono) Owner = null;     // Monoでは隠れた親ウィンドウの下に移され、表示されなくなる
         }
 
 
@@ -1977,7 +1978,7 @@ namespace VALMELIN
                     PrefTool.imemode = this.prev_ime;
                 }
             }
-            bool ins = Type.GetType("Mono.Runtime") == null && Form.IsKeyLocked(Keys.Insert);    // MonoはInsertキーの状態を取得できない
+            bool ins = !on_mono && Form.IsKeyLocked(Keys.Insert);    // MonoはInsertキーの状態を取得できない
             if (init || prev_ins != ins) {
                 prev_ins = ins;
                 StatIns.Text = prev_ins ? "上書" : "挿入";

@@ -63,18 +63,23 @@ namespace VALMELIN
             this.Open(Constants.NLSPC, !File.Exists(PrefTool.path_file_db));
         }
 
+        private void Connect(string password)
+        {
+            SQLiteConnectionStringBuilder builder = new SQLiteConnectionStringBuilder();
+
+            builder.DataSource = PrefTool.path_file_db;
+            if (password.Length > 0)
+                builder.Password = password;
+
+            this.hDB = new SQLiteConnection(builder.ToString());
+            this.hDB.Open();
+        }
+
         private void Open(string password, bool newfile)
         {
             try
             {
-                SQLiteConnectionStringBuilder builder = new SQLiteConnectionStringBuilder();
-
-                builder.DataSource = PrefTool.path_file_db;
-                if (password.Length > 0)
-                    builder.Password = password;
-
-                this.hDB = new SQLiteConnection(builder.ToString());
-                this.hDB.Open();
+                this.Connect(password);
 
                 this.CreateTables(newfile);
             }
@@ -130,13 +135,7 @@ namespace VALMELIN
             this.hDB.Close();
             File.Copy(path, PrefTool.path_file_db, true);
             File.Delete(path);
-
-            SQLiteConnectionStringBuilder builder = new SQLiteConnectionStringBuilder();
-            builder.DataSource = PrefTool.path_file_db;
-            if (pw.Length > 0)
-                builder.Password = pw;
-            this.hDB = new SQLiteConnection(builder.ToString());
-            this.hDB.Open();
+            this.Connect(pw);
         }
 
 

@@ -69,23 +69,12 @@ namespace VALMELIN.Tests
 			return File.ReadAllText(Path.Combine(PrefTool.path_dir_user, "temp.html"));
 		}
 
-		/// <summary>Answers the next modal dialog of type T by the given action.</summary>
-		static void Answer<T>(Action<T> act) where T : Form
-		{
-			var t = new Timer { Interval = 100 };
-			t.Tick += (s, e) => {
-				var f = Application.OpenForms.OfType<T>().FirstOrDefault(w => w.Visible);
-				if (f != null) { t.Stop(); act(f); }
-			};
-			t.Start();
-		}
-
 		/// <summary>Closes the edit windows (discarding their edits) and the main window.</summary>
 		static void Quit(MainWindow win, bool discard = false)
 		{
 			foreach (var ed in Editors(win).ToArray())
 			{
-				if (discard) Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
+				if (discard) TestEnv.Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
 				ed.Close();
 			}
 			win.Close();
@@ -138,7 +127,7 @@ namespace VALMELIN.Tests
 			string media = PrefTool.GetImagePath("2026-01-01-1.png");
 			Directory.CreateDirectory(Path.GetDirectoryName(media));
 			File.WriteAllText(media, "png");
-			Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
+			TestEnv.Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
 			Link(win, "del=0");
 			TestEnv.Pump(() => !File.Exists(media));
 			Assert.Empty(TestEnv.Get<Database>(win, "db").ListupDiary("where date = '2026-01-01'"));
@@ -209,7 +198,7 @@ namespace VALMELIN.Tests
 
 			Editor(ed).Text = "a b";
 			Select(ed, 0, 3);
-			Answer<FontWindow>(f => { f.CB4.Checked = true; f.T2.Text = "150%"; TestEnv.Get<Button>(f, "GB1").PerformClick(); });
+			TestEnv.Answer<FontWindow>(f => { f.CB4.Checked = true; f.T2.Text = "150%"; TestEnv.Get<Button>(f, "GB1").PerformClick(); });
 			Click(ed, CommandType.SetFont);
 			Assert.Equal("&font(@h=150%){a b}", Editor(ed).Text);
 			Quit(win, true);

@@ -40,20 +40,6 @@ namespace VALMELIN.Tests
 		}
 		static void Key(Control c, char ch) => TestEnv.Call(c, "OnKeyPress", new KeyPressEventArgs(ch));
 
-		/// <summary>Answers Yes to the next AskWindow, from a timer that ticks in its modal loop.</summary>
-		static void AnswerYes()
-		{
-			var timer = new System.Windows.Forms.Timer { Interval = 50 };
-			timer.Tick += (s, e) =>
-			{
-				var f = Application.OpenForms.OfType<AskWindow>().FirstOrDefault(x => x.Visible);
-				if (f == null) return;
-				timer.Dispose();
-				f.DialogResult = DialogResult.Yes;
-			};
-			timer.Start();
-		}
-
 		/// <summary>The main window on 2025-01-01..20 (even days tagged [even], every fifth with a picture, 12th linking the 15th) and today, beside the first diary.</summary>
 		static MainWindow StartWithDiaries(string user)
 		{
@@ -221,7 +207,7 @@ namespace VALMELIN.Tests
 			box.Text = "day13 ";
 			Shows(win, () => Key(box, '\r'));
 			Assert.Equal(new[] { D(13) }, Shown(win));
-			AnswerYes();
+			TestEnv.Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
 			Link(win, "del=0");
 			Assert.Equal("where date < '" + D(13) + "' order by date desc", History(win).NowData.query);
 			Assert.Equal(D(12), Shown(win)[0]);
@@ -234,7 +220,7 @@ namespace VALMELIN.Tests
 			var win = StartWithDiaries("replace");
 			var box = SearchBox(win);
 			box.Text = "replace apple with pear";
-			AnswerYes();
+			TestEnv.Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
 			Shows(win, () => Key(box, '\r'));
 			Assert.Equal("20日分の日記について文字列置換を実行しました", Status(win, "Message"));
 			Assert.False(Db(win).Exists("where content like '%apple%'"));

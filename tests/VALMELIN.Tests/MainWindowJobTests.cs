@@ -11,23 +11,9 @@ namespace VALMELIN.Tests
 	/// <summary>JOBS.md 8, 13, 20-23 through the main window, then the rules they rest on.</summary>
 	public class MainWindowJobTests
 	{
-		/// <summary>Answers the next modal window of type T from a timer that ticks in its modal loop.</summary>
-		static void Answer<T>(Action<T> act) where T : Form
-		{
-			var timer = new Timer { Interval = 50 };
-			timer.Tick += (s, e) =>
-			{
-				var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
-				if (f == null) return;
-				timer.Dispose();
-				act(f);
-			};
-			timer.Start();
-		}
-
 		static void PrefOK(Action<PrefWindow> edit = null)
 		{
-			Answer<PrefWindow>(f => { edit?.Invoke(f); TestEnv.Get<Button>(f, "GB1").PerformClick(); });
+			TestEnv.Answer<PrefWindow>(f => { edit?.Invoke(f); TestEnv.Get<Button>(f, "GB1").PerformClick(); });
 		}
 
 		static BrowserClass Browser(MainWindow w) => TestEnv.Get<BrowserClass>(w, "Browser");
@@ -160,7 +146,7 @@ namespace VALMELIN.Tests
 			db.DeleteDiary(db.ListupDiary("where date = '2026-01-02'")[0]);
 			bool redrawn = false;
 			Browser(win).CoreWebView2.NavigationCompleted += (s, e) => redrawn = true;
-			Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
+			TestEnv.Answer<AskWindow>(f => f.DialogResult = DialogResult.Yes);
 			ItemOf(TestEnv.Get<ToolStripSplitButton>(win, "OptionButton").DropDownItems, CommandType.OptimizeDB).PerformClick();
 			TestEnv.Pump(() => redrawn);		// the page is shown again when it is done
 			var d = db.ListupDiary("where id = 2").Single();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -57,6 +58,20 @@ namespace VALMELIN.Tests
 				Application.DoEvents();
 				Thread.Sleep(10);
 			}
+		}
+
+		/// <summary>Answers the next modal window of type T (of the given type name, if any) from a timer that ticks in its modal loop.</summary>
+		public static void Answer<T>(Action<T> act, string typeName = null) where T : Form
+		{
+			var timer = new System.Windows.Forms.Timer { Interval = 50 };
+			timer.Tick += (s, e) =>
+			{
+				var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && (typeName == null || x.GetType().Name == typeName));
+				if (f == null) return;
+				timer.Dispose();
+				act(f);
+			};
+			timer.Start();
 		}
 
 		public static void Pump(int ms)

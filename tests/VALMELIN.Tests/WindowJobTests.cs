@@ -13,20 +13,6 @@ namespace VALMELIN.Tests
 	/// <summary>JOBS.md 10, 11, 12, 14: the calendar popup, the options dialog, the define file editor and the source view, then the rules they rest on.</summary>
 	public class WindowJobTests
 	{
-		/// <summary>Answers the next modal window of type T from a timer that ticks in its modal loop.</summary>
-		static void Answer<T>(Action<T> act, string typeName = null) where T : Form
-		{
-			var timer = new Timer { Interval = 50 };
-			timer.Tick += (s, e) =>
-			{
-				var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && (typeName == null || x.GetType().Name == typeName));
-				if (f == null) return;
-				timer.Dispose();
-				act(f);
-			};
-			timer.Start();
-		}
-
 		static T Get<T>(object o, string name) => TestEnv.Get<T>(o, name);
 		static List<EditWindow> Editors(MainWindow w) => Get<List<EditWindow>>(w, "edwins");
 		static AzukiControl Editor(EditWindow ed) => Get<AzukiControl>(ed, "Editor");
@@ -115,7 +101,7 @@ namespace VALMELIN.Tests
 			// the define file editor stays open meanwhile: OK must not stumble on it (issue 10)
 			OptionMenu(win, CommandType.EditDefineFile);
 			WaitEditor(win);
-			Answer<PrefWindow>(f =>
+			TestEnv.Answer<PrefWindow>(f =>
 			{
 				Get<NumericUpDown>(f, "N01").Value = 1;
 				Get<CheckBox>(f, "C01").Checked = true;
@@ -196,7 +182,7 @@ namespace VALMELIN.Tests
 
 			// Save asks for a file name, then writes the source; the view stays open
 			string path = Path.Combine(PrefTool.path_dir_user, "saved.html");
-			Answer<Form>(f =>
+			TestEnv.Answer<Form>(f =>
 			{
 				Descendants(f).OfType<ComboBox>().First(c => c.Text == "source.HTML").Text = path;
 				f.AcceptButton.PerformClick();

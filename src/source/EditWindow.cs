@@ -1485,7 +1485,7 @@ namespace VALMELIN
         private void InsertAnchor(string inTitle, string inURL)
         {
             string title = EscapeSpecialCharacter(inTitle);
-            var rex = new Regex(@"(valmelin/\?(\w+)=(.+?)(&date=.+?)?|TEMP\.HTML#(p)?(.+?))$", RegexOptions.IgnoreCase);
+            var rex = new Regex(@"(valmelin/\?(\w+)=(.+?)(&date=.+?)?|TEMP\.HTML#(?:pn|(p))?(.+?))$", RegexOptions.IgnoreCase);
             Match m = rex.Match(inURL);
             if (m.Success) {
                 string code;

@@ -98,7 +98,7 @@ public static string MySelectFolder( bool create )
 public static void SaveFile( string inPath, string inText )
 {
 	try {
-		using( var stream = new StreamWriter(inPath) ) {
+		using( var stream = new StreamWriter(inPath, false, Encoding.UTF8) ) {
 			stream.Write( inText );
 			stream.Close();
 		}

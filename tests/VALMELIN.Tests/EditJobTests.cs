@@ -283,6 +283,13 @@ namespace VALMELIN.Tests
 			dropUrl("http://valmelin/?page=0\nNew Year");	// the page's own date link
 			Assert.Equal("[[New Year|+2026-01-01]]", editor.Text);
 			editor.Text = "";
+			int id = TestEnv.Get<Database>(win, "db").ListupDiary("where date = '2026-01-01'").Single().ID;
+			dropUrl("https://valmelin.base/temp.html#pn" + id + "\nNew Year");	// the page's day link
+			Assert.Equal("[[New Year|+2026-01-01]]", editor.Text);
+			editor.Text = "";
+			dropUrl("https://valmelin.base/temp.html#p2026-01-01.2\nPara");	// a paragraph link
+			Assert.Equal("[[Para|+2026-01-01#p2]]", editor.Text);
+			editor.Text = "";
 			string file = Path.Combine(PrefTool.path_dir_user, "photo.jpg");
 			File.WriteAllText(file, "jpg");
 			var files = new DataObject();

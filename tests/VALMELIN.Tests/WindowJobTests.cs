@@ -161,6 +161,10 @@ namespace VALMELIN.Tests
 			var cal = Get<CalendarWindow>(picker, "mWin");
 			Assert.Equal(ColorTranslator.FromHtml("#FFC0C0").ToArgb(), Get<Label[]>(cal, "DateLabels")[4].BackColor.ToArgb());
 			cal.Hide();
+			// opened again, the saved file reads back as it was written
+			OptionMenu(win, CommandType.EditDefineFile);
+			Assert.Equal(File.ReadAllText(PrefTool.path_file_define), Editor(WaitEditor(win)).Text.Trim());
+			CloseEditor(win);
 			win.Close();
 		}
 

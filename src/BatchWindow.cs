@@ -100,8 +100,8 @@ namespace VALMELIN
 								    !System.IO.File.Exists(output_path) ||
 								    (System.IO.File.GetLastWriteTime(input_path) > System.IO.File.GetLastWriteTime(output_path))) {
 									template = this.html.LoadStyle(template);
-									await Task.Run(() => FileTool.SaveFile(output_path, this.html.CreateHtml(FileTool.LoadFile(input_path), template, title)));
-									WriteLine("★ 完了 ★");
+									bool saved = await Task.Run(() => FileTool.SaveFile(output_path, this.html.CreateHtml(FileTool.LoadFile(input_path), template, title)));
+									WriteLine(saved ? "★ 完了 ★" : "Not Saved");
 								} else {
 									WriteLine();
 								}

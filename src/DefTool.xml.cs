@@ -90,7 +90,9 @@ namespace VALMELIN {
 		public static void BackupAndSave() {
 			if (edited) {
 				string tBackupFile = Path.ChangeExtension(path_file_define, ".BAK");
-				File.Copy(path_file_define, tBackupFile, true);
+				if (File.Exists(path_file_define)) {
+					File.Copy(path_file_define, tBackupFile, true);
+				}
 				Save(path_file_define);
 				edited = false;
 			}

@@ -424,7 +424,7 @@ namespace VALMELIN {
 						SetAnnualComboBox(0, 0, 0);
 						E21.Text = Constants.NLSPC;
 					}
-					M21.Enabled = M23.Enabled = E21.Enabled = B23.Enabled = sw;
+					M21.Enabled = M23.Enabled = E21.Enabled = B22.Enabled = B23.Enabled = sw;
 					M22.Enabled = sw && M22.Items.Count > 1;
 					break;
 
@@ -678,6 +678,7 @@ namespace VALMELIN {
 					if (LV2.SelectedItems.Count > 0) {
 						block = true;
 						SetAnnualComboBox(M21.SelectedIndex, 0, 0);
+						M22.Enabled = M22.Items.Count > 1;
 						block = false;
 					} else break;
 					goto case "M22";

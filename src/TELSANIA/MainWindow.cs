@@ -766,8 +766,8 @@ namespace VALMELIN
 				string path2;
 				if ((path2 = FileTool.MySaveFileDialog(title, string.Empty, template, ref num)) != null)
 				{
-					FileTool.SaveFile(path2, html.CreateHtml(inDiary.CONTENT, html.LoadStyle(templates[num - 1]), win.PW.Text));
-					this.OnDispMessage(inDiary.DATE_STD + "の日記をHTMLエクスポート");
+					if (FileTool.SaveFile(path2, html.CreateHtml(inDiary.CONTENT, html.LoadStyle(templates[num - 1]), win.PW.Text)))
+						this.OnDispMessage(inDiary.DATE_STD + "の日記をHTMLエクスポート");
 				}
 			}
 			win.Dispose();
@@ -1996,9 +1996,11 @@ namespace VALMELIN
 			win.Owner = this;
 			if (win.ShowDialog() == DialogResult.OK)
 			{
-				db.ChangePassword(win.PW.Text);
-				pw_exists = (win.PW.TextLength > 0);
-				OnDispSuccess("パスワードを" + (pw_exists ? "変更" : "解除") + "しました");
+				if (db.ChangePassword(win.PW.Text))
+				{
+					pw_exists = (win.PW.TextLength > 0);
+					OnDispSuccess("パスワードを" + (pw_exists ? "変更" : "解除") + "しました");
+				}
 			}
 			win.Dispose();
 		}

@@ -1154,7 +1154,8 @@ namespace VALMELIN
                     WriteDB(mDiary);
                     break;
                 case EditContent.Define:
-                    FileTool.SaveFile(PrefTool.path_file_define, Editor.Text.Trim());
+                    if (!FileTool.SaveFile(PrefTool.path_file_define, Editor.Text.Trim()))
+                        return;
                     DoCommand2(CommandType.RefreshStop, null);
                     break;
                 case EditContent.Source:

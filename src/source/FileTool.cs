@@ -95,15 +95,18 @@ public static string MySelectFolder( bool create )
 
 // write
 
-public static void SaveFile( string inPath, string inText )
+public static bool SaveFile( string inPath, string inText )
 {
 	try {
 		using( var stream = new StreamWriter(inPath, false, Encoding.UTF8) ) {
 			stream.Write( inText );
 			stream.Close();
 		}
+		return true;
 	}
-	catch {
+	catch( Exception e ) {
+		RecordError( e );
+		return false;
 	}
 }
 

@@ -269,6 +269,7 @@ namespace VALMELIN.Tests
 			Assert.Contains("page1.txt → page1.html \r\n", run(text));
 			TestEnv.Get<CheckBox>(batch, "C1").Checked = true;
 			Assert.Contains("page1.html ★ 完了 ★", run(text));
+			Assert.Contains("page1.txt → sub/page1.html Not Saved", run(text.Replace("page1.html", "sub/page1.html")));	// no such folder
 			batch.Dispose();
 			win.Close();
 		}

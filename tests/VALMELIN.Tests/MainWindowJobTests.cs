@@ -119,6 +119,7 @@ namespace VALMELIN.Tests
 				Directory.CreateDirectory(plain);
 				foreach (var f in Directory.GetFiles(PrefTool.GetStylesPath("standard")))
 					File.Copy(f, Path.Combine(plain, Path.GetFileName(f)));
+				File.WriteAllText(Path.Combine(plain, "main.html"), File.ReadAllText(Path.Combine(plain, "main.html")).Replace("{{outline}}", "{{outline close}}"));
 				var styler = TestEnv.Get<ToolStripDropDownButton>(win, "Styler");
 				styler.ShowDropDown();
 				var items = styler.DropDownItems.Cast<ToolStripMenuItem>().ToList();
@@ -127,6 +128,7 @@ namespace VALMELIN.Tests
 				items.Single(i => i.Text == "plain-test").PerformClick();
 				TestEnv.Pump(() => Page().Contains("/styles/plain-test/"));
 				Assert.Equal("plain-test", styler.Text);
+				Assert.Contains("outline outline_sidebar close_start", Page());
 				win.Close();
 				Assert.Contains("plain-test", File.ReadAllText(PrefTool.path_file_pref));
 			}

@@ -206,6 +206,7 @@ namespace VALMELIN.Tests
 			var pref = new PrefWindow(PrefWindow.FirstAction.None);
 			pref.Show();
 			Get<TabControl>(pref, "TC").SelectedIndex = 2;
+			Assert.False(Get<Button>(pref, "B22").Enabled);		// nothing to duplicate yet
 			// the dialog's four kinds: X 月 Y 日, 毎月 Y 日, 第 X Y 曜日, 毎週 Y 曜日
 			foreach (var (kind, x, y, title) in new[] { (0, 4, 4, "5/5"), (1, 0, 24, "25th"), (2, 1, 1, "2nd Mon"), (3, 0, 0, "Sun") })
 			{
@@ -230,6 +231,17 @@ namespace VALMELIN.Tests
 			pref = new PrefWindow(PrefWindow.FirstAction.None);
 			Assert.Equal(new[] { "5 月/5 日", "毎月/25 日", "第 2/月曜日", "毎週/日曜日" },
 				Get<ListViewEx>(pref, "LV2").Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text + "/" + i.SubItems[1].Text));
+			pref.Show();
+			Get<TabControl>(pref, "TC").SelectedIndex = 2;
+			var lv2 = Get<ListViewEx>(pref, "LV2");
+			lv2.Items[0].Selected = false;
+			lv2.Items[1].Selected = true;		// clicked: 毎月 has no month to choose
+			var click = new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0);
+			TestEnv.Call(pref, "OnListMouseDown", lv2, click);
+			TestEnv.Call(pref, "OnListMouseUp", lv2, click);
+			Assert.False(Get<ComboBox>(pref, "M22").Enabled);
+			Get<ComboBox>(pref, "M21").SelectedIndex = 0;
+			Assert.True(Get<ComboBox>(pref, "M22").Enabled);
 			pref.Dispose();
 
 			// the calendar marks them with the define file's colour and names them in the tooltip
@@ -249,8 +261,10 @@ namespace VALMELIN.Tests
 		public void DefineFileSavedAndReadBackByDefTool()
 		{
 			TestEnv.Setup("deftool");
+			File.Delete(PrefTool.path_file_define);		// made again from the default one
 			DefTool.Setup();
 			DefTool.Load();
+			Assert.True(File.Exists(PrefTool.path_file_define));
 			// values unlike the defaults in each part of the file, and texts that have to be escaped in it
 			DefTool.calendar_bg_annualday = Color.FromArgb(1, 2, 3);
 			DefTool.calendar_size_celly = 31;

@@ -215,7 +215,7 @@ namespace VALMELIN
             Regex rex_env = new Regex(@"\{\{(.+?)\}\}");
             Regex rex_hday = new Regex("^(annual|holiday):", RegexOptions.IgnoreCase);
             Regex rex_hname = new Regex(@"(\$\$|%name%)", RegexOptions.IgnoreCase);
-            Regex rex_listhtml_command = new Regex("^(index|outline|list|search|caption|recent|remind|tagcloud)", RegexOptions.IgnoreCase);
+            Regex rex_listhtml_command = new Regex("^(index|outline close|outline|list|search|caption|recent|remind|tagcloud)", RegexOptions.IgnoreCase);
 
             all_outlines = new List<string>();
             ResetJSFlag();
@@ -417,7 +417,7 @@ namespace VALMELIN
                                     return ListDateTag2(inDiaries, false);
                                 case "outline":
                                 case "outline close":
-                                    return CreateOutline(ListDateTag2(inDiaries, true), "outline_sidebar", cmd == "close_outline");
+                                    return CreateOutline(ListDateTag2(inDiaries, true), "outline_sidebar", cmd == "outline close");
                                 case "caption":
                                     text = " -c " + text;
                                     goto case "list";

@@ -124,18 +124,37 @@ namespace VALMELIN
         /// <summary>
         /// for パスワード
         /// </summary>
-        public void ChangePassword(string pw)
+        public bool ChangePassword(string pw)
         {
             //SQLCipherは暗号化の設定・解除ができないので、新しいパスワードのデータベースへ書き出して差し替える
             string path = PrefTool.path_file_db + ".NEW";
             File.Delete(path);
-            this.Execute("attach database " + SQLiteString(path) + " as newdb key " + SQLiteString(pw));
-            this.Execute("select sqlcipher_export('newdb')");
-            this.Execute("detach database newdb");
+            using (SQLiteCommand cmd = this.hDB.CreateCommand())
+            {
+                try
+                {
+                    cmd.CommandText = "attach database " + SQLiteString(path) + " as newdb key " + SQLiteString(pw);
+                    cmd.ExecuteNonQuery();
+                    cmd.CommandText = "select sqlcipher_export('newdb')";
+                    cmd.ExecuteNonQuery();
+                    cmd.CommandText = "detach database newdb";
+                    cmd.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    //書き出せなければ元のデータベースを差し替えない
+                    FileTool.RecordError(ex);
+                    if (!cmd.CommandText.StartsWith("attach"))
+                        this.Execute("detach database newdb");
+                    File.Delete(path);
+                    return false;
+                }
+            }
             this.hDB.Close();
             File.Copy(path, PrefTool.path_file_db, true);
             File.Delete(path);
             this.Connect(pw);
+            return true;
         }
 
 
@@ -1310,6 +1329,7 @@ namespace VALMELIN
             catch (Exception ex)
             {
                 FileTool.RecordError(ex);
+                hTRS.Dispose();     //確定していない置換を取り消す
                 return -3;
             }
 
@@ -1812,8 +1832,10 @@ namespace VALMELIN
                                 if (rdr.GetString(3).Length > 0)
                                 {
                                     string path = Path.Combine(parent, string.Format("{0:yyyyMMdd}.txt", rdr.GetDateTime(1)));
-                                    FileTool.SaveFile(path, rdr.GetString(3));
-                                    File.SetLastWriteTime(path, rdr.GetDateTime(2));
+                                    if (FileTool.SaveFile(path, rdr.GetString(3)))
+                                        File.SetLastWriteTime(path, rdr.GetDateTime(2));
+                                    else
+                                        errMsg = "エクスポートできません";
                                 }
                             }
                         }

@@ -1832,10 +1832,12 @@ namespace VALMELIN
                                 if (rdr.GetString(3).Length > 0)
                                 {
                                     string path = Path.Combine(parent, string.Format("{0:yyyyMMdd}.txt", rdr.GetDateTime(1)));
-                                    if (FileTool.SaveFile(path, rdr.GetString(3)))
-                                        File.SetLastWriteTime(path, rdr.GetDateTime(2));
-                                    else
+                                    if (!FileTool.SaveFile(path, rdr.GetString(3)))
+                                    {
                                         errMsg = "エクスポートできません";
+                                        return;
+                                    }
+                                    File.SetLastWriteTime(path, rdr.GetDateTime(2));
                                 }
                             }
                         }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' user32 and shell32 on this machine (Linux, Mono).
- * VALMELIN calls them through P/Invoke (Win32api in src/VALMELIN/Program.cs,
+ * VALMELIN calls them through P/Invoke (Win32api in src/Program.cs,
  * ShellFile in src/source/ShellFile.cs); app.config maps user32, user32.dll,
  * shell32 and shell32.dll to this library (libwin32stub.so).
  * It exports only the functions the program calls, with the managed signatures:

@@ -72,8 +72,8 @@ namespace VALMELIN
 			WriteLine();
 			try {
 				using (System.IO.StreamReader theSR = new System.IO.StreamReader(batch_path)) {
-					string a = theSR.ReadLine();
-					if (a.Contains("VALMELIN JOB DATA") && a.Contains("Ver.1.02")) {
+					string header = theSR.ReadLine();
+					if (header.Contains("VALMELIN JOB DATA") && header.Contains("Ver.1.02")) {
 						string template_dir = this.html.ReplacePathUrlEnvironments(System.IO.Path.Combine("@@path_parts@@", "templates"));
 						WriteLine("テンプレートフォルダ：" + template_dir);
 						string output_dir = theSR.ReadLine();
@@ -85,14 +85,14 @@ namespace VALMELIN
 						WriteLine("入力フォルダ：" + input_dir);
 						WriteLine();
 						string line;
-						string eachType = string.Empty, template = eachType;
+						string page_type = string.Empty, template = page_type;
 						while ((line = theSR.ReadLine()) != null) {
 							string title = theSR.ReadLine();
 							string output_path = theSR.ReadLine();
 							string input_path = theSR.ReadLine();
 							Write(input_path + " → " + output_path + " ");
-							eachType = output_path.Contains("index.html") ? "index" : "each";
-							template = System.IO.Path.Combine(template_dir, "export_" + eachType + ".html");
+							page_type = output_path.Contains("index.html") ? "index" : "each";
+							template = System.IO.Path.Combine(template_dir, "export_" + page_type + ".html");
 							output_path = System.IO.Path.Combine(output_dir, output_path);
 							input_path = System.IO.Path.Combine(input_dir, input_path);
 							if (System.IO.File.Exists(input_path)) {

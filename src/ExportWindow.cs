@@ -194,10 +194,10 @@ private async void OnGoButton1Click( object sender, EventArgs e )
 	GoButton1.Enabled = GoButton2.Enabled = false;
 	busy = true;
 
-	bool b = await exportDiary( FolderPath.Text, Range.Checked, DTP1.Value.Date, DTP2.Value.Date );
+	bool done = await exportDiary( FolderPath.Text, Range.Checked, DTP1.Value.Date, DTP2.Value.Date );
 
 	busy = false;
-	if(b) {
+	if(done) {
 		Close();
 	} else {
 		GoButton1.Enabled = GoButton2.Enabled = true;
@@ -215,9 +215,9 @@ private void OnGoButton2Click( object sender, EventArgs e )
 
 private void OnSelectButtonClick( object sender, EventArgs e )
 {
-	var str = FileTool.MySelectFolder(true);
-	if( str != null ) {
-		FolderPath.Text = str;
+	var folder = FileTool.MySelectFolder(true);
+	if( folder != null ) {
+		FolderPath.Text = folder;
 	}
 }
 

@@ -255,10 +255,10 @@ private async void OnGoButton1Click( object sender, EventArgs e )
 	GoButton1.Enabled = GoButton2.Enabled = false;
 	busy = true;
 
-	bool b = await importDiary( (ImportMode)Mode.SelectedIndex, FolderPath.Text, Range.Checked, DTP1.Value.Date, DTP2.Value.Date, PW.Text );
+	bool done = await importDiary( (ImportMode)Mode.SelectedIndex, FolderPath.Text, Range.Checked, DTP1.Value.Date, DTP2.Value.Date, PW.Text );
 
 	busy = false;
-	if(b) {
+	if(done) {
 		Close();
 	} else {
 		GoButton1.Enabled = GoButton2.Enabled = true;
@@ -276,9 +276,9 @@ private void OnGoButton2Click( object sender, EventArgs e )
 
 private void OnSelectButtonClick( object sender, EventArgs e )
 {
-	var str = FileTool.MySelectFolder(false);
-	if( str != null ) {
-		FolderPath.Text = str;
+	var folder = FileTool.MySelectFolder(false);
+	if( folder != null ) {
+		FolderPath.Text = folder;
 	}
 }
 

@@ -190,15 +190,15 @@ namespace VALMELIN {
 					}
 
 					if ((element = root["EditorSets"]) != null) {
-						List<EditorSet> log = null;
+						List<EditorSet> default_sets = null;
 						if (!check && inPath == path_file_define) {
-							log = new List<EditorSet>();
-							log.AddRange(editor_sets);
+							default_sets = new List<EditorSet>();
+							default_sets.AddRange(editor_sets);
 						}
 
 						editor_sets.Clear();
 						foreach (XmlElement child in element.ChildNodes) {
-							editor_sets.Add(Load(child, log));
+							editor_sets.Add(Load(child, default_sets));
 						}
 					}
 
@@ -288,8 +288,7 @@ namespace VALMELIN {
 			if (default_sets != null) {
 				EditorSet found = default_sets.Find(x => (x.editContent == r.editContent));
 				if (found != null) {
-					double version = double.Parse(r.version);
-					if (double.Parse(found.version) > version) {
+					if (double.Parse(found.version) > double.Parse(r.version)) {
 						return found;
 					}
 				}
@@ -338,7 +337,7 @@ namespace VALMELIN {
 			}
 
 			if ((e = inE["highlights"]) != null) {
-				if ((int)r.editContent == 0) {
+				if (r.editContent == EditContent.Diary) {
 					string tPattern;
 					Color[] fgs = new Color[0], bgs = new Color[0];
 					foreach (XmlElement element in e.ChildNodes) {
@@ -557,7 +556,7 @@ namespace VALMELIN {
 				string tsChars;
 				foreach (HighlightParameter parm in set.highlights) {
 					writer.WriteStartElement("highlight");
-					if ((int)set.editContent == 0) {
+					if (set.editContent == EditContent.Diary) {
 						tsChars = CPack(parm.bgs);
 						if (tsChars.Length > 0)
 							writer.WriteAttributeString("bg", tsChars);

@@ -257,15 +257,15 @@ namespace VALMELIN {
 				int actNo = (int)Tag;
 				if (actNo >= 0) {
 					TC.SelectedIndex = 1;
-					SelectListItem(LV1, (int)actNo);
+					SelectListItem(LV1, actNo);
 					SelectListItem(LV2, 0);
 					SelectListItem(LV3, 0);
 				} else {
 					TC.SelectedIndex = 3;
 					SelectListItem(LV1, 0);
 					SelectListItem(LV2, 0);
-					SelectListItem(LV3, -(int)actNo - 1);
-					Debug.WriteLine(-(int)actNo - 1);
+					SelectListItem(LV3, -actNo - 1);
+					Debug.WriteLine(-actNo - 1);
 				}
 				return;
 			}
@@ -282,8 +282,7 @@ namespace VALMELIN {
 			}
 
 			// その他の起動時の処理
-			FirstAction firstAct = (FirstAction)Tag;
-			switch (firstAct) {
+			switch ((FirstAction)Tag) {
 				case FirstAction.NewTemplate:
 					TC.SelectedIndex = 1;
 					OnButtonClick(B11, EventArgs.Empty);
@@ -514,9 +513,8 @@ namespace VALMELIN {
 			if (block) {
 				return;
 			}
-			string name = ((Control)sender).Name;
 
-			switch (name) {
+			switch (((Control)sender).Name) {
 
 				// 今すぐクリア
 				case "B01":
@@ -650,8 +648,7 @@ namespace VALMELIN {
 			Annual annu;
 			DisplayData data;
 
-			string name = ((Control)sender).Name;
-			switch (name) {
+			switch (((Control)sender).Name) {
 
 				// [定型文] タイトル
 				case "E11":
@@ -871,8 +868,7 @@ namespace VALMELIN {
 		}
 
 		private ListViewItem NewItem(Template inTemp) {
-			ListViewItem item = new ListViewItem(new string[] { inTemp.name, inTemp.content }) { Tag = inTemp };
-			return item;
+			return new ListViewItem(new string[] { inTemp.name, inTemp.content }) { Tag = inTemp };
 		}
 
 		private void AddItem(Annual inAnn, bool select) {
@@ -913,8 +909,7 @@ namespace VALMELIN {
 		}
 
 		private ListViewItem NewItem(DisplayData inData) {
-			ListViewItem item = new ListViewItem(new string[] { inData.title, inData.query, inData.keyword }) { Tag = inData };
-			return item;
+			return new ListViewItem(new string[] { inData.title, inData.query, inData.keyword }) { Tag = inData };
 		}
 
 		/// <summary>

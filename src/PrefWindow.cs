@@ -81,7 +81,7 @@ namespace VALMELIN {
 		/// <summary>
 		///  曜日（行事の管理で使用）
 		/// </summary>
-		private string[] dayOfweek = { "日", "月", "火", "水", "木", "金", "土" };
+		private string[] dayOfWeek = { "日", "月", "火", "水", "木", "金", "土" };
 
 		/// <summary>
 		///  変更前の「起動時に定型文を挿入」
@@ -218,19 +218,19 @@ namespace VALMELIN {
 
 			prev_auto = C11.Checked = PrefTool.auto_template;
 			LV1.BeginUpdate();
-			foreach (Template temp in PrefTool.templates) {
-				AddItem(temp.Copy());
+			foreach (Template template in PrefTool.templates) {
+				AddItem(template.Copy());
 			}
 			LV1.EndUpdate();
 			LV2.BeginUpdate();
-			foreach (Annual temp in PrefTool.annuals) {
-				AddItem(temp.Copy(), false);
+			foreach (Annual annual in PrefTool.annuals) {
+				AddItem(annual.Copy(), false);
 			}
 			LV2.EndUpdate();
 			LV2.ListViewItemSorter = new ListViewItemComparer();
 			LV3.BeginUpdate();
-			foreach (DisplayData temp in PrefTool.bookmarks) {
-				AddItem(temp.Copy());
+			foreach (DisplayData bookmark in PrefTool.bookmarks) {
+				AddItem(bookmark.Copy());
 			}
 			LV3.EndUpdate();
 
@@ -398,37 +398,37 @@ namespace VALMELIN {
 		/// </summary>
 		private void SelectListItem(string name, ListViewItem item) {
 			block = true;
-			bool sw = item != null;
+			bool hasItem = item != null;
 			switch (name) {
 				case "LV1":
-					if (sw) {
-						Template temp = (Template)item.Tag;
-						E11.Text = temp.name;
-						E12.Text = temp.content;
+					if (hasItem) {
+						Template template = (Template)item.Tag;
+						E11.Text = template.name;
+						E12.Text = template.content;
 					} else {
 						E11.Text = E12.Text = Constants.NLSPC;
 					}
 					E12.ClearHistory();
 					E11.Enabled = E12.Enabled = B12.Enabled =
-						B13.Enabled = B14.Enabled = B15.Enabled = sw;
+						B13.Enabled = B14.Enabled = B15.Enabled = hasItem;
 					break;
 
 				case "LV2":
-					if (sw) {
-						Annual temp = (Annual)item.Tag;
-						int[] combo = Ann2CB(temp);
+					if (hasItem) {
+						Annual annual = (Annual)item.Tag;
+						int[] combo = Ann2CB(annual);
 						SetAnnualComboBox(combo[0], combo[1], combo[2]);
-						E21.Text = temp.title;
+						E21.Text = annual.title;
 					} else {
 						SetAnnualComboBox(0, 0, 0);
 						E21.Text = Constants.NLSPC;
 					}
-					M21.Enabled = M23.Enabled = E21.Enabled = B22.Enabled = B23.Enabled = sw;
-					M22.Enabled = sw && M22.Items.Count > 1;
+					M21.Enabled = M23.Enabled = E21.Enabled = B22.Enabled = B23.Enabled = hasItem;
+					M22.Enabled = hasItem && M22.Items.Count > 1;
 					break;
 
 				case "LV3":
-					if (sw) {
+					if (hasItem) {
 						DisplayData data = (DisplayData)item.Tag;
 						E31.Text = data.title;
 						E32.Text = data.query;
@@ -437,8 +437,8 @@ namespace VALMELIN {
 					} else {
 						E31.Text = E32.Text = E33.Text = T31.Text = Constants.NLSPC;
 					}
-					E31.Enabled = B32.Enabled = B33.Enabled = B34.Enabled = B35.Enabled = sw;
-					E32.Enabled = E33.Enabled = sw && C31.Checked;
+					E31.Enabled = B32.Enabled = B33.Enabled = B34.Enabled = B35.Enabled = hasItem;
+					E32.Enabled = E33.Enabled = hasItem && C31.Checked;
 					break;
 			}
 			block = false;
@@ -545,12 +545,12 @@ namespace VALMELIN {
 
 				// [定型文] 複製ボタン
 				case "B12":
-					Template t1 = ((Template)LV1.SelectedItems[0].Tag).Copy();
-					string trim1 = t1.name.Trim();
-					if (trim1 != ">>" && trim1 != "-") {
-						t1.name = trim1 + Constants.COPIED;
+					Template templateCopy = ((Template)LV1.SelectedItems[0].Tag).Copy();
+					string trimmedName = templateCopy.name.Trim();
+					if (trimmedName != ">>" && trimmedName != "-") {
+						templateCopy.name = trimmedName + Constants.COPIED;
 					}
-					InsertItem(t1);
+					InsertItem(templateCopy);
 					SelectFocus(E11);
 					b_template = true;
 					break;
@@ -582,9 +582,9 @@ namespace VALMELIN {
 
 				// [行事] 複製ボタン
 				case "B22":
-					Annual t2 = ((Annual)LV2.SelectedItems[0].Tag).Copy();
-					t2.title = Constants.COPIED + t2.title;
-					AddItem(t2, true);
+					Annual annualCopy = ((Annual)LV2.SelectedItems[0].Tag).Copy();
+					annualCopy.title = Constants.COPIED + annualCopy.title;
+					AddItem(annualCopy, true);
 					SelectFocus(E21);
 					b_annual = true;
 					break;
@@ -604,12 +604,12 @@ namespace VALMELIN {
 
 				// [ブックマーク] 複製ボタン
 				case "B32":
-					DisplayData d1 = ((DisplayData)LV3.SelectedItems[0].Tag).Copy();
-					string trim2 = d1.title.Trim();
-					if (trim2 != ">>" && trim2 != "-") {
-						d1.title = trim2 + Constants.COPIED;
+					DisplayData bookmarkCopy = ((DisplayData)LV3.SelectedItems[0].Tag).Copy();
+					string trimmedTitle = bookmarkCopy.title.Trim();
+					if (trimmedTitle != ">>" && trimmedTitle != "-") {
+						bookmarkCopy.title = trimmedTitle + Constants.COPIED;
 					}
-					InsertItem(d1);
+					InsertItem(bookmarkCopy);
 					SelectFocus(E31);
 					b_bookmark = true;
 					break;
@@ -644,8 +644,8 @@ namespace VALMELIN {
 			if (block) {
 				return;
 			}
-			Template temp;
-			Annual annu;
+			Template template;
+			Annual annual;
 			DisplayData data;
 
 			switch (((Control)sender).Name) {
@@ -654,8 +654,8 @@ namespace VALMELIN {
 				case "E11":
 					if (LV1.SelectedItems.Count > 0) {
 						ListViewItem item11 = LV1.SelectedItems[0];
-						temp = (Template)item11.Tag;
-						item11.SubItems[0].Text = temp.name = E11.Text;
+						template = (Template)item11.Tag;
+						item11.SubItems[0].Text = template.name = E11.Text;
 						b_template = true;
 					}
 					break;
@@ -664,8 +664,8 @@ namespace VALMELIN {
 				case "E12":
 					if (LV1.SelectedItems.Count > 0) {
 						ListViewItem item12 = LV1.SelectedItems[0];
-						temp = (Template)item12.Tag;
-						item12.SubItems[1].Text = temp.content = E12.Text;
+						template = (Template)item12.Tag;
+						item12.SubItems[1].Text = template.content = E12.Text;
 						b_template = true;
 					}
 					break;
@@ -686,10 +686,10 @@ namespace VALMELIN {
 				case "M23":
 					if (LV2.SelectedItems.Count > 0) {
 						ListViewItem item23 = LV2.SelectedItems[0];
-						annu = (Annual)item23.Tag;
+						annual = (Annual)item23.Tag;
 						int[] nos = CB2Ann(M21.SelectedIndex, M22.SelectedIndex, M23.SelectedIndex);
-						annu.month = nos[0];
-						annu.day = nos[1];
+						annual.month = nos[0];
+						annual.day = nos[1];
 						item23.SubItems[0].Text = M22.Text;
 						item23.SubItems[1].Text = M23.Text;
 						SortVisible();
@@ -701,8 +701,8 @@ namespace VALMELIN {
 				case "E21":
 					if (LV2.SelectedItems.Count > 0) {
 						ListViewItem item21 = LV2.SelectedItems[0];
-						annu = (Annual)item21.Tag;
-						item21.SubItems[2].Text = annu.title = E21.Text;
+						annual = (Annual)item21.Tag;
+						item21.SubItems[2].Text = annual.title = E21.Text;
 						b_annual = true;
 					}
 					break;
@@ -760,12 +760,12 @@ namespace VALMELIN {
 		/// <summary>
 		///  記念日のタブにあるコンボボックスの内容を更新する ※block は操作側で行う
 		/// </summary>
-		private void SetAnnualComboBox(int m2, int m3, int m4) {
+		private void SetAnnualComboBox(int kind, int xIndex, int yIndex) {
 			M22.Items.Clear();
 			M23.Items.Clear();
 			M22.BeginUpdate();
 			M23.BeginUpdate();
-			switch (m2) {
+			switch (kind) {
 				case 0: // X 月 Y 日
 					for (int i = 1; i <= 12; i++) {
 						M22.Items.Add($"{i} 月");
@@ -788,14 +788,14 @@ namespace VALMELIN {
 					}
 					break;
 				case 5: // Y 曜日
-					foreach (string e in dayOfweek) {
-						M23.Items.Add(e + "曜日");
+					foreach (string day in dayOfWeek) {
+						M23.Items.Add(day + "曜日");
 					}
 					break;
 			}
-			M21.SelectedIndex = m2;
-			M22.SelectedIndex = m3;
-			M23.SelectedIndex = m4;
+			M21.SelectedIndex = kind;
+			M22.SelectedIndex = xIndex;
+			M23.SelectedIndex = yIndex;
 			M22.EndUpdate();
 			M23.EndUpdate();
 		}
@@ -831,64 +831,64 @@ namespace VALMELIN {
 		/// <summary>
 		///  コンボボックス用インデックスを行事に変換する
 		/// </summary>
-		private int[] CB2Ann(int m2, int m3, int m4) {
+		private int[] CB2Ann(int kind, int xIndex, int yIndex) {
 			int[] outAnn = new int[2];
 
-			switch (m2) {
+			switch (kind) {
 				case 0:
-					outAnn[0] = m3 + 1;
-					outAnn[1] = m4 + 1;
+					outAnn[0] = xIndex + 1;
+					outAnn[1] = yIndex + 1;
 					break;
 				case 1:
 					outAnn[0] = 0;
-					outAnn[1] = m4 + 1;
+					outAnn[1] = yIndex + 1;
 					break;
 				case 2:
-					outAnn[0] = -m3 - 1;
-					outAnn[1] = -m4;
+					outAnn[0] = -xIndex - 1;
+					outAnn[1] = -yIndex;
 					break;
 				case 3:
 					outAnn[0] = 0;
-					outAnn[1] = -m4;
+					outAnn[1] = -yIndex;
 					break;
 			}
 
 			return outAnn;
 		}
 
-		private void AddItem(Template inTemp) {
-			LV1.Items.Add(NewItem(inTemp));
+		private void AddItem(Template inTemplate) {
+			LV1.Items.Add(NewItem(inTemplate));
 		}
 
-		private void InsertItem(Template inTemp) {
-			ListViewItem temp = LV1.Items.Insert(SelectedListIndex(LV1), NewItem(inTemp));
+		private void InsertItem(Template inTemplate) {
+			ListViewItem item = LV1.Items.Insert(SelectedListIndex(LV1), NewItem(inTemplate));
 			LV1.MultiSelect = false;
-			SelectListItem(LV1, temp.Index);
+			SelectListItem(LV1, item.Index);
 			LV1.MultiSelect = true;
 		}
 
-		private ListViewItem NewItem(Template inTemp) {
-			return new ListViewItem(new string[] { inTemp.name, inTemp.content }) { Tag = inTemp };
+		private ListViewItem NewItem(Template inTemplate) {
+			return new ListViewItem(new string[] { inTemplate.name, inTemplate.content }) { Tag = inTemplate };
 		}
 
 		private void AddItem(Annual inAnn, bool select) {
-			string s1, s2;
+			string xText, yText;
 			if (inAnn.month == 0) {
 				if (inAnn.day > 0) {
-					s1 = "毎月";
-					s2 = $"{inAnn.day} 日";
+					xText = "毎月";
+					yText = $"{inAnn.day} 日";
 				} else {
-					s1 = "毎週";
-					s2 = dayOfweek[-inAnn.day] + "曜日";
+					xText = "毎週";
+					yText = dayOfWeek[-inAnn.day] + "曜日";
 				}
 			} else if (inAnn.month > 0) {
-				s1 = $"{inAnn.month} 月";
-				s2 = $"{inAnn.day} 日";
+				xText = $"{inAnn.month} 月";
+				yText = $"{inAnn.day} 日";
 			} else {
-				s1 = $"第 {-inAnn.month}";
-				s2 = dayOfweek[-inAnn.day] + "曜日";
+				xText = $"第 {-inAnn.month}";
+				yText = dayOfWeek[-inAnn.day] + "曜日";
 			}
-			ListViewItem item = new ListViewItem(new string[] { s1, s2, inAnn.title }) { Tag = inAnn };
+			ListViewItem item = new ListViewItem(new string[] { xText, yText, inAnn.title }) { Tag = inAnn };
 			LV2.Items.Add(item);
 			if (select) {
 				LV2.MultiSelect = false;
@@ -902,9 +902,9 @@ namespace VALMELIN {
 		}
 
 		private void InsertItem(DisplayData inData) {
-			ListViewItem temp = LV3.Items.Insert(SelectedListIndex(LV3), NewItem(inData));
+			ListViewItem item = LV3.Items.Insert(SelectedListIndex(LV3), NewItem(inData));
 			LV3.MultiSelect = false;
-			SelectListItem(LV3, temp.Index);
+			SelectListItem(LV3, item.Index);
 			LV3.MultiSelect = true;
 		}
 

@@ -57,10 +57,10 @@ namespace VALMELIN {
 		public static CoreWebView2PreferredColorScheme browser_colorscheme;
 		public static bool browser_link_options_rawurl;
 		public static bool browser_link_options_innerfrom;
-		public static int browse_tagcloud_options_type;
-		public static double browse_tagcloud_options_max;
-		public static double browse_tagcloud_options_min;
-		public static double browse_tagcloud_options_scale;
+		public static int browser_tagcloud_options_type;
+		public static double browser_tagcloud_options_max;
+		public static double browser_tagcloud_options_min;
+		public static double browser_tagcloud_options_scale;
 		public static int browser_tagcloud_options_letter;
 
 		public static List<MediaDef> browser_media_defs;
@@ -237,10 +237,10 @@ namespace VALMELIN {
 						}
 
 						if ((element2 = element["tagcloud_options"]) != null) {
-							GetInt32(ref browse_tagcloud_options_type, "type", element2);
-							GetDouble(ref browse_tagcloud_options_max, "max", element2);
-							GetDouble(ref browse_tagcloud_options_min, "min", element2);
-							GetDouble(ref browse_tagcloud_options_scale, "scale", element2);
+							GetInt32(ref browser_tagcloud_options_type, "type", element2);
+							GetDouble(ref browser_tagcloud_options_max, "max", element2);
+							GetDouble(ref browser_tagcloud_options_min, "min", element2);
+							GetDouble(ref browser_tagcloud_options_scale, "scale", element2);
 							GetInt32(ref browser_tagcloud_options_letter, "letter", element2);
 						}
 
@@ -616,10 +616,10 @@ namespace VALMELIN {
 			writer.WriteAttributeString("innerfrom", browser_link_options_innerfrom.ToString());
 			writer.WriteEndElement();
 			writer.WriteStartElement("tagcloud_options");
-			writer.WriteAttributeString("type", browse_tagcloud_options_type.ToString());
-			writer.WriteAttributeString("max", browse_tagcloud_options_max.ToString());
-			writer.WriteAttributeString("min", browse_tagcloud_options_min.ToString());
-			writer.WriteAttributeString("scale", browse_tagcloud_options_scale.ToString());
+			writer.WriteAttributeString("type", browser_tagcloud_options_type.ToString());
+			writer.WriteAttributeString("max", browser_tagcloud_options_max.ToString());
+			writer.WriteAttributeString("min", browser_tagcloud_options_min.ToString());
+			writer.WriteAttributeString("scale", browser_tagcloud_options_scale.ToString());
 			writer.WriteAttributeString("letter", browser_tagcloud_options_letter.ToString());
 			writer.WriteEndElement();
 

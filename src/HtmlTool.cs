@@ -398,9 +398,9 @@ namespace VALMELIN
 
                     case "tagcloud_info":
 
-                        text = DefTool.browse_tagcloud_options_type == (int)CloudType.Linear ? "Linear" : "Logarithm";
+                        text = DefTool.browser_tagcloud_options_type == (int)CloudType.Linear ? "Linear" : "Logarithm";
 
-                        return string.Format("{0}, R={1}-{2}, S={3:0.00}", text, DefTool.browse_tagcloud_options_max, DefTool.browse_tagcloud_options_min, cloud_scale);
+                        return string.Format("{0}, R={1}-{2}, S={3:0.00}", text, DefTool.browser_tagcloud_options_max, DefTool.browser_tagcloud_options_min, cloud_scale);
 
                     default:
 
@@ -1153,19 +1153,19 @@ namespace VALMELIN
                 int cmax = 0;
                 list.ForEach(x => cmax = Math.Max(cmax, x.count));
 
-                if (DefTool.browse_tagcloud_options_scale > 0)
+                if (DefTool.browser_tagcloud_options_scale > 0)
                 {
-                    cloud_scale = DefTool.browse_tagcloud_options_scale;
+                    cloud_scale = DefTool.browser_tagcloud_options_scale;
                 }
                 else if (cmax >= 5)
                 {
-                    if (DefTool.browse_tagcloud_options_type == (int)CloudType.Linear)
+                    if (DefTool.browser_tagcloud_options_type == (int)CloudType.Linear)
                     {
-                        cloud_scale = (DefTool.browse_tagcloud_options_max - DefTool.browse_tagcloud_options_min) / (cmax - 1);
+                        cloud_scale = (DefTool.browser_tagcloud_options_max - DefTool.browser_tagcloud_options_min) / (cmax - 1);
                     }
                     else
                     {
-                        cloud_scale = (DefTool.browse_tagcloud_options_max - DefTool.browse_tagcloud_options_min) / (Math.Log10(cmax) * 100);
+                        cloud_scale = (DefTool.browser_tagcloud_options_max - DefTool.browser_tagcloud_options_min) / (Math.Log10(cmax) * 100);
                     }
                 }
                 else
@@ -1180,13 +1180,13 @@ namespace VALMELIN
                 {
                     if (item.count != 0)
                     {
-                        if (DefTool.browse_tagcloud_options_type == (int)CloudType.Linear)
+                        if (DefTool.browser_tagcloud_options_type == (int)CloudType.Linear)
                         {
-                            s = Math.Min(DefTool.browse_tagcloud_options_max, DefTool.browse_tagcloud_options_min + (item.count - 1) * cloud_scale);
+                            s = Math.Min(DefTool.browser_tagcloud_options_max, DefTool.browser_tagcloud_options_min + (item.count - 1) * cloud_scale);
                         }
                         else
                         {
-                            s = Math.Min(DefTool.browse_tagcloud_options_max, DefTool.browse_tagcloud_options_min + Math.Log10(item.count) * 100 * cloud_scale);
+                            s = Math.Min(DefTool.browser_tagcloud_options_max, DefTool.browser_tagcloud_options_min + Math.Log10(item.count) * 100 * cloud_scale);
                         }
 
                         sb.Append(LinkString(CgiString("tag", HttpUtility.UrlEncode(item.name)), string.Format(" title=\"{0}\" style=\"font-size:{1}%\"", item.count, (int)s), DefTool.ConvertLetter(item.name)));

@@ -18,12 +18,12 @@ namespace VALMELIN
 				Win32api.WakeupWindow(winPtr);
 				return;
 			}
-			if(PrefTool.Setup(out var reason1)) {
+			if(PrefTool.Setup(out var missingPath)) {
 				Application.EnableVisualStyles();
 				Application.DoEvents();
 				Application.Run(new MainWindow(new Database()));
 			} else {
-				ShowMessageBox($"{reason1}が見つかりません", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				ShowMessageBox($"{missingPath}が見つかりません", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			}
 		}
 
@@ -537,15 +537,15 @@ namespace VALMELIN
 		//
 		public UserHighlighter(System.Collections.Generic.List<HighlightParameter> inPars, Sgry.Azuki.ColorScheme inCS) {
 			System.Text.RegularExpressions.Regex preg = new System.Text.RegularExpressions.Regex(@"^#(keyword|enclosure|line|regex|number),?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-			System.Text.RegularExpressions.Regex igre = new System.Text.RegularExpressions.Regex("^[mi]+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+			System.Text.RegularExpressions.Regex flagRegex = new System.Text.RegularExpressions.Regex("^[mi]+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 			System.Text.RegularExpressions.Match gmat;
 			byte index = base_klass;
 			Sgry.Azuki.CharClass klass;
 			System.Collections.Generic.List<Sgry.Azuki.CharClass> cklasses = new System.Collections.Generic.List<Sgry.Azuki.CharClass>();
-			string match_name, pattern_name;
-			string multis, invert;
+			string kind, pattern;
+			string flags, escape;
 			string[] ar;
-			bool isimple, icase;
+			bool multiLine, icase;
 			System.Text.RegularExpressions.Regex regex;
 			//
 			foreach(HighlightParameter hp in inPars) {
@@ -557,57 +557,57 @@ namespace VALMELIN
 				//
 				gmat = preg.Match(hp.pattern);
 				if(gmat.Success) {
-					match_name = gmat.Groups[1].Value.ToLower();
-					pattern_name = hp.pattern.Substring(gmat.Length);
+					kind = gmat.Groups[1].Value.ToLower();
+					pattern = hp.pattern.Substring(gmat.Length);
 				}
 				else {
-					match_name = "regex";
-					pattern_name = hp.pattern;
+					kind = "regex";
+					pattern = hp.pattern;
 				}
 				//
-				switch(match_name) {
+				switch(kind) {
 				case "keyword":
-					if(pattern_name.Length > 0) {
-						ar = pattern_name.Split(Constants.DELIM1);
+					if(pattern.Length > 0) {
+						ar = pattern.Split(Constants.DELIM1);
 						klass = SetColor(inCS, ref index, hp.ForeColor, hp.BackColor);
 						base.AddKeywordSet(new string [] { ar[0] }, klass, ((ar.Length <= 1) ? false : ar[1].ToLower() == "i"));
 					}
 					break;
 				case "enclosure":
-					ar = pattern_name.Split(Constants.DELIM1);
+					ar = pattern.Split(Constants.DELIM1);
 					if(ar.Length > 1) {
 						klass = SetColor(inCS, ref index, hp.ForeColor, hp.BackColor);
-						multis = invert = Constants.NLSPC;
+						flags = escape = Constants.NLSPC;
 						for(int i = 2; i < ar.Length; i++) {
 							ar[i] = ar[i].Trim();
-							if(igre.IsMatch(ar[i])) {
-								multis = ar[i];
+							if(flagRegex.IsMatch(ar[i])) {
+								flags = ar[i];
 							}
 							else {
-								invert = ar[i];
+								escape = ar[i];
 							}
 						}
-						isimple = (multis.ToLower().Contains("m"));
-						if(invert.Length > 0) {
-							icase = (multis.ToLower().Contains("i"));
-							base.AddEnclosure(ar[0], ar[1], klass, isimple, invert[0], icase);
+						multiLine = (flags.ToLower().Contains("m"));
+						if(escape.Length > 0) {
+							icase = (flags.ToLower().Contains("i"));
+							base.AddEnclosure(ar[0], ar[1], klass, multiLine, escape[0], icase);
 						}
 						else {
-							base.AddEnclosure(ar[0], ar[1], klass, isimple);
+							base.AddEnclosure(ar[0], ar[1], klass, multiLine);
 						}
 					}
 					break;
 				case "line":
-					if(pattern_name.Length > 0) {
-						ar = pattern_name.Split(Constants.DELIM1);
+					if(pattern.Length > 0) {
+						ar = pattern.Split(Constants.DELIM1);
 						string startSequence = ar[0];
 						klass = SetColor(inCS, ref index, hp.ForeColor, hp.BackColor);
 						base.AddLineHighlight(startSequence, klass, ((ar.Length <= 1)? false : ar[1].ToLower() == "i"));
 					}
 					break;
 				case "regex":
-					if(pattern_name.Length > 0) {
-						regex = RegexTool.CreateRegex(pattern_name, "ri");
+					if(pattern.Length > 0) {
+						regex = RegexTool.CreateRegex(pattern, "ri");
 						if(regex != null) {
 							if((hp.fgs[0] != System.Drawing.Color.Empty) || (hp.bgs[0] != System.Drawing.Color.Empty)) {
 								base.AddRegex(regex, SetColor(inCS, ref index, hp.ForeColor, hp.BackColor));
@@ -621,7 +621,7 @@ namespace VALMELIN
 							}
 						}
 						else {
-							PrefTool.RegexErrorExit(pattern_name);
+							PrefTool.RegexErrorExit(pattern);
 						}
 					}
 					break;
@@ -711,11 +711,11 @@ namespace VALMELIN
 		//
 		public static void DispExtraBrowser(string inURL) {
 			try {
-				string prog = "\"" + inURL.Replace("\"", "%22") + "\"";
+				string quotedURL = "\"" + inURL.Replace("\"", "%22") + "\"";
 				if(PrefTool.extra_browser_path.Length > 0) {
-					Process.Start(PrefTool.extra_browser_path, prog);
+					Process.Start(PrefTool.extra_browser_path, quotedURL);
 				} else {
-					Process.Start(prog);
+					Process.Start(quotedURL);
 				}
 			} catch {}
 		}

@@ -186,17 +186,17 @@ namespace VALMELIN
 		}
 		public static ToolStripDropDownButton AddDropDownButton(string inText, IconType inIcon, ToolStripItem[] inItems) {
 			ToolStripDropDownButton a;
-			mToolbar.Items.Add((ToolStripItem)(a = NewToolStripDropDownButton(inText, inIcon, inItems)));
+			mToolbar.Items.Add(a = NewToolStripDropDownButton(inText, inIcon, inItems));
 			return a;
 		}
 		public static ToolStripDropDownButton AddDropDownButton(CommandType inType, IconType inIcon, ToolStripItem[] inItems) {
 			ToolStripDropDownButton a;
-			mToolbar.Items.Add((ToolStripItem)(a = NewToolStripDropDownButton(inType, inIcon, inItems)));
+			mToolbar.Items.Add(a = NewToolStripDropDownButton(inType, inIcon, inItems));
 			return a;
 		}
 		public static ToolStripDropDownButton AddDropDownButton(CommandType inType) {
 			ToolStripDropDownButton a;
-			mToolbar.Items.Add((ToolStripItem)(a = NewToolStripDropDownButton(inType)));
+			mToolbar.Items.Add(a = NewToolStripDropDownButton(inType));
 			return a;
 		}
 		public static ToolStripSplitButton AddSplitButton(CommandType inType, IconType inIcon, EventHandler inEvent, ContextMenuStrip inMenu) {
@@ -298,7 +298,7 @@ namespace VALMELIN
 			return a;
 		}
 		public static ToolStripMenuItem NewToolStripMenuItem(string inText, IconType inIcon) {
-			ToolStripMenuItem a = NewToolStripMenuItem(CommandType.Option, inIcon, Keys.None, (EventHandler)null);
+			ToolStripMenuItem a = NewToolStripMenuItem(CommandType.Option, inIcon, Keys.None, null);
 			a.Text = Escape(inText);
 			a.Tag = null;
 			return a;
@@ -600,9 +600,8 @@ namespace VALMELIN
 				case "line":
 					if(pattern.Length > 0) {
 						ar = pattern.Split(Constants.DELIM1);
-						string startSequence = ar[0];
 						klass = SetColor(inCS, ref index, hp.ForeColor, hp.BackColor);
-						base.AddLineHighlight(startSequence, klass, ((ar.Length <= 1)? false : ar[1].ToLower() == "i"));
+						base.AddLineHighlight(ar[0], klass, ((ar.Length <= 1)? false : ar[1].ToLower() == "i"));
 					}
 					break;
 				case "regex":

@@ -12,7 +12,7 @@ namespace VALMELIN
         private Font bFont;
         private Font iFont;
         private ToolTip tooltip;
-        private TooltipEx tooltip2;
+        private TooltipEx tooltipEx;
         private ContextMenuStrip cmenu;
         private Label TitleLabel;
         private Label PrevYearLabel;
@@ -47,7 +47,7 @@ namespace VALMELIN
             //各種変数のセットアップ
             this.weeks = new string[] { "日", "月", "火", "水", "木", "金", "土" };
             tooltip = new System.Windows.Forms.ToolTip();
-            tooltip2 = new TooltipEx(this);
+            tooltipEx = new TooltipEx(this);
             cmenu = new ContextMenuStrip();
         }
 
@@ -60,7 +60,7 @@ namespace VALMELIN
             nFont = new Font(DefTool.calendar_font_name, DefTool.calendar_font_size);
             bFont = new Font(nFont, FontStyle.Bold);
             iFont = new Font(nFont, FontStyle.Bold | FontStyle.Italic);
-            tooltip2.SetupFont();
+            tooltipEx.SetupFont();
 
             //初期化を抑制
             this.SuspendLayout();
@@ -219,7 +219,7 @@ namespace VALMELIN
                         else if (tagtype == typeof(int) && CalendarSelected != null)
                         {
                             this.Hide();
-                            if (DefTool.calendar_tt_show) tooltip2.HideToolTip();
+                            if (DefTool.calendar_tt_show) tooltipEx.HideToolTip();
                             CalendarSelected(GetDate((int)label.Tag));
                         }
                         break;
@@ -252,7 +252,7 @@ namespace VALMELIN
             if (label.Tag.GetType() == typeof(int))
             {
                 label.BackColor = DateBackColor[(int)label.Tag];
-                if (DefTool.calendar_tt_show) tooltip2.HideToolTip();
+                if (DefTool.calendar_tt_show) tooltipEx.HideToolTip();
             }
             else
             {
@@ -266,10 +266,9 @@ namespace VALMELIN
             if (DefTool.calendar_tt_show)
             {
                 Label label = (Label)sender;
-                if (tooltip2.Target != label)
+                if (tooltipEx.Target != label)
                 {
-                    TooltipExContent[] conts = GetTooltipExContents(label);
-                    tooltip2.ShowToolTip(label, PointToClient(Control.MousePosition), conts);
+                    tooltipEx.ShowToolTip(label, PointToClient(Control.MousePosition), GetTooltipExContents(label));
                 }
             }
         }
@@ -281,14 +280,14 @@ namespace VALMELIN
 
             //日付、祝日名
             DateTime theDate = GetDate(inLabel);
-            string first = DefTool.ConvDateStandard(theDate);
+            string title = DefTool.ConvDateStandard(theDate);
             string holi;
             bool isholi = HolidayTool.IsHoliday(theDate, out holi);
             Color fgcol = (isholi ? DefTool.calendar_fg_holiday : GetWeekColor(inLabel));
-            if (isholi) first += Constants.SPCW + holi;
+            if (isholi) title += Constants.SPCW + holi;
             string name;
-            if (mDB.IsAnnualDay(theDate, out name)) first += Constants.SPCW + name;
-            tooltipExContents.Add(new TooltipExContent(first, fgcol));
+            if (mDB.IsAnnualDay(theDate, out name)) title += Constants.SPCW + name;
+            tooltipExContents.Add(new TooltipExContent(title, fgcol));
 
             //日記の冒頭
             Diary diary = Array.Find(Diaries, (Diary inDiary) => Constants.IsSameDate(inDiary.DATE, theDate));
@@ -341,7 +340,7 @@ namespace VALMELIN
             Label label;
             int diary_index = 0;
             MarkParameter param;
-            Diary[] ddiaries = GetDisplayedDiaries();
+            Diary[] displayed = GetDisplayedDiaries();
             for (int i = 0; i < 42; ++i)
             {
                 //セルの日付
@@ -357,7 +356,7 @@ namespace VALMELIN
                 {
                     //表示指定された日記の強調指示
                     txt = Diaries[diary_index].CONTENT;
-                    label.Font = ((ddiaries != null && Array.Exists(ddiaries,
+                    label.Font = ((displayed != null && Array.Exists(displayed,
                         (Diary d) => Constants.IsSameDate(theDate, d.DATE)))
                         ? iFont : bFont);
                     ++diary_index;
@@ -453,7 +452,7 @@ namespace VALMELIN
 
             //各コマンド共通
             EventHandler lambda;
-            string str = "{0}{1}";
+            string fmt = "{0}{1}";
 
             switch (cmd)
             {
@@ -470,7 +469,7 @@ namespace VALMELIN
                         if (i != 0)
                         {
                             int y = year + i;
-                            cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(string.Format(str, y, "年"), y, lambda));
+                            cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(string.Format(fmt, y, "年"), y, lambda));
                         }
                         else
                         {
@@ -491,7 +490,7 @@ namespace VALMELIN
                     {
                         if (i != month)
                         {
-                            cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(string.Format(str, i, "月"), i, lambda));
+                            cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(string.Format(fmt, i, "月"), i, lambda));
                         }
                         else if (i != 1 && i != 12)
                         {
@@ -503,7 +502,7 @@ namespace VALMELIN
                 case CalendarCommand.EditDiary:
                     //日記の編集
                     DateTime theDate = GetDate(label);
-                    string line1 = DefTool.ConvDateStandard(theDate) + "の日記を";
+                    string caption = DefTool.ConvDateStandard(theDate) + "の日記を";
                     if (label.Font.Bold)
                     {
                         lambda = (s, e) =>
@@ -511,7 +510,7 @@ namespace VALMELIN
                             Diary diary = Array.Find(Diaries, (Diary d) => Constants.IsSameDate(d.DATE, theDate));
                             OpenEditWindow(diary);
                         };
-                        cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(line1 + "編集", -1, lambda));
+                        cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(caption + "編集", -1, lambda));
                     }
                     else
                     {
@@ -522,10 +521,10 @@ namespace VALMELIN
                         };
 
                         //定型文の有無で2メニューを用意する
-                        bool existtm = PrefTool.EnableAutoTemplate;
-                        line1 += "新規作成";
-                        cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(line1 + (existtm ? "（定型文あり）" : string.Empty), 0, lambda));
-                        if (existtm) cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(line1 + "（定型文なし）", 1, lambda));
+                        bool hasTemplate = PrefTool.EnableAutoTemplate;
+                        caption += "新規作成";
+                        cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(caption + (hasTemplate ? "（定型文あり）" : string.Empty), 0, lambda));
+                        if (hasTemplate) cmenu.Items.Add(ToolStripTool.NewToolStripMenuItem(caption + "（定型文なし）", 1, lambda));
                     }
                     break;
             }

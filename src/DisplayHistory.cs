@@ -119,11 +119,11 @@ namespace VALMELIN
                 }
                 else if (hList.Count > 0) // for new list
                 {
-                    Match tag = omit_date_rex.Match(inData.query);
-                    if (tag.Success) // query search with date, remove similar condition
+                    Match match = omit_date_rex.Match(inData.query);
+                    if (match.Success) // query search with date, remove similar condition
                     {
-                        DateTime date = DateTime.Parse(tag.Groups[2].Value);
-                        if (!tag.Groups[1].Success) { date = date.AddDays(-1); } // for '<' condition
+                        DateTime date = DateTime.Parse(match.Groups[2].Value);
+                        if (!match.Groups[1].Success) { date = date.AddDays(-1); } // for '<' condition
                         index = 0;
                         while (index < hList.Count)
                         {

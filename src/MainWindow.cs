@@ -63,7 +63,7 @@ namespace VALMELIN
 		/// <summary>preventing exec on OnSearchBoxSelectedIndexChangedEx when keywords changed</summary>
 		private bool block_search;
 		/// <summary>timer controlling for disp status msg (length of displaying, delay of starting)</summary>
-		private System.Threading.Timer timer2;
+		private System.Threading.Timer msg_timer;
 		/// <summary>container of controls</summary>
 		private System.ComponentModel.IContainer components;
 		/// <summary>system need</summary>
@@ -298,7 +298,7 @@ namespace VALMELIN
 			// - 起動direct時にURLから作成する場合
 			case 0:
 				// 検索条件を正規化
-				bool valid1 = true;
+				bool valid = true;
 				if (startat_data != null)
 				{
 					switch (startat_data.mode)
@@ -307,10 +307,10 @@ namespace VALMELIN
 						case DispMode.タグ:
 						case DispMode.見出し:
 						case DispMode.メディア:
-							valid1 = RegexTool.ParseSearchText(startat_data);
+							valid = RegexTool.ParseSearchText(startat_data);
 							break;
 					}
-					if (valid1)
+					if (valid)
 					{
 						title = "前回の表示を再現";
 						break;
@@ -655,13 +655,13 @@ namespace VALMELIN
 					case "bookmark":
 						index = int.Parse(value);
 						d = diaries[index];
-						DisplayData dataX = new DisplayData();
-						dataX.query = "where date = '" + d.DATE_SQL + "'";
-						dataX.scroll = ScrollMode.Id;
-						dataX.scr_y = d.ID;
+						DisplayData data = new DisplayData();
+						data.query = "where date = '" + d.DATE_SQL + "'";
+						data.scroll = ScrollMode.Id;
+						data.scr_y = d.ID;
 						new System.Threading.Timer(s => this.Invoke(new MethodInvoker(() =>
 						{
-							AddBookmark(dataX);
+							AddBookmark(data);
 						})), null, 30, -1);
 						break;
 
@@ -747,26 +747,26 @@ namespace VALMELIN
 						filters.Add("エクスポート雛型：" + Path.GetFileNameWithoutExtension(path) + "|*.html");
 					}
 				}
-				string template = string.Join("|", filters);
+				string filter = string.Join("|", filters);
 
 				// parse following "///" lines
 				// 1. file-name
 				m = m.NextMatch();
-				string title = m.Success ? m.Groups[1].Value.Trim() : inDiary.DATE_SQL + ".html";
+				string fileName = m.Success ? m.Groups[1].Value.Trim() : inDiary.DATE_SQL + ".html";
 				// 2. template name
 				m = m.NextMatch();
-				int num = 1;
+				int filterIndex = 1;
 				if (m.Success)
 				{
 					string caption = m.Groups[1].Value.Trim();
-					int c = templates.FindIndex(s => s.EndsWith(caption));
-					if (c >= 0) num = c + 1;
+					int index = templates.FindIndex(s => s.EndsWith(caption));
+					if (index >= 0) filterIndex = index + 1;
 				}
 				// show saveFileDialog
-				string path2;
-				if ((path2 = FileTool.MySaveFileDialog(title, string.Empty, template, ref num)) != null)
+				string savePath;
+				if ((savePath = FileTool.MySaveFileDialog(fileName, string.Empty, filter, ref filterIndex)) != null)
 				{
-					if (FileTool.SaveFile(path2, html.CreateHtml(inDiary.CONTENT, html.LoadStyle(templates[num - 1]), win.PW.Text)))
+					if (FileTool.SaveFile(savePath, html.CreateHtml(inDiary.CONTENT, html.LoadStyle(templates[filterIndex - 1]), win.PW.Text)))
 						this.OnDispMessage(inDiary.DATE_STD + "の日記をHTMLエクスポート");
 				}
 			}
@@ -780,8 +780,8 @@ namespace VALMELIN
 		{
 			Message.Text = Constants.RemoveCRLF(inText);
 			block_msg = true;
-			if (timer2 != null) timer2.Dispose();
-			timer2 = new System.Threading.Timer(s => { block_msg = false; }, null, main_timer_block, -1);
+			if (msg_timer != null) msg_timer.Dispose();
+			msg_timer = new System.Threading.Timer(s => { block_msg = false; }, null, main_timer_block, -1);
 		}
 
 		/// <summary>
@@ -939,7 +939,7 @@ namespace VALMELIN
 				}
 			});
 			SelectWindowButton.DropDownItems.Clear();
-			int i2 = 0;
+			int index = 0;
 			string text = null;
 			ToolStripItemCollection items = SelectWindowButton.DropDownItems;
 			foreach (EditWindow edwin in edwins)
@@ -956,7 +956,7 @@ namespace VALMELIN
 						text = "HTMLソース";
 						break;
 				}
-				items.Add(ToolStripTool.NewToolStripMenuItem(text, i2++, handler));
+				items.Add(ToolStripTool.NewToolStripMenuItem(text, index++, handler));
 			}
 		}
 
@@ -1497,19 +1497,19 @@ namespace VALMELIN
 		/// </summary>
 		/// <param name="inPar">タグと基準日が連結された文字列</param>
 		/// <param name="tag">タグ</param>
-		/// <param name="datec">基準日SQL文字列</param>
-		private void SplitTagAndDate(string inPar, out string tag, out string datec)
+		/// <param name="dateCondition">基準日SQL文字列</param>
+		private void SplitTagAndDate(string inPar, out string tag, out string dateCondition)
 		{
 			int i;
 			if ((i = inPar.IndexOf(Constants.TAGDATE)) > 0)
 			{
 				tag = inPar.Substring(0, i);
-				datec = " and date <= '" + inPar.Substring(i + 6).Replace("'", "''") + "'";
+				dateCondition = " and date <= '" + inPar.Substring(i + 6).Replace("'", "''") + "'";
 			}
 			else
 			{
 				tag = inPar;
-				datec = Constants.NLSPC;
+				dateCondition = Constants.NLSPC;
 			}
 		}
 
@@ -1521,11 +1521,11 @@ namespace VALMELIN
 			block_search = true; // OnSearchBoxSelectedIndexChangedExの二重起動を防ぐ
 
 			SearchBox.ComboBox.BeginUpdate(); // ComboBoxの更新を止める
-			string inKeyword = SearchBox.ComboBox.Text;
+			string keyword = SearchBox.ComboBox.Text;
 			// 既に記録されたキーワードを消す（大文字小文字を区別しない）
 			for (int i = 0; i < search_keywords.Count;)
 			{
-				if (String.Compare(inKeyword, search_keywords[i], true) == 0)
+				if (String.Compare(keyword, search_keywords[i], true) == 0)
 				{
 					search_keywords.RemoveAt(i);
 					SearchBox.ComboBox.Items.RemoveAt(i);
@@ -1533,8 +1533,8 @@ namespace VALMELIN
 				else i++;
 			}
 			// 今回のキーワードを先頭に挿入（保存対象にする）
-			search_keywords.Insert(0, inKeyword);
-			SearchBox.ComboBox.Items.Insert(0, inKeyword);
+			search_keywords.Insert(0, keyword);
+			SearchBox.ComboBox.Items.Insert(0, keyword);
 			save_other |= SaveOther.keywords;
 			// 検索履歴の最大記録数を超えた分を削除
 			while (search_keywords.Count > search_max)
@@ -1663,32 +1663,32 @@ namespace VALMELIN
 				Browser.StoreScrollPosition();
 				DisplayData data = inData.Copy();
 				// ブックマークのタイトルを作成する
-				const string ptn = @"[{0}] {1}"; string p1 = Constants.NLSPC, p2 = Constants.NLSPC;
+				const string ptn = @"[{0}] {1}"; string label = Constants.NLSPC, detail = Constants.NLSPC;
 				switch (data.mode)
 				{
 					case DispMode.検索:
 					case DispMode.タグ:
 					case DispMode.見出し:
-						p1 = data.mode + "][" + data.keyword;
+						label = data.mode + "][" + data.keyword;
 						goto case DispMode.Null;
-					case DispMode.メディア: p1 = "メディア"; goto case DispMode.Null;
+					case DispMode.メディア: label = "メディア"; goto case DispMode.Null;
 					case DispMode.通常:
 					case DispMode.履歴:
-						p1 = data.mode.ToString();
-						if (data.query == "order by date asc") p2 = Constants.GetTitle(CommandType.FirstPage);
+						label = data.mode.ToString();
+						if (data.query == "order by date asc") detail = Constants.GetTitle(CommandType.FirstPage);
 						else if (data.query == "order by date desc" ||
-							data.query == "order by edit desc") p2 = Constants.GetTitle(CommandType.LastPage);
+							data.query == "order by edit desc") detail = Constants.GetTitle(CommandType.LastPage);
 						else goto case DispMode.Null;
 						break;
 					case DispMode.Null:
 						Match mm = Regex.Match(data.query, @"(date|edit) *(<|>|<=|>=|=) *'(.+?)'", RegexOptions.IgnoreCase);
-						p2 = mm.Success ? mm.Value : Constants.NLSPC;
+						detail = mm.Success ? mm.Value : Constants.NLSPC;
 						break;
 					case DispMode.Web:
 						OpenPrefWindow(data);
 						return;
 				}
-				data.title = string.Format(ptn, p1, p2).Trim();
+				data.title = string.Format(ptn, label, detail).Trim();
 				OpenPrefWindow(data);
 			}
 		}
@@ -1853,7 +1853,7 @@ namespace VALMELIN
 			if (db.DeleteDiary(diaries[index]))
 			{
 				// 削除メッセージ
-				string title = diaries[index].DATE_STD + "の日記を削除しました";
+				string msg = diaries[index].DATE_STD + "の日記を削除しました";
 				// 現在表示中の情報によって、ページ遷移を決定する
 				// 表示中に他の記事があるか？
 				if (diaries.Length > 1)
@@ -1876,9 +1876,9 @@ namespace VALMELIN
 				else if (db.HasRecords("diaries"))
 				{
 					// まず前ページを探す
-					string cmd;
-					if (db.Exists((cmd = "where date < '" + diaries[index].DATE_SQL + "'") + " limit 1"))
-						DoCommand(CommandType.QueryPage, cmd + " order by date desc"); // 前ページ発見
+					string query;
+					if (db.Exists((query = "where date < '" + diaries[index].DATE_SQL + "'") + " limit 1"))
+						DoCommand(CommandType.QueryPage, query + " order by date desc"); // 前ページ発見
 					else // 後ページを探す
 						DoCommand(CommandType.QueryPage, "where date > '" + diaries[index].DATE_SQL + "'" + " order by date asc");
 				}
@@ -1889,7 +1889,7 @@ namespace VALMELIN
 				}
 
 				// 削除メッセージを上書き
-				OnDispMessage(title);
+				OnDispMessage(msg);
 				OnDispTotal();
 			}
 		}
@@ -2019,16 +2019,16 @@ namespace VALMELIN
 				if (SayYesOrNo(this, "データベースの最適化を行いますか？"))
 				{
 					this.OnEnableControls(true);
-					bool hasD = db.HasRecords("diaries");
-					bool hasT = db.HasRecords("tags");
-					if (hasD) this.Browser.StoreScrollPosition();
+					bool hasDiaries = db.HasRecords("diaries");
+					bool hasTags = db.HasRecords("tags");
+					if (hasDiaries) this.Browser.StoreScrollPosition();
 					await Task.Run(() =>
 					{
-						if (hasT) db.ReconstructTagRelations();
-						if (hasD || hasT) db.RenumberID();
+						if (hasTags) db.ReconstructTagRelations();
+						if (hasDiaries || hasTags) db.RenumberID();
 						db.VacuumDatabase();
 					});
-					if (hasD) this.DispDiaries(-1);
+					if (hasDiaries) this.DispDiaries(-1);
 					else this.OnEnableControls(false);
 					Win32api.SoundSuccess();
 				}

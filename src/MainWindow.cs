@@ -540,7 +540,7 @@ namespace VALMELIN
 							}
 							goto case CommandType.FromTheDay;
 						case CommandType.RefreshStop:
-							item.ImageIndex = b[0] ? 2 : 3;
+							item.ImageIndex = b[0] ? (int)IconType.Stop : (int)IconType.Refresh;
 							itemType = item.GetType();
 							string label = b[0] ? "中止" : "更新";
 							if (itemType == typeof(ToolStripButton)) item.ToolTipText = label;
@@ -1859,8 +1859,7 @@ namespace VALMELIN
 				if (diaries.Length > 1)
 				{
 					// 他の記事を表示する（後方優先）
-					Diary[] d = diaries;
-					DispDiaries(d[(index != diaries.Length - 1) ? ++index : --index].ID);
+					DispDiaries(diaries[(index != diaries.Length - 1) ? ++index : --index].ID);
 				}
 				// 前ページに遷移する
 				else if (EnableNaviPrev(diaries, history.NowData))

@@ -212,7 +212,7 @@ namespace VALMELIN
 				Browser.DispWindowTitle += new StringEventHandler(DispWindowTitle);
 				Browser.DispBrowserStat += new StringEventHandler(OnDispBrowserStat);
 				Browser.DispURL += new StringEventHandler(OnDispURL);
-				Browser.ViewSource += (s1, s2) => { OpenEditWindow(s1, s2); };
+				Browser.ViewSource += (url, source) => { OpenEditWindow(url, source); };
 				Browser.DispHit += new DisplayDataEventHandler(OnDispHit);
 				Browser.SetTooltip += new StringEventHandler(OnSetTooltip);
 				Browser.EnableControls += new NoArgEventHandler(OnEnableControls);

@@ -178,7 +178,7 @@ namespace VALMELIN
         Body = 3
     }
 
-    public enum HoldayYear : int
+    public enum HolidayYear : int
     {
         EQ = 0,
         LE = 1,

@@ -4,7 +4,7 @@ public class Holiday
 
 // table
 
-public HoldayYear year_type;
+public HolidayYear year_type;
 public int year_min, year_max;
 public int month;
 public HolidayDay day_type;
@@ -16,7 +16,7 @@ public string name;
 // init
 
 public Holiday(
-	HoldayYear yt, int ymin, int ymax,
+	HolidayYear yt, int ymin, int ymax,
 	int m, HolidayDay dt, int d,
 	string n )
 {

@@ -36,26 +36,26 @@ namespace VALMELIN
                         int year_max = m.Groups[3].Captures.Count > 0 ? Int32.Parse(m.Groups[3].Value) : 0;
                         if (year_min == 0 && year_max == 0) continue;
 
-                        HoldayYear year_type;
+                        HolidayYear year_type;
 
                         if (m.Groups[2].Captures.Count > 0)  // -含む
                         {
                             if (year_min == 0)  // - ～
                             {
-                                year_type = HoldayYear.LE;
+                                year_type = HolidayYear.LE;
                             }
                             else if (year_max == 0) // ～ -
                             {
-                                year_type = HoldayYear.GE;
+                                year_type = HolidayYear.GE;
                             }
                             else // ～ - ～
                             {
-                                year_type = HoldayYear.LGE;
+                                year_type = HolidayYear.LGE;
                             }
                         }
                         else
                         {
-                            year_type = HoldayYear.EQ;
+                            year_type = HolidayYear.EQ;
                         }
 
                         if (v[3].Length == 0) continue;
@@ -156,11 +156,11 @@ namespace VALMELIN
         {
             switch (h.year_type)
             {
-                case HoldayYear.EQ:
+                case HolidayYear.EQ:
                     return y == h.year_min;
-                case HoldayYear.LE:
+                case HolidayYear.LE:
                     return y <= h.year_max;
-                case HoldayYear.GE:
+                case HolidayYear.GE:
                     return y >= h.year_min;
                 default:
                     return y >= h.year_min && y <= h.year_max;

@@ -67,8 +67,7 @@ namespace VALMELIN
 
                         if (m.Groups[2].Captures.Count > 0) // M、?
                         {
-                            string x = m.Groups[2].Value.ToUpper();
-                            switch (x)
+                            switch (m.Groups[2].Value.ToUpper())
                             {
                                 case "M": // 月の第x週
                                     day_type = HolidayDay.MONDAY;
@@ -197,9 +196,9 @@ namespace VALMELIN
         static int SpringEquinoxDay(int y)
         {
             if (y <= 1947) return 0;
-            else if (y <= 1979) return (int)(20.8357 + 0.242194 * (y - 1980) - (int)((y - 1983) / 4));
-            else if (y <= 2099) return (int)(20.8431 + 0.242194 * (y - 1980) - (int)((y - 1980) / 4));
-            else if (y <= 2150) return (int)(21.851 + 0.242194 * (y - 1980) - (int)((y - 1980) / 4));
+            else if (y <= 1979) return (int)(20.8357 + 0.242194 * (y - 1980) - ((y - 1983) / 4));
+            else if (y <= 2099) return (int)(20.8431 + 0.242194 * (y - 1980) - ((y - 1980) / 4));
+            else if (y <= 2150) return (int)(21.851 + 0.242194 * (y - 1980) - ((y - 1980) / 4));
             else return 0;
         }
 
@@ -207,9 +206,9 @@ namespace VALMELIN
         static int AutumnEquinoxDay(int y)
         {
             if (y <= 1947) return 0;
-            else if (y <= 1979) return (int)(23.2588 + 0.242194 * (y - 1980) - (int)((y - 1983) / 4));
-            else if (y <= 2099) return (int)(23.2488 + 0.242194 * (y - 1980) - (int)((y - 1980) / 4));
-            else if (y <= 2150) return (int)(24.2488 + 0.242194 * (y - 1980) - (int)((y - 1980) / 4));
+            else if (y <= 1979) return (int)(23.2588 + 0.242194 * (y - 1980) - ((y - 1983) / 4));
+            else if (y <= 2099) return (int)(23.2488 + 0.242194 * (y - 1980) - ((y - 1980) / 4));
+            else if (y <= 2150) return (int)(24.2488 + 0.242194 * (y - 1980) - ((y - 1980) / 4));
             else return 0;
         }
 

@@ -355,7 +355,7 @@ namespace VALMELIN
 		/// <summary>
 		/// システムに対応している FontFamily 群をキャッシュ
 		/// </summary>
-		private static FontFamily[] ffc;
+		private static FontFamily[] font_families;
 
 		#endregion
 
@@ -457,14 +457,14 @@ namespace VALMELIN
 		    fileurl_dir_parts = TO_URL(path_dir_parts);
 
 		    //	無いフォルダを作成する
-		    Action<string> MakeDigits = p => {
+		    Action<string> MakeDirectory = p => {
 		        if (!Directory.Exists(p))
 		        {
 		            Directory.CreateDirectory(p);
 		        }
 		    };
-		    MakeDigits(path_dir_user);
-		    MakeDigits(path_dir_webview2_extensions);
+		    MakeDirectory(path_dir_user);
+		    MakeDirectory(path_dir_webview2_extensions);
 		    FileTool.CreateBackup(path_file_errlog, ".BAK", true);	//	ERRLOGの世代管理
 
 		    #endregion
@@ -601,15 +601,15 @@ namespace VALMELIN
 		#region utils
 		private static void ListupFontFamilies()
 		{
-			InstalledFontCollection intcol;
+			InstalledFontCollection installedFonts;
 				//	create the InstalledFontCollection object used to enumerate/verify
 				//	available typefaces on this machine
 
-			intcol = new InstalledFontCollection();
+			installedFonts = new InstalledFontCollection();
 				//	store the font families currently reported on the installed
 				//	font collection to the array our method expects
 
-			ffc = intcol.Families;
+			font_families = installedFonts.Families;
 		}
 		public static string GetAvailableFontName(string req)
 		{
@@ -617,7 +617,7 @@ namespace VALMELIN
 			for (int i = 0 ; i < names.Length ; i++)
 			{
 				string name = names[i];
-				if (Array.Exists(ffc, 	delegate(FontFamily ff) {return (ff.Name == name);} ))
+				if (Array.Exists(font_families, 	delegate(FontFamily ff) {return (ff.Name == name);} ))
 				{
 					return name;
 				}
@@ -656,7 +656,7 @@ namespace VALMELIN
 					//	環境設定内容を取込む
 
 					//	変数
-					int val32 = 0;
+					int number = 0;
 					string val = Constants.NLSPC;
 					XmlElement aE;
 
@@ -730,17 +730,17 @@ namespace VALMELIN
 						XmlElement cE;
 						if ((cE = aE["layout"]) != null)
 						{
-							if (GetInt32(ref val32, "X", cE)) main_win_pos.X = val32;
-							if (GetInt32(ref val32, "Y", cE)) main_win_pos.Y = val32;
-							if (GetInt32(ref val32, "W", cE)) main_win_size.Width = val32;
-							if (GetInt32(ref val32, "H", cE)) main_win_size.Height = val32;
+							if (GetInt32(ref number, "X", cE)) main_win_pos.X = number;
+							if (GetInt32(ref number, "Y", cE)) main_win_pos.Y = number;
+							if (GetInt32(ref number, "W", cE)) main_win_size.Width = number;
+							if (GetInt32(ref number, "H", cE)) main_win_size.Height = number;
 						}
 						if ((cE = aE["toolbar"]) != null)
 						{
 							GetBoolean(ref main_ts_vstyle, "visualStyle", cE);
 							GetString(ref main_ts_dock, "dock", cE);
-							if (GetInt32(ref val32, "X", cE)) main_ts_location.X = val32;
-							if (GetInt32(ref val32, "Y", cE)) main_ts_location.Y = val32;
+							if (GetInt32(ref number, "X", cE)) main_ts_location.X = number;
+							if (GetInt32(ref number, "Y", cE)) main_ts_location.Y = number;
 						}
 						if ((cE = aE["statbar"]) != null)
 						{
@@ -795,21 +795,21 @@ namespace VALMELIN
 						}
 						if ((cE = aE["layout"]) != null)
 						{
-							if (GetInt32(ref val32, "OFFX", cE)) edit_win_off.X = val32;
-							if (GetInt32(ref val32, "OFFY", cE)) edit_win_off.Y = val32;
-							if (GetInt32(ref val32, "W", cE)) edit_win_size.Width = val32;
-							if (GetInt32(ref val32, "H", cE)) edit_win_size.Height = val32;
+							if (GetInt32(ref number, "OFFX", cE)) edit_win_off.X = number;
+							if (GetInt32(ref number, "OFFY", cE)) edit_win_off.Y = number;
+							if (GetInt32(ref number, "W", cE)) edit_win_size.Width = number;
+							if (GetInt32(ref number, "H", cE)) edit_win_size.Height = number;
 						}
 						if ((cE = aE["toolbars"]) != null)
 						{
 							GetBoolean(ref edit_tb_vstyle, "visualStyle", cE);
 							foreach (XmlElement bE in cE.ChildNodes)
 							{
-								GetInt32(ref val32, "index", bE);
-								ToolBarDock tb = edit_tbdocks[val32] = new ToolBarDock();
+								GetInt32(ref number, "index", bE);
+								ToolBarDock tb = edit_tbdocks[number] = new ToolBarDock();
 								GetInt32(ref tb.dock, "dock", bE);
-								if (GetInt32(ref val32, "X", bE)) tb.position.X = val32;
-								if (GetInt32(ref val32, "Y", bE)) tb.position.Y = val32;
+								if (GetInt32(ref number, "X", bE)) tb.position.X = number;
+								if (GetInt32(ref number, "Y", bE)) tb.position.Y = number;
 							}
 						}
 						if ((cE = aE["keywords"]) != null)
@@ -1201,10 +1201,10 @@ namespace VALMELIN
 		}
 		public static bool GetColor(ref Color val, string attr, XmlElement inXE)
 		{
-			string rc = Constants.NLSPC;
+			string text = Constants.NLSPC;
 
-			if (!GetString(ref rc, attr, inXE)) return false;
-			return GetColor(ref val, rc);
+			if (!GetString(ref text, attr, inXE)) return false;
+			return GetColor(ref val, text);
 		}
 		public static bool GetColor(ref Color val, string inText)
 		{

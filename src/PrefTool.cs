@@ -433,8 +433,7 @@ namespace VALMELIN
 		    #region 環境設定内容の文字加工
 		    //	ＵＲＬ作成用関数
 		    Func<string, string> TO_URL = p => {
-		        Uri escaped = new Uri(p);
-		        return escaped.AbsoluteUri;
+		        return new Uri(p).AbsoluteUri;
 		    };
 
 		    //	FilePath
@@ -588,8 +587,7 @@ namespace VALMELIN
 		{
 			if (inPath.Contains(@":\"))		//	絶対パスはスラッシュ開始でも,物理パスが記述してあれば file: とし,
 			{
-				Uri uri = new Uri(inPath);
-				return uri.AbsoluteUri;
+				return new Uri(inPath).AbsoluteUri;
 			}
 			else
 			{

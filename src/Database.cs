@@ -967,32 +967,32 @@ namespace VALMELIN
             SQLiteTransaction hTRS = this.hDB.BeginTransaction();
             try
             {
-                string s0 = "update {0} set id={1} where id={2}";
-                string s1 = "update sqlite_sequence set seq={0} where name='{1}'";
+                string update_id = "update {0} set id={1} where id={2}";
+                string update_seq = "update sqlite_sequence set seq={0} where name='{1}'";
 
                 using (SQLiteCommand hCMD1 = this.hDB.CreateCommand())
                 {
-                    int num0 = 0;
-                    int num1;
+                    int new_id = 0;
+                    int old_id;
                     hCMD1.CommandText = "select id from diaries";
                     using (SQLiteDataReader hSQR1 = hCMD1.ExecuteReader())
                     {
                         while (hSQR1.Read())
                         {
-                            num0++;
+                            new_id++;
                             //エントリ番号読取
-                            num1 = hSQR1.GetInt32(0);
+                            old_id = hSQR1.GetInt32(0);
 
-                            if (num1 != num0)
+                            if (old_id != new_id)
                             {
                                 //番号ずれを検出したら
-                                if (!this.Execute(string.Format(s0, "diaries", num0, num1)) ||
-                                    !this.Execute(string.Format("update relation set d_id={0} where d_id={1}", num0, num1)))
+                                if (!this.Execute(string.Format(update_id, "diaries", new_id, old_id)) ||
+                                    !this.Execute(string.Format("update relation set d_id={0} where d_id={1}", new_id, old_id)))
                                     break;
                             }
                         }
                     }
-                    this.Execute(string.Format(s1, num0, "diaries"));
+                    this.Execute(string.Format(update_seq, new_id, "diaries"));
                 }
             }
             catch (Exception ex)

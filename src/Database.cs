@@ -1540,8 +1540,8 @@ namespace VALMELIN
         private void CopyMediasFromImportData(string src, bool range, DateTime start, DateTime finish, List<string[]> list)
         {
             //ファイルと対象ファイル名決定
-            string dtstr0, dtstr1, tmp, src_name, dst_path, dst_name;
-            int num1;
+            string prefix, dst_name, ext, src_name, dst_path;
+            int number;
 
             //ファイル名の形式
             Regex r1 = new Regex(@"^(\d{8})_(\d+)$");
@@ -1550,50 +1550,49 @@ namespace VALMELIN
             Match m;
             DateTime dt;
 
-            foreach (string src_path0 in Directory.GetFiles(src))
+            foreach (string src_path in Directory.GetFiles(src))
             {
-                src_name = Path.GetFileName(src_path0);
-                tmp = Path.GetExtension(src_name);
-                dtstr0 = Path.GetFileNameWithoutExtension(src_name);
+                src_name = Path.GetFileName(src_path);
+                ext = Path.GetExtension(src_name);
+                prefix = Path.GetFileNameWithoutExtension(src_name);
 
                 //「(日付)_*」形式（おしぇろい、戦雨記録）
-                m = r1.Match(dtstr0);
+                m = r1.Match(prefix);
                 if (m.Success)
                 {
-                    num1 = int.Parse(m.Groups[2].Value);
-                    dtstr0 = dtstr0.Substring(0, 4) + "-" + dtstr0.Substring(4, 2) + "-" + dtstr0.Substring(6, 2) + "-";
+                    number = int.Parse(m.Groups[2].Value);
+                    prefix = prefix.Substring(0, 4) + "-" + prefix.Substring(4, 2) + "-" + prefix.Substring(6, 2) + "-";
                 }
                 else
                 {
                     //「(yyyy-MM-dd)-*」形式（ＳＱＤＮ）
-                    m = r2.Match(dtstr0);
+                    m = r2.Match(prefix);
                     if (m.Success)
                     {
-                        num1 = int.Parse(m.Groups[2].Value);
-                        dtstr0 = m.Groups[1].Value;
+                        number = int.Parse(m.Groups[2].Value);
+                        prefix = m.Groups[1].Value;
                     }
                     else
                     {
                         //ファイル名がどの形式にも合わない場合
-                        num1 = 1;
+                        number = 1;
                     }
                 }
 
                 //範囲指定のとき
-                if (!range || !DateTime.TryParseExact(dtstr0, "yyyy-MM-dd-", null, DateTimeStyles.None, out dt) || !(dt < start || dt > finish))
+                if (!range || !DateTime.TryParseExact(prefix, "yyyy-MM-dd-", null, DateTimeStyles.None, out dt) || !(dt < start || dt > finish))
                 {
                     //imgディレクトリへコピー（同じ名前が存在するときはリネーム）
                     do
                     {
-                        dtstr1 = string.Format("{0}{1}{2}", dtstr0, num1++, tmp);
-                        dst_name = Path.Combine(PrefTool.path_dir_images, dtstr1);
-                        dst_path = dst_name;
+                        dst_name = string.Format("{0}{1}{2}", prefix, number++, ext);
+                        dst_path = Path.Combine(PrefTool.path_dir_images, dst_name);
                     } while (File.Exists(dst_path));
 
                     //変換を記録
-                    if (src_name != dtstr1) list.Add(new string[2] { src_name, dtstr1 });
+                    if (src_name != dst_name) list.Add(new string[2] { src_name, dst_name });
 
-                    File.Copy(src_path0, dst_path);
+                    File.Copy(src_path, dst_path);
                 }
             }
         }

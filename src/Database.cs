@@ -1353,7 +1353,7 @@ namespace VALMELIN
                 return "範囲指定の日付入力が逆です";
 
             bool changed = false;
-            int count1 = 0, count2 = 0;
+            int readCount = 0, savedCount = 0;
 
             //メディアのリネーム記録
             List<string[]> renameList = new List<string[]>();//[old, new]
@@ -1386,12 +1386,12 @@ namespace VALMELIN
                     else
                         entry.CONTENT += "\r\n\r\n" + content;
 
-                    count1++;
+                    readCount++;
 
-                    if (this.SaveDiary(entry, false, out bool ch))
-                        count2++;
+                    if (this.SaveDiary(entry, false, out bool tagsChanged))
+                        savedCount++;
 
-                    changed |= ch;
+                    changed |= tagsChanged;
                 });
 
                 string src = null;
@@ -1443,9 +1443,9 @@ namespace VALMELIN
                                             finish6 = int.Parse(finish.ToString("yyyyMM"));
                                         }
 
-                                        foreach (string path2 in Directory.GetFiles(src, "*.txt"))
+                                        foreach (string path in Directory.GetFiles(src, "*.txt"))
                                         {
-                                            Match m1 = r1.Match(Path.GetFileNameWithoutExtension(path2));
+                                            Match m1 = r1.Match(Path.GetFileNameWithoutExtension(path));
                                             if (m1.Success)
                                             {
                                                 //範囲指定のとき
@@ -1455,9 +1455,9 @@ namespace VALMELIN
                                                     if (i < start6 || i > finish6) continue;
                                                 }
                                                 if (mode == ImportMode.Osciroi)
-                                                    this.ImportOsciroi(path2, range, start, finish, renameImagesFunc, importTextAction);
+                                                    this.ImportOsciroi(path, range, start, finish, renameImagesFunc, importTextAction);
                                                 else
-                                                    this.ImportWDiary(path2, range, start, finish, renameImagesFunc, importTextAction);
+                                                    this.ImportWDiary(path, range, start, finish, renameImagesFunc, importTextAction);
                                             }
                                         }
                                     }
@@ -1476,14 +1476,14 @@ namespace VALMELIN
                                     {
                                         //yyyyMMdd.txt
                                         Regex r1 = new Regex(@"^\d{8}$");
-                                        foreach (string path2 in Directory.GetFiles(src, "*.txt"))
+                                        foreach (string path in Directory.GetFiles(src, "*.txt"))
                                         {
-                                            Match m1 = r1.Match(Path.GetFileNameWithoutExtension(path2));
+                                            Match m1 = r1.Match(Path.GetFileNameWithoutExtension(path));
                                             if (m1.Success && DateTime.TryParseExact(m1.Value, "yyyyMMdd", null, DateTimeStyles.None, out DateTime dt))
                                             {
                                                 //範囲指定のとき
                                                 if (!range || !(dt < start || dt > finish))
-                                                    importTextAction(dt, File.GetLastWriteTime(path2), FileTool.LoadFile(path2));
+                                                    importTextAction(dt, File.GetLastWriteTime(path), FileTool.LoadFile(path));
                                             }
                                         }
                                     }
@@ -1531,7 +1531,7 @@ namespace VALMELIN
                 this.ListupTagData();
 
             if (errMsg.Length == 0)
-                errMsg = (count1 == 0 || count1 != count2) ? "データベースに書き込みできません" : string.Empty;
+                errMsg = (readCount == 0 || readCount != savedCount) ? "データベースに書き込みできません" : string.Empty;
 
             return errMsg;
         }
@@ -1647,7 +1647,7 @@ namespace VALMELIN
                 string[] splits;
                 DateTime date = DateTime.MinValue, edit = DateTime.MinValue;
                 StringBuilder sb = null;
-                bool flag = false;
+                bool readingContent = false;
 
                 while ((line = reader.ReadLine()) != null)
                 {
@@ -1662,7 +1662,7 @@ namespace VALMELIN
                                     line = reader.ReadLine();
                                 } while (line != null && line != "<");
 
-                                flag = false;
+                                readingContent = false;
                                 date = DateTime.MinValue;
                                 continue;
                             }
@@ -1690,19 +1690,19 @@ namespace VALMELIN
                             sb.AppendLine();
                             break;
                         case ">con":
-                            flag = true;
+                            readingContent = true;
                             continue;
                         case "<":
-                            if (flag)
+                            if (readingContent)
                             {
                                 content = HttpUtility.HtmlDecode(sb.ToString().Trim());
                                 importTextAction(date, edit, content);
                             }
-                            flag = false;
+                            readingContent = false;
                             date = DateTime.MinValue;
                             break;
                         default:
-                            if (flag)
+                            if (readingContent)
                                 sb.AppendLine(line);
                             break;
                     }

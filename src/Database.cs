@@ -492,19 +492,19 @@ namespace VALMELIN
             }
             return null;
         }
-        private bool ReadSystemBoolean(string inKey, bool b)
+        private bool ReadSystemBoolean(string inKey, bool inDefault)
         {
             string s = this.ReadSystemString(inKey);
-            return (s == null) ? b : s == "1";
+            return (s == null) ? inDefault : s == "1";
         }
-        private int ReadSystemInteger(string inKey, int i)
+        private int ReadSystemInteger(string inKey, int inDefault)
         {
             string s = this.ReadSystemString(inKey);
             int t;
             if (s != null)
                 return (int.TryParse(s, out t) ? t : -1);
             else
-                return i;
+                return inDefault;
         }
 
         private void WriteSystemString(string inKey, string inVal)
@@ -602,8 +602,8 @@ namespace VALMELIN
         }
         public bool Exists(string inCommand)
         {
-            Diary[] diarys = this.ListupDiary(inCommand);
-            return ((diarys != null) && (diarys.Length != 0));
+            Diary[] diaries = this.ListupDiary(inCommand);
+            return ((diaries != null) && (diaries.Length != 0));
         }
 
         public int MaxID(string inTable)
@@ -742,15 +742,15 @@ namespace VALMELIN
             return tags;
         }
 
-        private void CompensateDuplicatedTags(List<TagData> inA, List<string> inB)
+        private void CompensateDuplicatedTags(List<TagData> inOldTags, List<string> inNewTags)
         {
-            for (int i = 0; i < inA.Count;)
+            for (int i = 0; i < inOldTags.Count;)
             {
                 int index;
-                if ((index = inB.IndexOf(inA[i].name)) >= 0)
+                if ((index = inNewTags.IndexOf(inOldTags[i].name)) >= 0)
                 {
-                    inB.RemoveAt(index);
-                    inA.RemoveAt(i);
+                    inNewTags.RemoveAt(index);
+                    inOldTags.RemoveAt(i);
                 }
                 else
                     i++;
@@ -795,13 +795,13 @@ namespace VALMELIN
             {
                 changed = true;
 
-                string tmp;
+                string quoted;
 
                 foreach (string t in tags)
                 {
-                    if ((t_id = this.GetInt32("select id from tags where name=" + (tmp = SQLiteString(t)))) < 0)
+                    if ((t_id = this.GetInt32("select id from tags where name=" + (quoted = SQLiteString(t)))) < 0)
                     {
-                        this.Execute("insert into tags (name) values (" + tmp + ")");
+                        this.Execute("insert into tags (name) values (" + quoted + ")");
                         t_id = this.MaxID("tags");
                     }
                     this.Execute(string.Format("insert into relation (id,d_id) values ({0},{1})", t_id, d_id));
@@ -920,7 +920,7 @@ namespace VALMELIN
                     using (SQLiteDataReader hSQR1 = hCMD1.ExecuteReader())
                     {
                         int d_id, t_id;
-                        string tmp;
+                        string quoted;
                         List<string> tags;
 
                         while (hSQR1.Read())
@@ -937,9 +937,9 @@ namespace VALMELIN
                                 changed = true;
                                 foreach (string t in tags)
                                 {
-                                    if ((t_id = this.GetInt32("select id from tags where name=" + (tmp = SQLiteString(t)))) < 0)
+                                    if ((t_id = this.GetInt32("select id from tags where name=" + (quoted = SQLiteString(t)))) < 0)
                                     {
-                                        this.Execute("insert into tags (name) values (" + tmp + ")");
+                                        this.Execute("insert into tags (name) values (" + quoted + ")");
                                         t_id = this.MaxID("tags");
                                     }
                                     this.Execute(string.Format("insert into relation (id,d_id) values ({0},{1})", t_id, d_id));

@@ -872,8 +872,7 @@ namespace VALMELIN
                 m = this.rex_media.Match(inDiary.CONTENT);
                 while (m.Success)
                 {
-                    MediaPar media = HtmlTool.GetMediaParFromArgs(m.Groups[2].Value);
-                    list.Add(media.url);
+                    list.Add(HtmlTool.GetMediaParFromArgs(m.Groups[2].Value).url);
                     m = m.NextMatch();
                 }
             }

@@ -31,7 +31,7 @@ namespace VALMELIN
 
 
 
-        #region ".......メインメソッド"
+        #region "メインメソッド"
 
 
         public event EnableNaviEventHandler EnableNaviPrev;

@@ -264,9 +264,9 @@ namespace VALMELIN
 
                             sb.AppendLine(rex_env.Replace(d_template, m2 =>
                             {
-                                string text2 = text = m2.Groups[1].Value;
+                                text = m2.Groups[1].Value;
 
-                                switch (text2)
+                                switch (text)
                                 {
                                     case "date":
                                         return theDiary.DATE_STD;
@@ -798,9 +798,7 @@ namespace VALMELIN
 
             if (inData.mode == DispMode.検索 || inData.mode == DispMode.タグ || inData.mode == DispMode.見出し || inData.mode == DispMode.メディア)
             {
-                string input = inData.reverse ? "逆順" : "正順";
-
-                mode += ":" + input;
+                mode += ":" + (inData.reverse ? "逆順" : "正順");
             }
 
             string head;

@@ -831,7 +831,7 @@ namespace VALMELIN
             string mode = Constants.NLSPC;
             int page = -1;
             bool b_reverse = false;
-            bool b_allday = false;
+            bool b_ascending = false;
 
             Regex rex_arg = new Regex(" -(df|dt|s|t|c|e|m|r|a|\\d+)", RegexOptions.IgnoreCase);
             Match m = rex_arg.Match(args);
@@ -859,7 +859,7 @@ namespace VALMELIN
                         b_reverse = true;
                         break;
                     case "a":
-                        b_allday = true;
+                        b_ascending = true;
                         break;
                     default:
                         int.TryParse(opt, out page);
@@ -880,16 +880,16 @@ namespace VALMELIN
                 {
                     List<string> list = new List<string>();
                     StringBuilder sb;
-                    DateTime date0 = DateTime.Today, date;
-                    string description1, description2;
+                    DateTime today = DateTime.Today, date;
+                    string name_holiday, name_annual;
                     bool is_holiday, is_annual;
 
                     for (int i = 0; i < page; i++)
                     {
-                        date = date0.AddDays(i);
+                        date = today.AddDays(i);
 
-                        is_holiday = HolidayTool.IsHoliday(date, out description1);
-                        is_annual = mDB.IsAnnualDay(date, out description2);
+                        is_holiday = HolidayTool.IsHoliday(date, out name_holiday);
+                        is_annual = mDB.IsAnnualDay(date, out name_annual);
 
                         if (is_holiday || is_annual)
                         {
@@ -902,7 +902,7 @@ namespace VALMELIN
 
                             if (is_holiday)
                             {
-                                sb.Append(description1);
+                                sb.Append(name_holiday);
                             }
 
                             if (is_holiday && is_annual)
@@ -912,7 +912,7 @@ namespace VALMELIN
 
                             if (is_annual)
                             {
-                                sb.Append(description2);
+                                sb.Append(name_annual);
                             }
 
                             sb.AppendLine();
@@ -941,7 +941,7 @@ namespace VALMELIN
                     DisplayData dispArg = new DisplayData();
 
                     dispArg.keyword = rex_arg.Replace(args, Constants.NLSPC).Trim();
-                    dispArg.reverse = b_allday;
+                    dispArg.reverse = b_ascending;
 
                     switch (mode)
                     {
@@ -958,7 +958,7 @@ namespace VALMELIN
                         case "*":
                             break;
                         case "e":
-                            dispArg.query = "order by edit " + (b_allday ? "asc" : "desc");
+                            dispArg.query = "order by edit " + (b_ascending ? "asc" : "desc");
                             break;
                     }
 

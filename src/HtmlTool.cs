@@ -414,10 +414,10 @@ namespace VALMELIN
                             switch (cmd)
                             {
                                 case "index":
-                                    return ListDateTag2(inDiaries, false);
+                                    return ListIndexTag(inDiaries, false);
                                 case "outline":
                                 case "outline close":
-                                    return CreateOutline(ListDateTag2(inDiaries, true), "outline_sidebar", cmd == "outline close");
+                                    return CreateOutline(ListIndexTag(inDiaries, true), "outline_sidebar", cmd == "outline close");
                                 case "caption":
                                     text = " -c " + text;
                                     goto case "list";
@@ -1068,11 +1068,11 @@ namespace VALMELIN
 
 
 
-        private string ListDateTag2(Diary[] diaries, bool b_outline)
+        private string ListIndexTag(Diary[] diaries, bool b_outline)
         {
-            StringBuilder sb = new StringBuilder(), sb2;
+            StringBuilder sb = new StringBuilder(), sb_comments;
             string text;
-            bool b;
+            bool b_pre;
 
             int n = 0;
             DateTime today = DateTime.Today;
@@ -1084,11 +1084,11 @@ namespace VALMELIN
 
                 sb.AppendLine("<li>" + text);
 
-                sb2 = new StringBuilder();
+                sb_comments = new StringBuilder();
 
                 using (StringReader reader = new StringReader(_diary.CONTENT))
                 {
-                    b = false;
+                    b_pre = false;
 
                     while ((text = reader.ReadLine()) != null)
                     {
@@ -1096,22 +1096,22 @@ namespace VALMELIN
 
                         if (text.StartsWith("8<") || text.StartsWith("8((lt))"))
                         {
-                            b = true;
+                            b_pre = true;
                         }
                         else if (text.StartsWith(">8") || text.StartsWith("((gt))8"))
                         {
-                            b = false;
+                            b_pre = false;
                         }
-                        else if (!b && text.StartsWith("///"))
+                        else if (!b_pre && text.StartsWith("///"))
                         {
-                            sb2.AppendLine(PairTag("li", text.Substring(3).Trim()));
+                            sb_comments.AppendLine(PairTag("li", text.Substring(3).Trim()));
                         }
                     }
                 }
 
-                if (sb2.Length > 0)
+                if (sb_comments.Length > 0)
                 {
-                    sb.AppendLine(PairTag("ul", sb2.ToString()));
+                    sb.AppendLine(PairTag("ul", sb_comments.ToString()));
                 }
 
                 if (b_outline)

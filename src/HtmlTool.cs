@@ -736,9 +736,9 @@ namespace VALMELIN
             return GetDayClass(inDate, HolidayTool.IsHoliday(inDate));
         }
 
-        private string GetDayClass(DateTime inDate, bool b)
+        private string GetDayClass(DateTime inDate, bool b_holiday)
         {
-            if (b)
+            if (b_holiday)
             {
                 return "holiday";
             }
@@ -2591,9 +2591,9 @@ namespace VALMELIN
         /// <param name="list"></param>
         /// <param name="name"></param>
         /// <returns></returns>
-        private string CreateOutline(string list, string name, bool b)
+        private string CreateOutline(string list, string name, bool b_close)
         {
-            string attr = b ? " close_start" : string.Empty;
+            string attr = b_close ? " close_start" : string.Empty;
 
             return "すべて <button class=\"open_all_outline\">開く</button> / <button class=\"close_all_outline\">閉じる</button>\r\n"
                  + "<div class=\"scrollable outline " + name + attr + "\">\r\n"

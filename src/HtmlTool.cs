@@ -617,8 +617,8 @@ namespace VALMELIN
         private string GetMedias(string content)
         {
             StringBuilder sb = new StringBuilder();
-            Regex rex1 = new Regex(@"(<{2,3}|>{2,3})\{.+?(?<!\\)\}");
-            Regex rex2 = new Regex(@"(,(@f=)?(right|left)|(@f=)?(right|left),)", RegexOptions.IgnoreCase);
+            Regex rex_media = new Regex(@"(<{2,3}|>{2,3})\{.+?(?<!\\)\}");
+            Regex rex_float = new Regex(@"(,(@f=)?(right|left)|(@f=)?(right|left),)", RegexOptions.IgnoreCase);
             Match m1;
 
             using (StringReader reader = new StringReader(content))
@@ -645,7 +645,7 @@ namespace VALMELIN
                             }
                             else
                             {
-                                m1 = rex1.Match(text);
+                                m1 = rex_media.Match(text);
                             }
 
                             break;
@@ -653,7 +653,7 @@ namespace VALMELIN
 
                     while (m1.Success)
                     {
-                        sb.Append(rex2.Replace(m1.Value, m2 =>
+                        sb.Append(rex_float.Replace(m1.Value, m2 =>
                         {
                             return m2.Groups[3].Captures.Count > 0 ? "," : "";
                         }));
@@ -1172,7 +1172,7 @@ namespace VALMELIN
                 }
 
                 StringBuilder sb = new StringBuilder();
-                double s;
+                double size;
 
                 foreach (var item in list)
                 {
@@ -1180,14 +1180,14 @@ namespace VALMELIN
                     {
                         if (DefTool.browser_tagcloud_options_type == (int)CloudType.Linear)
                         {
-                            s = Math.Min(DefTool.browser_tagcloud_options_max, DefTool.browser_tagcloud_options_min + (item.count - 1) * cloud_scale);
+                            size = Math.Min(DefTool.browser_tagcloud_options_max, DefTool.browser_tagcloud_options_min + (item.count - 1) * cloud_scale);
                         }
                         else
                         {
-                            s = Math.Min(DefTool.browser_tagcloud_options_max, DefTool.browser_tagcloud_options_min + Math.Log10(item.count) * 100 * cloud_scale);
+                            size = Math.Min(DefTool.browser_tagcloud_options_max, DefTool.browser_tagcloud_options_min + Math.Log10(item.count) * 100 * cloud_scale);
                         }
 
-                        sb.Append(LinkString(CgiString("tag", HttpUtility.UrlEncode(item.name)), string.Format(" title=\"{0}\" style=\"font-size:{1}%\"", item.count, (int)s), DefTool.ConvertLetter(item.name)));
+                        sb.Append(LinkString(CgiString("tag", HttpUtility.UrlEncode(item.name)), string.Format(" title=\"{0}\" style=\"font-size:{1}%\"", item.count, (int)size), DefTool.ConvertLetter(item.name)));
 
                         sb.Append(" ");
                     }

@@ -1315,8 +1315,8 @@ namespace VALMELIN
         private string Wiki2Html(string inWiki, Diary inDiary, bool b_blockquote, bool b_outline)
         {
             StringBuilder sb = new StringBuilder();
-            int n1, n0, len;
-            n1 = n0 = len = 0;
+            int level, prev_level, len;
+            level = prev_level = len = 0;
 
             int[] serial = new int[7];
             string text, tag, attr, prg;
@@ -1399,53 +1399,53 @@ namespace VALMELIN
                                 continue;
 
                             case '[':
-                                n1 = 1;
+                                level = 1;
                                 text = m1.Groups["HEAD"].Value + m1.Groups["ARG"].Value;
                                 break;
                             case '#':
-                                n1 = m1.Groups["HEAD"].Length;
+                                level = m1.Groups["HEAD"].Length;
                                 text = m1.Groups["ARG"].Value;
                                 break;
                             case '!':
-                                n1 = 5 - m1.Groups["HEAD"].Length;
+                                level = 5 - m1.Groups["HEAD"].Length;
                                 text = m1.Groups["ARG"].Value;
                                 break;
                             case '<':
-                                n1 = m1.Groups["HEAD"].Length;
+                                level = m1.Groups["HEAD"].Length;
                                 Match m3 = rex_gt.Match(m1.Groups["ARG"].Value);
                                 len = m3.Success ? m3.Length : 0;
                                 text = m1.Groups["ARG"].Value.Substring(0, m1.Groups["ARG"].Length - len);
                                 break;
                         }
 
-                        tag = string.Format("h{0}", Math.Min(n1, 6));
+                        tag = string.Format("h{0}", Math.Min(level, 6));
 
                         if (!b_blockquote)
                         {
-                            serial[n1 - 1]++;
-                            if (n1 < n0)
+                            serial[level - 1]++;
+                            if (level < prev_level)
                             {
-                                for (int i = n1; i < n0; i++) serial[i] = 0;
+                                for (int i = level; i < prev_level; i++) serial[i] = 0;
                             }
                         }
 
-                        if (n1 > n0 + 1)
+                        if (level > prev_level + 1)
                         {
-                            OpenIndent(sb, n1 - n0 - 1);
+                            OpenIndent(sb, level - prev_level - 1);
                         }
-                        else if (n1 <= n0)
+                        else if (level <= prev_level)
                         {
-                            CloseIndent(sb, n0 - n1 + 1);
+                            CloseIndent(sb, prev_level - level + 1);
                         }
 
-                        if (n1 == 1)
+                        if (level == 1)
                         {
                             attr = "xh1" + (op == '!' || op == '#' ? "a" : "b");
                             attr = " class=\"" + attr + "\"";
                         }
-                        else if (n1 >= 7)
+                        else if (level >= 7)
                         {
-                            attr = string.Format(" class=\"xh{0}\"", n1);
+                            attr = string.Format(" class=\"xh{0}\"", level);
                         }
                         else
                         {
@@ -1454,20 +1454,20 @@ namespace VALMELIN
 
                         if (!b_blockquote)
                         {
-                            prg = CreateParagraphNumber(serial, n1);
+                            prg = CreateParagraphNumber(serial, level);
 
                             attr += inDiary != null ? " id=\"p" + inDiary.DATE_SQL + "." + prg + "\"" : " id=\"p" + prg + "\"";
 
                             if (b_outline)
                             {
-                                sb_outline.AppendLine(new string('*', n1) + "[[" + ConvertToPlain(text) + "|#p" + prg + "]]");
+                                sb_outline.AppendLine(new string('*', level) + "[[" + ConvertToPlain(text) + "|#p" + prg + "]]");
                             }
                         }
 
                         sb.AppendLine(PairTag(tag, attr, ConvertInline(text, inDiary)));
                         OpenIndent(sb, 1);
 
-                        n0 = n1;
+                        prev_level = level;
                         text = null;
                     }
                     else
@@ -1479,9 +1479,9 @@ namespace VALMELIN
                 }
             }
 
-            if (n0 > 0)
+            if (prev_level > 0)
             {
-                CloseIndent(sb, n0);
+                CloseIndent(sb, prev_level);
             }
 
             text = sb.ToString().Trim();

@@ -2345,11 +2345,11 @@ namespace VALMELIN
         /// <returns></returns>
         private string CreateTableHtml(StringReader inSR, ref string line, Diary inDiary)
         {
-            StringBuilder theSB2, theSB;
+            StringBuilder theTableSB, theSB;
             string cell, _cell, _cell2, _value, style;
-            string[] attr2, attr;
+            string[] prev_attr, attr;
             int level;
-            char op;
+            char prev_char;
             char escape = '\\';
             List<string> list = new List<string>();
 
@@ -2361,8 +2361,8 @@ namespace VALMELIN
             Match m, m2;
 
 
-            theSB2 = new StringBuilder();
-            attr2 = null;
+            theTableSB = new StringBuilder();
+            prev_attr = null;
             attr = null;
             style = string.Empty;
 
@@ -2377,10 +2377,10 @@ namespace VALMELIN
                     {
                         list.Clear();
 
-                        int n0, n1;
+                        int bracket_depth, cell_start;
                         char c;
-                        n0 = n1 = 0;
-                        op = ' ';
+                        bracket_depth = cell_start = 0;
+                        prev_char = ' ';
 
                         for (int i = 0; i < cell.Length; i++)
                         {
@@ -2389,31 +2389,31 @@ namespace VALMELIN
                             switch (c)
                             {
                                 case '[':
-                                    if (op != escape)
+                                    if (prev_char != escape)
                                     {
-                                        n0++;
+                                        bracket_depth++;
                                     }
                                     break;
                                 case ']':
-                                    if (op != escape)
+                                    if (prev_char != escape)
                                     {
-                                        n0--;
+                                        bracket_depth--;
                                     }
                                     break;
                                 case '|':
 
-                                    if (n0 == 0 && op != escape)
+                                    if (bracket_depth == 0 && prev_char != escape)
                                     {
-                                        list.Add(cell.Substring(n1, i - n1));
-                                        n1 = i + 1;
+                                        list.Add(cell.Substring(cell_start, i - cell_start));
+                                        cell_start = i + 1;
                                     }
                                     break;
                             }
 
-                            op = c;
+                            prev_char = c;
                         }
 
-                        list.Add(cell.Substring(n1));
+                        list.Add(cell.Substring(cell_start));
                     }
 
                     if (level == 5)
@@ -2431,7 +2431,7 @@ namespace VALMELIN
 
                         if (attr != null)
                         {
-                            attr2 = attr.Clone() as string[];
+                            prev_attr = attr.Clone() as string[];
                         }
 
                         attr = new string[list.Count];
@@ -2452,7 +2452,7 @@ namespace VALMELIN
                                     n = i;
                                 }
 
-                                attr[i] = attr2 != null && n >= 0 && n < attr2.Length ? attr2[n] : string.Empty;
+                                attr[i] = prev_attr != null && n >= 0 && n < prev_attr.Length ? prev_attr[n] : string.Empty;
                             }
                             else
                             {
@@ -2570,7 +2570,7 @@ namespace VALMELIN
                             }
                         }
 
-                        theSB2.AppendLine(PairTag("tr", theSB.ToString()));
+                        theTableSB.AppendLine(PairTag("tr", theSB.ToString()));
                     }
 
                     line = null;
@@ -2581,7 +2581,7 @@ namespace VALMELIN
                 }
             }
 
-            return PairTag("table", style, theSB2.ToString());
+            return PairTag("table", style, theTableSB.ToString());
         }
 
 

@@ -1775,7 +1775,7 @@ namespace VALMELIN
             Match m1 = null;
 
             bool b_esc = false;
-            Action action = () =>
+            Action AppendColumn = () =>
             {
                 sb.AppendLine(PairTag("div", attr2, Wiki2Html(blocks.ToString(), diary, true, false)));
             };
@@ -1796,7 +1796,7 @@ namespace VALMELIN
 
                         if (bd_level == 1)
                         {
-                            action();
+                            AppendColumn();
                             blocks.Clear();
 
                             var arg = GetArg(m1, "ARG1", "fb-item");
@@ -1811,7 +1811,7 @@ namespace VALMELIN
 
                         if (--bd_level == 0)
                         {
-                            action();
+                            AppendColumn();
                             break;
                         }
                     }
@@ -3098,18 +3098,18 @@ namespace VALMELIN
         /// <returns></returns>
         private string DateTooltip(DateTime inDate)
         {
-            string atr = DefTool.ConvDateStandard(inDate), attr;
+            string tooltip = DefTool.ConvDateStandard(inDate), name;
 
-            if (HolidayTool.IsHoliday(inDate, out attr))
+            if (HolidayTool.IsHoliday(inDate, out name))
             {
-                atr += Constants.SPCW + attr;
+                tooltip += Constants.SPCW + name;
             }
-            if (mDB.IsAnnualDay(inDate, out attr))
+            if (mDB.IsAnnualDay(inDate, out name))
             {
-                atr += Constants.SPCW + attr;
+                tooltip += Constants.SPCW + name;
             }
 
-            return atr;
+            return tooltip;
         }
 
 

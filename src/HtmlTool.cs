@@ -3202,14 +3202,14 @@ namespace VALMELIN
             }
 
             int i = start;
-            char c, bS = '\0';
+            char c, prev_char = '\0';
             bool b_quote = false;
 
             for (; i < n; i++)
             {
                 c = text[i];
 
-                if (bS != '\\')
+                if (prev_char != '\\')
                 {
                     if (c == '"' || c == '\'')
                     {
@@ -3221,7 +3221,7 @@ namespace VALMELIN
                     }
                 }
 
-                bS = c;
+                prev_char = c;
             }
 
             string output = RemoveQuoteAndBackSlash(text.Substring(start, i - start).Trim());
@@ -3278,46 +3278,46 @@ namespace VALMELIN
             Func<string, string, string> GetVal = (v, i) => { return v.Length > 0 ? v : i; };
             Func<string, string, string> GetEqu = (a, v) => { return v.Length > 0 ? (a == "style" ? a + "=\"float:" + v : a + "=\"" + v) + "\"" : string.Empty; };
 
-            int n = template.IndexOf("{{anchor");
+            int anchor_start = template.IndexOf("{{anchor");
 
-            if (n >= 0)
+            if (anchor_start >= 0)
             {
-                int n2 = n + 7, nB = 2, nL = template.Length;
+                int anchor_end = anchor_start + 7, brace_depth = 2, template_length = template.Length;
                 char c;
-                char bS = ' ';
+                char prev_char = ' ';
 
-                while (++n2 < nL)
+                while (++anchor_end < template_length)
                 {
-                    c = template[n2];
+                    c = template[anchor_end];
 
                     switch (c)
                     {
                         case '{':
-                            if (bS != '\\')
+                            if (prev_char != '\\')
                             {
-                                nB++;
+                                brace_depth++;
                             }
                             break;
                         case '}':
-                            if (bS != '\\')
+                            if (prev_char != '\\')
                             {
-                                nB--;
+                                brace_depth--;
                             }
                             break;
                     }
 
-                    if (nB == 0)
+                    if (brace_depth == 0)
                     {
                         break;
                     }
 
-                    bS = c;
+                    prev_char = c;
                 }
 
-                if (n2 < nL)
+                if (anchor_end < template_length)
                 {
-                    string anchor = n2 - n > 10 ? template.Substring(n + 9, n2 - n - 10) : string.Empty;
-                    template = template.Substring(0, n) + GetVal(inPar.image, GetVal(inPar.text, anchor)) + template.Substring(n2 + 1);
+                    string anchor = anchor_end - anchor_start > 10 ? template.Substring(anchor_start + 9, anchor_end - anchor_start - 10) : string.Empty;
+                    template = template.Substring(0, anchor_start) + GetVal(inPar.image, GetVal(inPar.text, anchor)) + template.Substring(anchor_end + 1);
                 }
             }
 

@@ -31,7 +31,7 @@ namespace VALMELIN
 		public string height = string.Empty;
 		public string max_width = string.Empty;
 		public string max_height = string.Empty;
-		public string flot = string.Empty;
+		public string float_side = string.Empty;
 		public string template = string.Empty;
 		public Match match;
 	}

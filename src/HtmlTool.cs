@@ -3124,7 +3124,7 @@ namespace VALMELIN
         {
             Regex rex_opt = new Regex(@"^@([usmftin])=(.+?)$", RegexOptions.IgnoreCase);
             Regex rex_wh = new Regex(@"^(\d+(%|pt|px|em|rem|vw|vh|vmin|vmax)?)(:(\d+(%|pt|px|em|rem|vw|vh|vmin|vmax)?))?$");
-            Regex rex_flot = new Regex(@"^(left|right)$", RegexOptions.IgnoreCase);
+            Regex rex_float = new Regex(@"^(left|right)$", RegexOptions.IgnoreCase);
 
             MediaPar par = new MediaPar();
             string text, value;
@@ -3178,9 +3178,9 @@ namespace VALMELIN
                         par.width = m.Groups[1].Value;
                         par.height = m.Groups[4].Value;
                     }
-                    else if ((m = rex_flot.Match(text)).Success)
+                    else if ((m = rex_float.Match(text)).Success)
                     {
-                        par.flot = m.Groups[1].Value;
+                        par.float_side = m.Groups[1].Value;
                     }
                     else
                     {
@@ -3332,7 +3332,7 @@ namespace VALMELIN
                     case "name":
                         return GetVal(inPar.name, m.Groups["val"].Value);
                     case "style":
-                        return GetEqu(attr, inPar.flot);
+                        return GetEqu(attr, inPar.float_side);
                     case "w":
                         return GetVal(inPar.width, m.Groups["val"].Value);
                     case "h":

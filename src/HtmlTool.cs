@@ -3391,11 +3391,11 @@ namespace VALMELIN
             {
                 if (inURL.Contains(@"\"))
                 {
-                    return Path2Uri2(inURL);
+                    return Path2UriEscapeBrackets(inURL);
                 }
                 else
                 {
-                    return PrefTool.url_dir_images + "/" + Path2Uri2(inURL);
+                    return PrefTool.url_dir_images + "/" + Path2UriEscapeBrackets(inURL);
                 }
             }
         }
@@ -3407,7 +3407,7 @@ namespace VALMELIN
         /// </summary>
         /// <param name="inPath"></param>
         /// <returns></returns>
-        private string Path2Uri2(string inPath)
+        private string Path2UriEscapeBrackets(string inPath)
         {
             return PrefTool.Path2Uri(inPath).Replace("[", "%5B").Replace("]", "%5D");
         }

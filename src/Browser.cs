@@ -42,17 +42,17 @@ namespace VALMELIN
 		{
 			EventHandler onCommandClick = new EventHandler(this.OnCommandClick);
 			menu = ToolStripTool.NewContextMenuStrip();
-			ToolStripTool.AddMenuItem(CommandType.GoBack, IconType.Back, Keys.LButton | Keys.MButton | Keys.Space | Keys.Control, onCommandClick);
-			ToolStripTool.AddMenuItem(CommandType.GoForward, IconType.Forward, Keys.LButton | Keys.RButton | Keys.MButton | Keys.Space | Keys.Control, onCommandClick);
+			ToolStripTool.AddMenuItem(CommandType.GoBack, IconType.Back, Keys.Left | Keys.Control, onCommandClick);
+			ToolStripTool.AddMenuItem(CommandType.GoForward, IconType.Forward, Keys.Right | Keys.Control, onCommandClick);
 			ToolStripTool.AddMenuItem(CommandType.RefreshStop, IconType.Null, Keys.F6, onCommandClick);
 			ToolStripTool.AddMenuSeparator();
 			ToolStripTool.AddMenuItem(CommandType.AddBookmark, IconType.Bookmark, Keys.D | Keys.Control, onCommandClick);
 			ToolStripTool.AddMenuSeparator();
-			ToolStripTool.AddMenuItem(CommandType.FirstPage, IconType.First, Keys.Back | Keys.Space | Keys.Control | Keys.Alt, onCommandClick);
-			ToolStripTool.AddMenuItem(CommandType.PrevPage, IconType.Prev, Keys.Back | Keys.Space | Keys.Control, onCommandClick);
+			ToolStripTool.AddMenuItem(CommandType.FirstPage, IconType.First, Keys.Down | Keys.Control | Keys.Alt, onCommandClick);
+			ToolStripTool.AddMenuItem(CommandType.PrevPage, IconType.Prev, Keys.Down | Keys.Control, onCommandClick);
 			ToolStripTool.AddMenuItem(CommandType.FromToday, IconType.Today, Keys.T | Keys.Control, onCommandClick);
-			ToolStripTool.AddMenuItem(CommandType.NextPage, IconType.Next, Keys.RButton | Keys.MButton | Keys.Space | Keys.Control, onCommandClick);
-			ToolStripTool.AddMenuItem(CommandType.LastPage, IconType.Last, Keys.RButton | Keys.MButton | Keys.Space | Keys.Control | Keys.Alt, onCommandClick);
+			ToolStripTool.AddMenuItem(CommandType.NextPage, IconType.Next, Keys.Up | Keys.Control, onCommandClick);
+			ToolStripTool.AddMenuItem(CommandType.LastPage, IconType.Last, Keys.Up | Keys.Control | Keys.Alt, onCommandClick);
 			ToolStripTool.AddMenuSeparator();
 			ToolStripTool.AddMenuItem(CommandType.CopyText, IconType.Null, Keys.C | Keys.Control, onCommandClick);
 			ToolStripTool.AddMenuItem(CommandType.CopyURL, IconType.Null, Keys.C | Keys.Control | Keys.Alt, onCommandClick);

@@ -71,8 +71,8 @@ namespace VALMELIN
 		{
 			this.CoreWebView2InitializationCompleted += this.OnCoreWebView2InitializationCompleted;
 			var option = new CoreWebView2EnvironmentOptions();
-			string[] dlls = Directory.GetDirectories(PrefTool.path_dir_webview2_extensions);
-			if (dlls.Length > 0) option.AreBrowserExtensionsEnabled = true;
+			string[] extensionDirs = Directory.GetDirectories(PrefTool.path_dir_webview2_extensions);
+			if (extensionDirs.Length > 0) option.AreBrowserExtensionsEnabled = true;
 			var environment = await CoreWebView2Environment.CreateAsync(null, PrefTool.path_dir_webview2_cache, option);
 			await EnsureCoreWebView2Async(environment);
 			CoreWebView2.SetVirtualHostNameToFolderMapping(Constants.VIRTUAL_DOMAIN_BASE, PrefTool.path_dir_user, CoreWebView2HostResourceAccessKind.Allow);
@@ -126,13 +126,13 @@ namespace VALMELIN
 			await CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(script);
 
 			//拡張機能接続
-			string[] dlls = Directory.GetDirectories(PrefTool.path_dir_webview2_extensions);
-			if (dlls.Length > 0)
+			string[] extensionDirs = Directory.GetDirectories(PrefTool.path_dir_webview2_extensions);
+			if (extensionDirs.Length > 0)
 			{
-				foreach (string dll in dlls)
+				foreach (string extensionDir in extensionDirs)
 				{
-					string[] dirs = Directory.GetDirectories(dll);
-					if (dirs.Length > 0) await CoreWebView2.Profile.AddBrowserExtensionAsync(dirs[dirs.Length - 1]);
+					string[] versionDirs = Directory.GetDirectories(extensionDir);
+					if (versionDirs.Length > 0) await CoreWebView2.Profile.AddBrowserExtensionAsync(versionDirs[versionDirs.Length - 1]);
 				}
 			}
 		}
@@ -313,16 +313,16 @@ namespace VALMELIN
 			string url = Source.AbsoluteUri;
 			if (url != PrefTool.url_file_html)
 			{
-				DisplayData data2 = new DisplayData();
-				data2.mode = DispMode.Web;
-				data2.query = Source.AbsoluteUri;
+				DisplayData webData = new DisplayData();
+				webData.mode = DispMode.Web;
+				webData.query = Source.AbsoluteUri;
 				if (data != null && url == data.query)
 				{
 					// F5リロードの場合は、スクロール位置を引き継ぐ
-					data2.scroll = data.scroll;
-					data2.scr_y = data.scr_y;
+					webData.scroll = data.scroll;
+					webData.scr_y = data.scr_y;
 				}
-				history.Push(data2);
+				history.Push(webData);
 			}
 			else
 			{

@@ -165,11 +165,11 @@ namespace VALMELIN
 			ToolStripItem toolStripItem = (ToolStripItem)sender;
 			if (toolStripItem.Tag != null)
 			{
-				this.DoCommand2((CommandType)toolStripItem.Tag);
+				this.RunCommand((CommandType)toolStripItem.Tag);
 			}
 		}
 
-		private async void DoCommand2(CommandType inType)
+		private async void RunCommand(CommandType inType)
 		{
 			switch (inType)
 			{
@@ -405,46 +405,46 @@ namespace VALMELIN
 			switch (keybind)
 			{
 				case "true-false-false-ArrowLeft":
-					this.DoCommand2(CommandType.GoBack);
+					this.RunCommand(CommandType.GoBack);
 					break;
 				case "true-false-false-ArrowRight":
-					this.DoCommand2(CommandType.GoForward);
+					this.RunCommand(CommandType.GoForward);
 					break;
 				case "false-false-false-F6":
-					this.DoCommand2(CommandType.RefreshStop);
+					this.RunCommand(CommandType.RefreshStop);
 					break;
 				case "true-false-false-KeyD":
-					this.DoCommand2(CommandType.AddBookmark);
+					this.RunCommand(CommandType.AddBookmark);
 					break;
 				case "true-true-false-ArrowDown":
-					this.DoCommand2(CommandType.FirstPage);
+					this.RunCommand(CommandType.FirstPage);
 					break;
 				case "true-false-false-ArrowDown":
-					this.DoCommand2(CommandType.PrevPage);
+					this.RunCommand(CommandType.PrevPage);
 					break;
 				case "true-false-false-KeyT":
-					this.DoCommand2(CommandType.FromToday);
+					this.RunCommand(CommandType.FromToday);
 					break;
 				case "true-false-false-ArrowUp":
-					this.DoCommand2(CommandType.NextPage);
+					this.RunCommand(CommandType.NextPage);
 					break;
 				case "true-true-false-ArrowUp":
-					this.DoCommand2(CommandType.LastPage);
+					this.RunCommand(CommandType.LastPage);
 					break;
 				case "true-true-false-KeyC":
-					this.DoCommand2(CommandType.CopyURL);
+					this.RunCommand(CommandType.CopyURL);
 					break;
 				case "true-true-false-KeyF":
-					this.DoCommand2(CommandType.SearchDiariesBySelectedText);
+					this.RunCommand(CommandType.SearchDiariesBySelectedText);
 					break;
 				case "true-false-true-KeyF":
-					this.DoCommand2(CommandType.SearchInternetBySelectedText);
+					this.RunCommand(CommandType.SearchInternetBySelectedText);
 					break;
 				case "false-false-false-F9":
-					this.DoCommand2(CommandType.OpenURL);
+					this.RunCommand(CommandType.OpenURL);
 					break;
 				case "false-false-false-F10":
-					this.DoCommand2(CommandType.ViewSource);
+					this.RunCommand(CommandType.ViewSource);
 					break;
 			}
 		}

@@ -28,7 +28,7 @@ namespace VALMELIN
 		public event DisplayDataEventHandler DispHit;
 		public event StringEventHandler SetTooltip;
 		public event NoArgEventHandler EnableControls;
-		public event EnableControlsEventHandler EnableControls2;
+		public event EnableControlsEventHandler EnableMenuItems;
 		public event NoArgEventHandler BrowserMouseDown;
 		private bool skip_nav_completed;
 
@@ -465,7 +465,7 @@ namespace VALMELIN
 			else
 			{
 				string text = await GetSelectedTextAsync();
-				this.EnableControls2(this.menu.Items, activeElementUri, text.Length > 0, this.browser_busy);
+				this.EnableMenuItems(this.menu.Items, activeElementUri, text.Length > 0, this.browser_busy);
 				menu.Show(this, new Point(x, y));
 			}
 		}

@@ -216,7 +216,7 @@ namespace VALMELIN
 				Browser.DispHit += new DisplayDataEventHandler(OnDispHit);
 				Browser.SetTooltip += new StringEventHandler(OnSetTooltip);
 				Browser.EnableControls += new NoArgEventHandler(OnEnableControls);
-				Browser.EnableControls2 += new EnableControlsEventHandler(OnEnableControls);
+				Browser.EnableMenuItems += new EnableControlsEventHandler(OnEnableControls);
 				Browser.BrowserMouseDown += new NoArgEventHandler(OnBrowserMouseDown);
 				Message.Tag = CommandType.CopyQuery;
 				Message.Click += xEvent;

@@ -1220,8 +1220,7 @@ namespace VALMELIN
         {
             if (inPath.Contains(@":\"))
             {
-                Uri uri = new Uri(inPath);
-                return uri.AbsoluteUri;
+                return new Uri(inPath).AbsoluteUri;
             }
             else
             {
@@ -1731,7 +1730,6 @@ namespace VALMELIN
         private string CreateBlockQuote2Html(StringReader inSR, ref string line, Diary inDiary)
         {
             StringBuilder theSB = new StringBuilder();
-            string temp;
             Regex rex_bq = new Regex("^\\s*(\"\")(.*?)$");
             Match m;
 
@@ -1739,9 +1737,7 @@ namespace VALMELIN
             {
                 if ((m = rex_bq.Match(line)).Success)
                 {
-                    temp = m.Groups[2].Value;
-
-                    theSB.AppendLine(temp);
+                    theSB.AppendLine(m.Groups[2].Value);
                     line = null;
                 }
                 else

@@ -151,9 +151,9 @@ namespace VALMELIN
                 return rex.Replace(input, m =>
                 {
                     string path = ReplacePathUrlEnvironments(m.Groups[1].Value);
-                    string input2 = FileTool.LoadFile(path);
+                    string included = FileTool.LoadFile(path);
 
-                    return input2.Length > 0 ? LoadStyle(input2, level + 1) : NotFoundPath(path);
+                    return included.Length > 0 ? LoadStyle(included, level + 1) : NotFoundPath(path);
 
                 });
             }

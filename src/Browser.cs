@@ -188,8 +188,7 @@ namespace VALMELIN
 					Clipboard.SetDataObject(await GetSelectedTextAsync());
 					break;
 				case CommandType.CopyURL:
-					string uri = await GetNowUriAsync();
-					Clipboard.SetDataObject(ToFileURL(uri));
+					Clipboard.SetDataObject(ToFileURL(await GetNowUriAsync()));
 					break;
 				case CommandType.CopyParagraphLink:
 					string url = await GetActiveElementUriAsync();
@@ -480,20 +479,17 @@ namespace VALMELIN
 
 		private async Task<string> GetActiveElementUriAsync()
 		{
-			string text = await CoreWebView2.ExecuteScriptAsync("var elem = document.activeElement;(elem.tagName == 'A') ? elem.href:'';");
-			return RemoveQuote(text);
+			return RemoveQuote(await CoreWebView2.ExecuteScriptAsync("var elem = document.activeElement;(elem.tagName == 'A') ? elem.href:'';"));
 		}
 
 		private async Task<string> GetActiveElementTextAsync()
 		{
-			string text = await CoreWebView2.ExecuteScriptAsync("var elem = document.activeElement;(elem.tagName == 'A') ? elem.innerText:'';");
-			return RemoveQuote(text);
+			return RemoveQuote(await CoreWebView2.ExecuteScriptAsync("var elem = document.activeElement;(elem.tagName == 'A') ? elem.innerText:'';"));
 		}
 
 		public async Task<string> GetSelectedTextAsync()
 		{
-			string text = await CoreWebView2.ExecuteScriptAsync("document.getSelection().toString();");
-			return RemoveQuote(text);
+			return RemoveQuote(await CoreWebView2.ExecuteScriptAsync("document.getSelection().toString();"));
 		}
 
 		private async Task<string> GetNowUriAsync()
@@ -618,8 +614,7 @@ namespace VALMELIN
 		{
 			if (inURL.StartsWith("file://", StringComparison.CurrentCultureIgnoreCase))
 			{
-				Uri theURI = new Uri(inURL);
-				CoreWebView2.Navigate(theURI.LocalPath);
+				CoreWebView2.Navigate(new Uri(inURL).LocalPath);
 			}
 			else
 			{

@@ -101,7 +101,7 @@ namespace VALMELIN
         /**<summary>フォーカスを失って再取得したかのフラグ。</summary>*/
         private bool deactivated;
         private char cEol;
-        private int prevCarerIndex;
+        private int prevCaretIndex;
         private int prevLineIndex;
 
         private List<(string, int, int)> outline_parameters;
@@ -918,15 +918,15 @@ namespace VALMELIN
                     line = -2;
                 }
                 else {
-                    if (Editor.CaretIndex == prevCarerIndex) {
+                    if (Editor.CaretIndex == prevCaretIndex) {
                         return;
                     }
-                    if (prevCarerIndex > Editor.Document.Length) {
-                        prevCarerIndex = prevLineIndex = 0;
+                    if (prevCaretIndex > Editor.Document.Length) {
+                        prevCaretIndex = prevLineIndex = 0;
                     }
                     int crCount = 0;
-                    if (Editor.CaretIndex > prevCarerIndex) {
-                        for (int i = prevCarerIndex; i < Editor.CaretIndex; i++) {
+                    if (Editor.CaretIndex > prevCaretIndex) {
+                        for (int i = prevCaretIndex; i < Editor.CaretIndex; i++) {
                             if (Editor.Document[i] == cEol) {
                                 crCount++;
                             }
@@ -934,14 +934,14 @@ namespace VALMELIN
                         line = prevLineIndex + crCount;
                     }
                     else {
-                        for (int i = Editor.CaretIndex; i < prevCarerIndex; i++) {
+                        for (int i = Editor.CaretIndex; i < prevCaretIndex; i++) {
                             if (Editor.Document[i] == cEol) {
                                 crCount++;
                             }
                         }
                         line = prevLineIndex - crCount;
                     }
-                    prevCarerIndex = Editor.CaretIndex;
+                    prevCaretIndex = Editor.CaretIndex;
                     prevLineIndex = line;
                 }
             }
@@ -953,7 +953,7 @@ namespace VALMELIN
         }
         private void ResetPrevCaretIndex()
         {
-            prevCarerIndex = prevLineIndex = 0;
+            prevCaretIndex = prevLineIndex = 0;
         }
 
 

@@ -361,11 +361,11 @@ namespace VALMELIN
                     UpdateOutlineParameters();
                     if (outline_parameters.Count > 0) {
                         int caret = ui.Document.CaretIndex;
-                        (string text, int start, int line) = outline_parameters.Find(q => q.Item2 > caret);
+                        (string text, int start, int end) = outline_parameters.Find(q => q.Item2 > caret);
                         if (text == null || text.Length == 0) {
-                            (text, start, line) = outline_parameters.Find(q => q.Item2 >= 0);
+                            (text, start, end) = outline_parameters.Find(q => q.Item2 >= 0);
                         }
-                        ScrollToSelection(line, start);
+                        ScrollToSelection(end, start);
                     }
                 }
             );
@@ -375,12 +375,12 @@ namespace VALMELIN
                     UpdateOutlineParameters();
                     if (outline_parameters.Count > 0) {
                         int caret = ui.Document.CaretIndex;
-                        (string text, int start, int line) = outline_parameters.FindLast(q => q.Item2 < caret);
+                        (string text, int start, int end) = outline_parameters.FindLast(q => q.Item2 < caret);
                         if (text == null || text.Length == 0) {
                             caret = ui.Document.Length;
-                            (text, start, line) = outline_parameters.FindLast(q => q.Item2 < caret);
+                            (text, start, end) = outline_parameters.FindLast(q => q.Item2 < caret);
                         }
-                        ScrollToSelection(line, start);
+                        ScrollToSelection(end, start);
                     }
                 }
             );
@@ -578,8 +578,8 @@ namespace VALMELIN
             UpdateOutlineParameters();
 
             EventHandler xEvent = (ss, ee) => {
-                (string text, int offset, int line) = (ValueTuple<string, int, int>)((ToolStripItem)ss).Tag;
-                ScrollToSelection(line, offset);
+                (string text, int offset, int end) = (ValueTuple<string, int, int>)((ToolStripItem)ss).Tag;
+                ScrollToSelection(end, offset);
             };
 
             Func<string, string> GetText = (s) => {
@@ -592,20 +592,20 @@ namespace VALMELIN
             OutlineButton.DropDownItems.Clear();
             OutlineMenu.DropDownItems.Clear();
             string label;
-            foreach ((string text, int offset, int line) in outline_parameters)
+            foreach ((string text, int offset, int end) in outline_parameters)
             {
                 label = GetText.Invoke(text);
                 OutlineButton.DropDownItems.Add(
                     ToolStripTool.NewToolStripMenuItem(
                         label,
-                        (text, offset, line),
+                        (text, offset, end),
                         xEvent
                     )
                 );
                 OutlineMenu.DropDownItems.Add(
                     ToolStripTool.NewToolStripMenuItem(
                         label,
-                        (text, offset, line),
+                        (text, offset, end),
                         xEvent
                     )
                 );
@@ -1761,9 +1761,9 @@ namespace VALMELIN
             Editor.ScrollToCaret();
             Editor.Invalidate();
         }
-        private void ScrollToSelection(int begin, int end) {
-            Editor.Document.SetSelection(begin, end);
-            Editor.FirstVisibleLine = Editor.GetLineIndexFromCharIndex(end);
+        private void ScrollToSelection(int anchor, int caret) {
+            Editor.Document.SetSelection(anchor, caret);
+            Editor.FirstVisibleLine = Editor.GetLineIndexFromCharIndex(caret);
             Editor.Invalidate();
         }
         private string ReplaceEnvironment(string source, string arg) {

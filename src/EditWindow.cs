@@ -254,11 +254,11 @@ namespace VALMELIN
                 ToolStripTool.AddMenuItem(CommandType.InsertOption_a, IconType.Null, Keys.A | Keys.Alt, xEvent);
             ToolStripTool.ClearContextMenuStrip();
             //検索ボタンのサブメニュー
-            ContextMenuStrip menu2 = ToolStripTool.NewContextMenuStrip();
+            ContextMenuStrip findMenu = ToolStripTool.NewContextMenuStrip();
                 ToolStripTool.AddMenuItem(CommandType.Find, xEvent);ToolStripTool.AddMenuSeparator();
                 ToolStripTool.AddMenuItem(CommandType.SearchDiariesByFindTextBox, xEvent);
                 ToolStripTool.AddMenuItem(CommandType.SearchInternetByFindTextBox, xEvent);
-                ToolStripTool.AddSplitButton(CommandType.Find, IconType.Find, xEvent, menu2);
+                ToolStripTool.AddSplitButton(CommandType.Find, IconType.Find, xEvent, findMenu);
             ToolStripTool.AddButton(CommandType.FindNext, IconType.FindNext, xEvent);
             ToolStripTool.AddButton(CommandType.FindPrev, IconType.FindPrev, xEvent);
             ToolStripTool.AddToolStripControlHost(ReplaceText = new ToolStripComboBoxEx(), CommandType.ReplaceText);
@@ -456,13 +456,13 @@ namespace VALMELIN
 
             switch (editContent) {
             case EditContent.Diary:
-                string str1 = DefTool.ConvDateStandard(mDiary.DATE);
-                string str9;
-                if (HolidayTool.IsHoliday(mDiary.DATE, out str9))
-                    str1 += Constants.SPC + str9;
-                if (mDB.IsAnnualDay(mDiary.DATE, out str9))
-                    str1 += Constants.SPC + str9;
-                Text = PrefTool.CreateWindowTitle("[" + (mDiary.ID == -1 ? "新規作成" : "編集") + "] " + str1);
+                string dateText = DefTool.ConvDateStandard(mDiary.DATE);
+                string dayName;
+                if (HolidayTool.IsHoliday(mDiary.DATE, out dayName))
+                    dateText += Constants.SPC + dayName;
+                if (mDB.IsAnnualDay(mDiary.DATE, out dayName))
+                    dateText += Constants.SPC + dayName;
+                Text = PrefTool.CreateWindowTitle("[" + (mDiary.ID == -1 ? "新規作成" : "編集") + "] " + dateText);
                 if (mDiary.ID == -1 && mDiary.CONTENT.Length > 0) {
                     InsertTemplateText(mDiary.CONTENT);
                 }
@@ -716,7 +716,7 @@ namespace VALMELIN
         {
             int begin, end;
             Editor.Document.GetSelection(out begin, out end);
-            var b = new bool[]{
+            var enables = new bool[]{
                 Editor.CanUndo,
                 Editor.CanRedo,
                 (Editor.Document.IsDirty && Editor.CanUndo) || this.editContent == EditContent.Source,
@@ -725,33 +725,33 @@ namespace VALMELIN
             };
             for (int i = 0; i < ToolBars.Length; i++) {
                 foreach (ToolStripItem item in ToolBars[i].Items) {
-                    OnEnableControls(item, b);
+                    OnEnableControls(item, enables);
                 }
             }
             foreach (ToolStripItem item in Editor.ContextMenuStrip.Items) {
-                OnEnableControls(item, b);
+                OnEnableControls(item, enables);
             }
         }
-        private void OnEnableControls(ToolStripItem inItem, bool[] b)
+        private void OnEnableControls(ToolStripItem inItem, bool[] enables)
         {
             if (inItem.GetType() == typeof(ToolStripDropDownButton)) {
                 foreach (ToolStripItem s in ((ToolStripDropDownButton)inItem).DropDownItems) {
-                    OnEnableControls(s, b);
+                    OnEnableControls(s, enables);
                 }
             }
             else if (inItem.GetType() == typeof(ToolStripMenuItem) && ((ToolStripMenuItem)inItem).HasDropDownItems) {
                 foreach (ToolStripItem s in ((ToolStripMenuItem)inItem).DropDownItems) {
-                    OnEnableControls(s, b);
+                    OnEnableControls(s, enables);
                 }
             }
             else if (inItem.Tag != null && inItem.Tag.GetType() == typeof(CommandType)) {
                 switch ((CommandType)inItem.Tag) {
                 case CommandType.Save:
-                    inItem.Enabled = b[2]; break;
+                    inItem.Enabled = enables[2]; break;
                 case CommandType.Undo:
-                    inItem.Enabled = b[0]; break;
+                    inItem.Enabled = enables[0]; break;
                 case CommandType.Redo:
-                    inItem.Enabled = b[1]; break;
+                    inItem.Enabled = enables[1]; break;
                 case CommandType.Copy:
                 case CommandType.Cut:
                 case CommandType.Undecorate:
@@ -768,7 +768,7 @@ namespace VALMELIN
                 case CommandType.SetFont:
                 case CommandType.EscapeSpecialCharacter:
                 case CommandType.FindSelectedText:
-                    inItem.Enabled = b[3]; break;
+                    inItem.Enabled = enables[3]; break;
                 }
             }
         }
@@ -961,7 +961,7 @@ namespace VALMELIN
             SetupTemplateMenu(TemplateButton.DropDown, PrefTool.templates, false);
             SetupTemplateMenu(TemplateMenu.DropDown, PrefTool.templates, true);
         }
-        private void SetupTemplateMenu(ToolStripDropDown dropdown, List<Template> temps, bool shortcut)
+        private void SetupTemplateMenu(ToolStripDropDown dropdown, List<Template> templates, bool shortcut)
         {
             this.CreateSubMenu(dropdown, 2);
 
@@ -974,8 +974,8 @@ namespace VALMELIN
             col.Add(ToolStripTool.NewToolStripMenuItem(CommandType.NewTemplate, IconType.Null, shortcut ? Keys.Control | Keys.T : Keys.None, xEvent));
             col.Add(new ToolStripSeparator());
             ToolStripMenuItem item;
-            foreach (Template temp in temps) {
-                name = temp.name.Trim();
+            foreach (Template template in templates) {
+                name = template.name.Trim();
                 if (name == "-") {
                     col.Add(new ToolStripSeparator());
                 }
@@ -992,7 +992,7 @@ namespace VALMELIN
                     col = stack.Pop();
                 }
                 else {
-                    item = ToolStripTool.NewToolStripMenuItem(name, temp, xEvent);
+                    item = ToolStripTool.NewToolStripMenuItem(name, template, xEvent);
                     if (shortcut && count < 10) {
                         item.ShortcutKeys = Keys.Control | GetNumericKeys(count);
                     }
@@ -1043,15 +1043,15 @@ namespace VALMELIN
         private ToolStripItem[] CreateTagsMenu(List<TagData> inTags, bool shortcut)
         {
             ToolStripMenuItem item;
-            List<ToolStripItem> r = new List<ToolStripItem>();
+            List<ToolStripItem> items = new List<ToolStripItem>();
 
             item = ToolStripTool.NewToolStripMenuItem(CommandType.SetEmptyTag, IconType.Null, Keys.None, xEvent);
             if (shortcut) {
                 item.ShortcutKeys = Keys.Control | Keys.OemOpenBrackets;
                 item.ShortcutKeyDisplayString = "Ctrl+[";
             }
-            r.Add(item);
-            r.Add(new ToolStripSeparator());
+            items.Add(item);
+            items.Add(new ToolStripSeparator());
 
             //分類タグ名を表示用変換し、表示
             foreach (TagData tag in inTags)
@@ -1061,9 +1061,9 @@ namespace VALMELIN
                         tag,
                         xEvent);
                 item.ToolTipText = tag.count.ToString();
-                r.Add(item);
+                items.Add(item);
             }
-            return r.ToArray();
+            return items.ToArray();
         }
         private ToolStripItem[] CreateLinkMenu(bool shortcut) {
             ToolStripItem[] items = new ToolStripItem[] {
@@ -1439,10 +1439,10 @@ namespace VALMELIN
          * エディタの選択範囲に文字列を挿入する。
          * </summary>*/
         private int InsertText(string inText) {
-            int x, y;
-            Editor.Document.GetSelection(out x, out y);
-            Editor.Document.Replace(inText, x, y);
-            return Math.Min(x, y);
+            int begin, end;
+            Editor.Document.GetSelection(out begin, out end);
+            Editor.Document.Replace(inText, begin, end);
+            return Math.Min(begin, end);
         }
         /**<summary>
          * エディタのテキストを選択し、キャレット位置へ移動する。
@@ -1461,9 +1461,9 @@ namespace VALMELIN
             string str = Editor.GetSelectedText();
             if (str.Length > 0) {
                 string replaced = EscapeSpecialCharacter(str);
-                int caret, end;
-                Editor.Document.GetSelection(out caret, out end);
-                Editor.Document.Replace(replaced, caret, end);
+                int begin, end;
+                Editor.Document.GetSelection(out begin, out end);
+                Editor.Document.Replace(replaced, begin, end);
                 ScrollToCaret();
             }
         }
@@ -1587,12 +1587,12 @@ namespace VALMELIN
             int begin, end;
             Editor.Document.GetSelection(out begin , out end);
             string segment = Editor.Document.GetTextInRange(begin, end);
-            var flag = false;
+            var undecorated = false;
             while (this.rex_deco1.IsMatch(segment)) {
                 segment = rex_deco1.Replace(segment, "${x}");
-                flag = true;
+                undecorated = true;
             }
-            if (flag) {
+            if (undecorated) {
                 Editor.Document.Replace(segment, begin, end);
                 end = begin + segment.Length;
                 Editor.Document.SetSelection(begin, end);
@@ -1647,28 +1647,28 @@ namespace VALMELIN
         {
             int index = 0;
             string header = mDiary.DATE_SQL;
-            var theList = new List<string[]>();
+            var pathPairs = new List<string[]>();
             Regex rex1 = new Regex(@"(<{2,3}|>{2,3})\{(.+?)(?<!\\)\}");
             Regex rex2 = new Regex(@"(copy|move):([^,]+)", RegexOptions.IgnoreCase);
-            string oldpath, newpath, thePath;
+            string oldpath, newpath, destPath;
             string[] pair;
             return rex1.Replace(inText, (Match m1) => {
                 string line = rex2.Replace(m1.Groups[2].Value, (Match m2) => {
                     oldpath = m2.Groups[2].Value;
-                    if ((pair = theList.Find(q => q[0] == oldpath)) != null) {
+                    if ((pair = pathPairs.Find(q => q[0] == oldpath)) != null) {
                         newpath = pair[1];
                     }
                     else if (File.Exists(oldpath)) {
                         string ext = Path.GetExtension(oldpath);
                         do {
-                            thePath = PrefTool.GetImagePath(newpath = $"{header}-{++index}{ext}");
-                        } while (File.Exists(thePath));
-                        theList.Add(new string[] { oldpath, newpath });
+                            destPath = PrefTool.GetImagePath(newpath = $"{header}-{++index}{ext}");
+                        } while (File.Exists(destPath));
+                        pathPairs.Add(new string[] { oldpath, newpath });
                         if (m2.Groups[1].Value.ToLower() == "copy") {
-                            File.Copy(oldpath, thePath);
+                            File.Copy(oldpath, destPath);
                         }
                         else {
-                            File.Move(oldpath, thePath);
+                            File.Move(oldpath, destPath);
                         }
                     }
                     else
@@ -1706,9 +1706,9 @@ namespace VALMELIN
                             }
                             break;
                         case "clip":
-                            var md = Clipboard.GetDataObject();
-                            if (md.GetDataPresent(DataFormats.Text)) {
-                                sel = (string)md.GetData(DataFormats.Text);
+                            var data = Clipboard.GetDataObject();
+                            if (data.GetDataPresent(DataFormats.Text)) {
+                                sel = (string)data.GetData(DataFormats.Text);
                             }
                             if (sel.Length > 0) {
                                 return ReplaceEnvironment(sel, val);
@@ -1768,14 +1768,14 @@ namespace VALMELIN
         }
         private string ReplaceEnvironment(string source, string arg) {
             if (arg.Length > 0) {
-                string[] a = rex_env3.Split(arg);
-                if (a.Length == 2) {
+                string[] parts = rex_env3.Split(arg);
+                if (parts.Length == 2) {
                     for (int i = 0; i < 2; i++) {
-                        a[i] = rex_env4.Replace(a[i], "$1");
+                        parts[i] = rex_env4.Replace(parts[i], "$1");
                     }
-                    Regex r = RegexTool.CreateRegex(a[0]);
+                    Regex r = RegexTool.CreateRegex(parts[0]);
                     if (r != null) {
-                        return r.Replace(source, a[1]);
+                        return r.Replace(source, parts[1]);
                     }
                     else {
                         return Constants.FMTERR;
@@ -1787,13 +1787,13 @@ namespace VALMELIN
             }
             return source;
         }
-        private string CharString(string c, string s) {
-            int k = 1;
-            if (s.Length > 0) {
-                int.TryParse(s, out k);
+        private string CharString(string unit, string countText) {
+            int count = 1;
+            if (countText.Length > 0) {
+                int.TryParse(countText, out count);
             }
             var i = new StringBuilder();
-            return i.Insert(0, c, k).ToString();
+            return i.Insert(0, unit, count).ToString();
         }
         private string DateTimeString(DateTime dt, string format) {
             if (format.Length > 0) {
@@ -1881,13 +1881,13 @@ namespace VALMELIN
             int begin, end, count = 0, offset = 0;
             begin = end = offset = end = begin = count = 0;
             var regex = new Regex(inRex.ToString(), inRex.Options & ~RegexOptions.RightToLeft, System.TimeSpan.FromSeconds(PrefTool.regex_timeout));
-            var rex2 = new Regex(@"\$(\d+|\{(\w+?)\}|\$|&)", RegexOptions.None, System.TimeSpan.FromSeconds(PrefTool.regex_timeout));
+            var rexSubstitution = new Regex(@"\$(\d+|\{(\w+?)\}|\$|&)", RegexOptions.None, System.TimeSpan.FromSeconds(PrefTool.regex_timeout));
             Func<Match, string> GetReplaceText = (Match m1) => {
                 if (!isRegex) {
                     return inReplace;
                 }
                 else {
-                    return rex2.Replace(inReplace, (Match m2) => {
+                    return rexSubstitution.Replace(inReplace, (Match m2) => {
                         Group g;
                         switch (m2.Groups[1].Value) {
                         case "$":
@@ -1910,13 +1910,13 @@ namespace VALMELIN
             try {
                 if (inType == CommandType.ReplaceAll) {
                     Editor.Text = regex.Replace(Editor.Text, (Match m1) => {
-                        string str2 = GetReplaceText.Invoke(m1);
+                        string replacement = GetReplaceText.Invoke(m1);
                         begin = m1.Index + offset;
                         int length;
-                        end = begin + (length = str2.Length);
+                        end = begin + (length = replacement.Length);
                         offset += length - m1.Length;
                         count++;
-                        return str2;
+                        return replacement;
                     });
                 }
                 else {
@@ -1924,10 +1924,10 @@ namespace VALMELIN
                     int index = Math.Max(begin, end);
                     Match m1 = regex.Match(Editor.Text, index);
                     if (m1.Success) {
-                        string str2 = GetReplaceText.Invoke(m1);
+                        string replacement = GetReplaceText.Invoke(m1);
                         begin = m1.Index;
-                        Editor.Document.Replace(str2, begin, begin + m1.Length);
-                        end = begin + str2.Length;
+                        Editor.Document.Replace(replacement, begin, begin + m1.Length);
+                        end = begin + replacement.Length;
                         count++;
                     }
                 }
@@ -2005,7 +2005,7 @@ namespace VALMELIN
             }
             outline_parameters = new List<(string, int, int)>();
 
-            List<int[]> ils = new List<int[]>();
+            List<int[]> excludedRanges = new List<int[]>();
 
             //見出しから除外する記述の抽出。
             //見出し行で無いと言うだけのことだから、$0側は見出し行の候補から除外
@@ -2015,27 +2015,27 @@ namespace VALMELIN
                 {
                     if (m.Success)
                     {
-                        ils.Add(new int[] { m.Index, m.Index + m.Length });
+                        excludedRanges.Add(new int[] { m.Index, m.Index + m.Length });
                     }
                 }
             }
 
             //見出しを検索
-            string innerStr;
+            string heading;
             foreach (Regex r in edit_set.outline_searches) {
                 Match m = r.Match(Editor.Text);
                 while (m.Success) {
-                    if (!ils.Exists(q => m.Index > q[0] && m.Index < q[1]))
+                    if (!excludedRanges.Exists(q => m.Index > q[0] && m.Index < q[1]))
                     {
-                        innerStr = m.Value.Trim();
+                        heading = m.Value.Trim();
                         if (edit_set.outline_replaces.Count > 0)
                         {
                             foreach ((Regex, string) t in edit_set.outline_replaces)
                             {
-                                innerStr = t.Item1.Replace(innerStr, t.Item2);
+                                heading = t.Item1.Replace(heading, t.Item2);
                             }
                         }
-                        outline_parameters.Add((innerStr, m.Index, m.Index + m.Length));
+                        outline_parameters.Add((heading, m.Index, m.Index + m.Length));
                     }
                     m = m.NextMatch();
                 }

@@ -1792,8 +1792,7 @@ namespace VALMELIN
             if (countText.Length > 0) {
                 int.TryParse(countText, out count);
             }
-            var i = new StringBuilder();
-            return i.Insert(0, unit, count).ToString();
+            return new StringBuilder().Insert(0, unit, count).ToString();
         }
         private string DateTimeString(DateTime dt, string format) {
             if (format.Length > 0) {

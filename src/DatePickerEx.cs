@@ -41,8 +41,8 @@ namespace VALMELIN {
         private void OnClick(object sender, EventArgs e) {
             if( mWin.Visible == false ) {
                 mWin.AdjustLocation(GetLocation(),Size);
-                CheckInputValidation(out var neccessary);
-                SelectedDate = neccessary;
+                CheckInputValidation(out var inputDate);
+                SelectedDate = inputDate;
                 mWin.SetCalendar(); // Must be done after setting SelectedDate-mWin.
                 mWin.Show();
             }
@@ -55,18 +55,18 @@ namespace VALMELIN {
                 }
             }
         }
-        private void OnCalendarSelected(DateTime inD) {
-            SelectedDate = inD;
+        private void OnCalendarSelected(DateTime inDate) {
+            SelectedDate = inDate;
             if( ValueChanged != null ) {
                 ValueChanged();
             }
         }
         private bool CheckInputValidation(out DateTime outDate) {
-            if( int.TryParse(TY.Text, out var m1) ) {
-                if( int.TryParse(TM.Text, out var m2) ) {
-                    if( int.TryParse(TD.Text, out var m3) ) {
+            if( int.TryParse(TY.Text, out var year) ) {
+                if( int.TryParse(TM.Text, out var month) ) {
+                    if( int.TryParse(TD.Text, out var day) ) {
                         try {
-                            outDate = new DateTime(m1,m2,m3);
+                            outDate = new DateTime(year,month,day);
                             return true;
                         } catch
 							{ }

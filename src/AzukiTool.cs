@@ -76,9 +76,9 @@ namespace VALMELIN {
 		/// <summary>
 		/// 折り返しの設定を切り替えます。
 		/// </summary>
-		public static void ChangeWordWrap(AzukiControl azuki, bool b) {
-			azuki.ShowsHScrollBar = !b;
-			azuki.ViewType = b ? ViewType.WrappedProportional : ViewType.Proportional;
+		public static void ChangeWordWrap(AzukiControl azuki, bool wordWrap) {
+			azuki.ShowsHScrollBar = !wordWrap;
+			azuki.ViewType = wordWrap ? ViewType.WrappedProportional : ViewType.Proportional;
 			azuki.ViewWidth = azuki.ClientSize.Width;
 			azuki.UpdateScrollBarRange();
 			azuki.Invalidate();

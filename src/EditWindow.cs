@@ -118,7 +118,7 @@ namespace VALMELIN
         public event NoArgEventHandler FocusMainWindow;
         public event GetDateFromIndexEventHandler GetDateFromIndex;
         public event GetDateFromIndexEventHandler GetDateFromId;
-        public event CommandEventHandler DoCommand2;
+        public event CommandEventHandler DoMainWindowCommand;
         public event ObjectEventHandler OpenPrefWindow;
         public event StringEventHandler BrowserNavigate;
         private EventHandler xEvent;
@@ -1156,7 +1156,7 @@ namespace VALMELIN
                 case EditContent.Define:
                     if (!FileTool.SaveFile(PrefTool.path_file_define, Editor.Text.Trim()))
                         return;
-                    DoCommand2(CommandType.RefreshStop, null);
+                    DoMainWindowCommand(CommandType.RefreshStop, null);
                     break;
                 case EditContent.Source:
                     int index = 1;
@@ -1356,13 +1356,13 @@ namespace VALMELIN
                 {
                     switch (inType) {
                     case CommandType.SearchDiariesByFindTextBox:
-                        this.DoCommand2(CommandType.SearchDiariesBySelectedText, FindText.ComboBox.Text);
+                        this.DoMainWindowCommand(CommandType.SearchDiariesBySelectedText, FindText.ComboBox.Text);
                         return;
                     case CommandType.SearchDiariesBySelectedText:
                         FindText.ComboBox.Text = Editor.GetSelectedText();
                         goto case CommandType.SearchDiariesByFindTextBox;
                     case CommandType.SearchInternetByFindTextBox:
-                        this.DoCommand2(CommandType.SearchInternetBySelectedText, FindText.ComboBox.Text);
+                        this.DoMainWindowCommand(CommandType.SearchInternetBySelectedText, FindText.ComboBox.Text);
                         return;
                     case CommandType.SearchInternetBySelectedText:
                         FindText.ComboBox.Text = Editor.GetSelectedText();

@@ -1707,7 +1707,7 @@ namespace VALMELIN
 				subWin = new EditWindow(EditContent.Source);
 				subWin.CloseWindow += new EditWindowEventHandler(OnCloseEditWindow);
 				subWin.FocusMainWindow += new NoArgEventHandler(OnFocusMainWindow);
-				subWin.DoCommand2 += (CommandType c, string o) => { OnFocusMainWindow(); DoCommand(c, o); };
+				subWin.DoMainWindowCommand += (CommandType c, string o) => { OnFocusMainWindow(); DoCommand(c, o); };
 				subWin.BrowserNavigate += new StringEventHandler(u => { Browser.StartNavigate(u); });
 				subWin.Owner = this;
 				subWin.Show();
@@ -1735,7 +1735,7 @@ namespace VALMELIN
 				subWin = new EditWindow(EditContent.Define);
 				subWin.CloseWindow += new EditWindowEventHandler(OnCloseEditWindow);
 				subWin.FocusMainWindow += new NoArgEventHandler(OnFocusMainWindow);
-				subWin.DoCommand2 += (CommandType c, string o) => { OnFocusMainWindow(); DoCommand(c, o); };
+				subWin.DoMainWindowCommand += (CommandType c, string o) => { OnFocusMainWindow(); DoCommand(c, o); };
 				subWin.BrowserNavigate += new StringEventHandler(u => { Browser.StartNavigate(u); });
 				subWin.Owner = this;
 				subWin.Show();
@@ -1764,7 +1764,7 @@ namespace VALMELIN
 				subWin.FocusMainWindow += new NoArgEventHandler(OnFocusMainWindow);
 				subWin.GetDateFromIndex += new GetDateFromIndexEventHandler(n => { return diaries[n].DATE_SQL; });
 				subWin.GetDateFromId += new GetDateFromIndexEventHandler(n => { return Array.Find(diaries, d => d.ID == n).DATE_SQL; });
-				subWin.DoCommand2 += (CommandType c, string o) => { OnFocusMainWindow(); DoCommand(c, o); };
+				subWin.DoMainWindowCommand += (CommandType c, string o) => { OnFocusMainWindow(); DoCommand(c, o); };
 				subWin.OpenPrefWindow += new ObjectEventHandler(OpenPrefWindow);
 				subWin.BrowserNavigate += new StringEventHandler(u => { Browser.StartNavigate(u); });
 				subWin.Owner = this;

@@ -966,7 +966,7 @@ namespace VALMELIN
             this.CreateSubMenu(dropdown, 2);
 
             int count = 0;
-            bool more = PrefTool.auto_template;
+            bool markAutoTemplate = PrefTool.auto_template;
             string name;
             var stack = new Stack<ToolStripItemCollection>();
             ToolStripItemCollection col = dropdown.Items;
@@ -998,9 +998,9 @@ namespace VALMELIN
                     }
                     if (name.StartsWith("##")) {
                         item.Text = name.Substring(2).Trim();
-                        if (more) {
+                        if (markAutoTemplate) {
                             item.ForeColor = PrefTool.auto_template_color;
-                            more = false;
+                            markAutoTemplate = false;
                         }
                     }
                     col.Add(item);

@@ -31,7 +31,7 @@ namespace VALMELIN
         public event DateTimeEventHandler CalendarSelected;
         public event RetDiariesEventHandler GetDisplayedDiaries;
         public event DiaryEventHandler OpenEditWindow;
-        public event CommandAndDateTimeEventHandler OpenEditWindow2;
+        public event CommandAndDateTimeEventHandler OpenNewEditWindow;
 
         private enum CalendarCommand
         {
@@ -333,7 +333,7 @@ namespace VALMELIN
             Today = DateTime.Now;
 
             //該当する月のリストを取得
-            Diaries = mDB.ListupDiary("where date >= '" + Constants.ConvDateSql1(StartDate)
+            Diaries = mDB.ListupDiary("where date >= '" + Constants.ConvDateSql(StartDate)
                 + "' order by date asc limit 42");
 
             //全体の推移からループ
@@ -517,7 +517,7 @@ namespace VALMELIN
                         lambda = (s, e) =>
                         {
                             int sw = (int)((ToolStripMenuItem)s).Tag;
-                            OpenEditWindow2(sw == 0 ? CommandType.NewEditQuery : CommandType.NewEditQueryWO, theDate);
+                            OpenNewEditWindow(sw == 0 ? CommandType.NewEditQuery : CommandType.NewEditQueryWO, theDate);
                         };
 
                         //定型文の有無で2メニューを用意する

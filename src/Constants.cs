@@ -52,7 +52,7 @@ namespace VALMELIN
 
         public static string InnerLinkTag(string caption, string method, DateTime inDate)
         {
-            return InnerLinkTag(caption, method, ConvDateSql1(inDate));
+            return InnerLinkTag(caption, method, ConvDateSql(inDate));
         }
 
         public static string InnerLinkTag(string inDate) { return InnerLinkTag(NLSPC, NLSPC, inDate); }
@@ -64,12 +64,12 @@ namespace VALMELIN
             return TagTag(TagTag(caption.Replace("|", @"\|") + (caption.Length > 0 ? "|" : NLSPC) + method + inDate));
         }
 
-        public static string ConvDateSql1(DateTime inDate)
+        public static string ConvDateSql(DateTime inDate)
         {
             return inDate.ToString("yyyy-MM-dd");
         }
 
-        public static string ConvDateSql2(DateTime inDate)
+        public static string ConvDateTimeSql(DateTime inDate)
         {
             return inDate.ToString("yyyy-MM-dd HH:mm:ss");
         }

@@ -1373,7 +1373,7 @@ namespace VALMELIN
                 //日記テキストをインポート
                 Action<DateTime, DateTime, string> importTextAction = new Action<DateTime, DateTime, string>((date, edit, content) =>
                 {
-                    Diary[] entries = this.ListupDiary("where date='" + Constants.ConvDateSql1(date) + "'");
+                    Diary[] entries = this.ListupDiary("where date='" + Constants.ConvDateSql(date) + "'");
                     Diary entry = entries.Length != 0 ? entries[0] : new Diary(date);
 
                     if (entry.CONTENT.Length == 0)
@@ -1782,7 +1782,7 @@ namespace VALMELIN
             {
                 using (SQLiteCommand cmd3 = hDB3.CreateCommand())
                 {
-                    string search = range ? " where date >= '" + Constants.ConvDateSql1(start) + "' and date <= '" + Constants.ConvDateSql1(finish) + "'" : string.Empty;
+                    string search = range ? " where date >= '" + Constants.ConvDateSql(start) + "' and date <= '" + Constants.ConvDateSql(finish) + "'" : string.Empty;
                     cmd3.CommandText = "select * from diaries" + search;
                     using (SQLiteDataReader rdr3 = cmd3.ExecuteReader())
                     {
@@ -1821,7 +1821,7 @@ namespace VALMELIN
                 {
                     using (SQLiteCommand cmd = this.hDB.CreateCommand())
                     {
-                        string search = range ? " where date >= '" + Constants.ConvDateSql1(start) + "' and date <= '" + Constants.ConvDateSql1(finish) + "'" : string.Empty;
+                        string search = range ? " where date >= '" + Constants.ConvDateSql(start) + "' and date <= '" + Constants.ConvDateSql(finish) + "'" : string.Empty;
                         cmd.CommandText = "select * from diaries" + search;
                         using (SQLiteDataReader rdr = cmd.ExecuteReader())
                         {

@@ -12,7 +12,7 @@ namespace VALMELIN {
             mWin.CalendarSelected += OnCalendarSelected; // daughter  --> parent
             mWin.GetDisplayedDiaries += GetDisplayedDiaries.Invoke; // parentter --> daughter
             mWin.OpenEditWindow += OpenEditWindow.Invoke; //  daughter  --> parent
-            mWin.OpenEditWindow2 += OpenEditWindow2.Invoke; //  daughter  --> parent
+            mWin.OpenNewEditWindow += OpenNewEditWindow.Invoke; //  daughter  --> parent
             TY.KeyPress += OnKeyPress;
             TM.KeyPress += OnKeyPress;
             TD.KeyPress += OnKeyPress;
@@ -36,7 +36,7 @@ namespace VALMELIN {
         public event RetPointEventHandler GetLocation; // parentter --> daughter
         public event RetDiariesEventHandler GetDisplayedDiaries; // parentter --> daughter
         public event DiaryEventHandler OpenEditWindow; //  daughter  --> parent
-        public event CommandAndDateTimeEventHandler OpenEditWindow2; //  daughter  --> parent
+        public event CommandAndDateTimeEventHandler OpenNewEditWindow; //  daughter  --> parent
 
         private void OnClick(object sender, EventArgs e) {
             if( mWin.Visible == false ) {

@@ -48,13 +48,13 @@ namespace VALMELIN {
             get { return DefTool.ConvDateMenu(date); }
         }
         public string DATE_SQL {
-            get { return Constants.ConvDateSql1(date); }
+            get { return Constants.ConvDateSql(date); }
         }
         public string EDIT_STD {
             get { return DefTool.ConvEditStandard(edit); }
         }
         public string EDIT_SQL {
-            get { return Constants.ConvDateSql2(edit); }
+            get { return Constants.ConvDateTimeSql(edit); }
         }
     }
 }

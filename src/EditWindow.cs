@@ -356,7 +356,7 @@ namespace VALMELIN
             Editor.Document.ContentChanged += OnEditorDocumentContentChanged;
             //エディタのキーマップに追加
             Editor.SetKeyBind(
-                Keys.Back | Keys.Space | Keys.Shift | Keys.Control,
+                Keys.Down | Keys.Shift | Keys.Control,
                 (IUserInterface ui) => {
                     UpdateOutlineParameters();
                     if (outline_parameters.Count > 0) {
@@ -370,7 +370,7 @@ namespace VALMELIN
                 }
             );
             Editor.SetKeyBind(
-                Keys.RButton | Keys.MButton | Keys.Space | Keys.Shift | Keys.Control,
+                Keys.Up | Keys.Shift | Keys.Control,
                 (IUserInterface ui) => {
                     UpdateOutlineParameters();
                     if (outline_parameters.Count > 0) {
@@ -1254,7 +1254,7 @@ namespace VALMELIN
                 InsertOuterLink(Constants.UNTITLED, "https://");
                 break;
             case CommandType.SetInnerLink:
-                InsertInnerLink(Constants.UNTITLED, "+", Constants.ConvDateSql1(DateTime.Now));
+                InsertInnerLink(Constants.UNTITLED, "+", Constants.ConvDateSql(DateTime.Now));
                 break;
 
 

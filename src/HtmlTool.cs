@@ -2900,11 +2900,11 @@ namespace VALMELIN
 
                                     if (opt.Length == 0 ? DefTool.browser_link_options_innerfrom : opt == "+")
                                     {
-                                        url = CgiString("from", Constants.ConvDateSql1(date));
+                                        url = CgiString("from", Constants.ConvDateSql(date));
                                     }
                                     else
                                     {
-                                        url = CgiString("to", Constants.ConvDateSql1(date));
+                                        url = CgiString("to", Constants.ConvDateSql(date));
                                     }
 
                                     if (m2.Groups["sect"].Success)

@@ -123,7 +123,7 @@ namespace VALMELIN
 						};
 						DatePicker.DatePickerEx.GetDisplayedDiaries += new RetDiariesEventHandler(GetDisplayedDiaries);
 						DatePicker.DatePickerEx.OpenEditWindow += new DiaryEventHandler(OpenEditWindow);
-						DatePicker.DatePickerEx.OpenEditWindow2 += new CommandAndDateTimeEventHandler(OpenEditWindow);
+						DatePicker.DatePickerEx.OpenNewEditWindow += new CommandAndDateTimeEventHandler(OpenEditWindow);
 					}
 
 					ToolStripTool.AddSeparator();
@@ -321,7 +321,7 @@ namespace VALMELIN
 			// 今日付近の日記から表示
 			case 1:
 				startat_data = new DisplayData();
-				startat_data.query = "where date <= '" + Constants.ConvDateSql1(DateTime.Now) + "' order by date desc";
+				startat_data.query = "where date <= '" + Constants.ConvDateSql(DateTime.Now) + "' order by date desc";
 				title = "今日付近の日記から表示";
 				break;
 
@@ -447,7 +447,7 @@ namespace VALMELIN
 			if (ctrlFlag[5] = (ctrlFlag[2] && ctrlFlag[3]))
 				ctrlFlag[5] = !ctrlFlag[0] && EnableNaviPrev(diaries, history.NowData);
 			ctrlFlag[6] = !ctrlFlag[0] && selected;
-			ctrlFlag[7] = !ctrlFlag[0] && db.Exists("where date = '" + Constants.ConvDateSql1(DateTime.Now) + "'");
+			ctrlFlag[7] = !ctrlFlag[0] && db.Exists("where date = '" + Constants.ConvDateSql(DateTime.Now) + "'");
 			ctrlFlag[8] = !ctrlFlag[0] && history.CanGoBack;
 			ctrlFlag[9] = !ctrlFlag[0] && history.CanGoForward;
 			ctrlFlag[10] = !ctrlFlag[0] && history.EnableHistoryMenu;
@@ -647,7 +647,7 @@ namespace VALMELIN
 						else
 						{
 							// copyの場合
-							Clipboard.SetDataObject(Constants.InnerLinkTag(Constants.ConvDateSql1(d.DATE)));
+							Clipboard.SetDataObject(Constants.InnerLinkTag(Constants.ConvDateSql(d.DATE)));
 						}
 						break;
 
@@ -1126,7 +1126,7 @@ namespace VALMELIN
 					else
 						return;
 
-					sqlDate = Constants.ConvDateSql1(theDate);
+					sqlDate = Constants.ConvDateSql(theDate);
 					data.query = (inType == CommandType.FromTheDay) ?
 						"where date <= '" + sqlDate + "' order by date desc" :
 						"where date = '" + sqlDate + "'";
@@ -1134,13 +1134,13 @@ namespace VALMELIN
 
 				case CommandType.FromToday:
 					data = new DisplayData();
-					data.query = "where date <= '" + Constants.ConvDateSql1(theDate) + "' order by date desc";
+					data.query = "where date <= '" + Constants.ConvDateSql(theDate) + "' order by date desc";
 					break;
 
 				case CommandType.EditToday:
 				case CommandType.EditTodayEmpty:
 					data = new DisplayData();
-					data.query = "where date = '" + Constants.ConvDateSql1(theDate) + "'";
+					data.query = "where date = '" + Constants.ConvDateSql(theDate) + "'";
 					break;
 
 				case CommandType.FirstPage:

@@ -99,7 +99,7 @@ namespace VALMELIN.Tests
 			Type(ed, "went to the sea");
 			Click(ed, CommandType.Save);
 			Assert.Empty(Editors(win));
-			var saved = TestEnv.Get<Database>(win, "db").ListupDiary("where date = '" + Constants.ConvDateSql1(DateTime.Now) + "'");
+			var saved = TestEnv.Get<Database>(win, "db").ListupDiary("where date = '" + Constants.ConvDateSql(DateTime.Now) + "'");
 			Assert.Equal(DateTime.Now.Year + " report\nwent to the sea", saved.Single().CONTENT);
 			Assert.Contains("went to the sea", Page(win));
 			Quit(win);
@@ -193,7 +193,7 @@ namespace VALMELIN.Tests
 			Click(ed, CommandType.SetWebMediaWith);
 			Select(ed, Editor(ed).Document.Length, Editor(ed).Document.Length);
 			Click(ed, CommandType.SetIframeWithout);
-			string date = Constants.ConvDateSql1(DateTime.Now);
+			string date = Constants.ConvDateSql(DateTime.Now);
 			Assert.Matches(@"^\[はじめに\]\[名称未設定\|https://\]\[\[名称未設定\|\+" + date + @"\]\]<<<\{https://.*\}>>\{https://.*\}$", Editor(ed).Text);
 
 			Editor(ed).Text = "a b";
@@ -298,7 +298,7 @@ namespace VALMELIN.Tests
 			Assert.StartsWith("<<{copy:" + file, editor.Text);
 
 			Click(ed, CommandType.Save);
-			string copied = Constants.ConvDateSql1(new DateTime(2026, 1, 1)) + "-1.jpg";
+			string copied = Constants.ConvDateSql(new DateTime(2026, 1, 1)) + "-1.jpg";
 			Assert.True(File.Exists(PrefTool.GetImagePath(copied)));
 			Assert.StartsWith("<<{" + copied, TestEnv.Get<Database>(win, "db").ListupDiary("where date = '2026-01-01'").Single().CONTENT);
 			Quit(win);

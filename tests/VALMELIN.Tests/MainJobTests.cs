@@ -103,7 +103,7 @@ namespace VALMELIN.Tests
 		public void PageThroughDiaries()
 		{
 			var win = StartWithDiaries("paging");
-			string today = Constants.ConvDateSql1(DateTime.Today);
+			string today = Constants.ConvDateSql(DateTime.Today);
 			Assert.Equal(new[] { today, "2026-01-01", D(20), D(19), D(18), D(17), D(16) }, Shown(win));
 			Click(win, CommandType.FirstPage);
 			Assert.Equal(new[] { D(7), D(6), D(5), D(4), D(3), D(2), D(1) }, Shown(win));
@@ -148,7 +148,7 @@ namespace VALMELIN.Tests
 			Assert.Equal(today, Shown(win)[0]);
 			Db(win).SaveDiary(new Diary(DateTime.Today.AddDays(-1)) { CONTENT = "yesterday" });
 			Shows(win, () => TestEnv.Call(Browser(win), "OnKeyDownFromJavaScript", "false-false-false-F6"));
-			Assert.Equal(Constants.ConvDateSql1(DateTime.Today.AddDays(-1)), Shown(win)[1]);
+			Assert.Equal(Constants.ConvDateSql(DateTime.Today.AddDays(-1)), Shown(win)[1]);
 			win.Close();
 		}
 

@@ -67,6 +67,7 @@ namespace VALMELIN
 
 		private async void DoBatchJob()
 		{
+			GB1.Enabled = GB2.Enabled = false;	//	実行中のジョブに次のジョブを重ねない
 			RESULT.Clear();
 			WriteLine("バッチファイル：" + batch_path);
 			WriteLine();
@@ -120,6 +121,7 @@ namespace VALMELIN
 				WriteLine(ex.Message);
 				WriteLine(ex.StackTrace);
 			}
+			GB1.Enabled = GB2.Enabled = true;
 			RESULT.Focus();
 		}
 		protected override void Dispose( bool disposing )

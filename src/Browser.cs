@@ -340,7 +340,7 @@ namespace VALMELIN
 			}
 			DispURL((history.NowData != null && history.NowData.mode == DispMode.Web) ? history.NowData.query : null);
 			DispHit(history.NowData);
-			SetTooltip(history.NowData.query);
+			SetTooltip(history.NowData?.query);
 			ScrollTo();
 			browser_busy = false;
 			EnableControls();
@@ -459,7 +459,7 @@ namespace VALMELIN
 			string activeElementUri = await GetNowUriAsync();
 			if (activeElementUri.Contains("valmelin/?tag="))
 			{
-				CommandClick(activeElementUri.Replace("tag", "caption"));
+				CommandClick(activeElementUri.Replace("valmelin/?tag=", "valmelin/?caption="));
 			}
 			else
 			{
@@ -605,8 +605,10 @@ namespace VALMELIN
 				this.data = inData;
 				this.StartNavigate(inData.query);
 			}
-			catch
+			catch (Exception ex)
 			{
+				this.data = null;
+				FileTool.RecordError(ex);
 			}
 		}
 

@@ -56,6 +56,10 @@ namespace VALMELIN
         /// </summary>
         public void SetupPanel()
         {
+            //作り直すときは古いパネルとフォントを破棄する
+            while (this.Controls.Count > 0) this.Controls[0].Dispose();
+            nFont?.Dispose(); bFont?.Dispose(); iFont?.Dispose();
+
             //フォントの生成
             nFont = new Font(DefTool.calendar_font_name, DefTool.calendar_font_size);
             bFont = new Font(nFont, FontStyle.Bold);
@@ -546,6 +550,10 @@ namespace VALMELIN
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                nFont?.Dispose(); bFont?.Dispose(); iFont?.Dispose();
             }
             base.Dispose(disposing);
         }

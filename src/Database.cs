@@ -85,6 +85,7 @@ namespace VALMELIN
             }
             catch
             {
+                this.hDB?.Close();
                 Win32api.SoundError();
                 PasswordWindow win_pw = new PasswordWindow(PWinMode.Login, new Rectangle(PrefTool.main_win_pos, PrefTool.main_win_size));
                 password = (win_pw.ShowDialog() == DialogResult.OK ? win_pw.PW.Text : null);
@@ -409,6 +410,8 @@ namespace VALMELIN
             catch (Exception ex)
             {
                 FileTool.RecordError(ex);
+                hTRS.Dispose();     //確定していない削除を取り消す
+                return;
             }
 
             hTRS.Commit();

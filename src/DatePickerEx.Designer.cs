@@ -6,6 +6,9 @@ namespace VALMELIN {
             if(disposing && (components != null)) {
                 components.Dispose();
             }
+            if(disposing) {
+                mWin?.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -33,7 +33,9 @@ namespace VALMELIN
 			DisplayData data = new DisplayData();
 			data.mode = mode;
 			data.scroll = scroll;
+			data.scr_x = scr_x;
 			data.scr_y = scr_y;
+			data.scr_p = scr_p;
 			data.basic_query = basic_query;
 			data.query = query;
 			data.keyword = keyword;

@@ -957,7 +957,10 @@ namespace VALMELIN
         }
 
 
+        private List<ContextMenuStrip> templateSubMenus = new List<ContextMenuStrip>();   //作り直すときに古いものを破棄する
         public void SetupTemplateMenu() {
+            templateSubMenus.ForEach(m => m.Dispose());
+            templateSubMenus.Clear();
             SetupTemplateMenu(TemplateButton.DropDown, PrefTool.templates, false);
             SetupTemplateMenu(TemplateMenu.DropDown, PrefTool.templates, true);
         }
@@ -1015,6 +1018,7 @@ namespace VALMELIN
             ToolStripTool.AddMenuItem(CommandType.SubRemove, xEvent);ToolStripTool.AddMenuSeparator();
             subMenu.Items.Add(ToolStripTool.NewCancelMenuItem());
             ToolStripTool.ClearContextMenuStrip();
+            templateSubMenus.Add(subMenu);
 
             NativeContextMenuStrip nativeMenu = new NativeContextMenuStrip(skip);
             EventHandler attach = (s, e) => {
@@ -2042,7 +2046,7 @@ namespace VALMELIN
 
             if (outline_parameters.Count > 1)
             {
-                outline_parameters.Sort((x, y) => x.Item2 > y.Item2 ? 1 : -1);
+                outline_parameters.Sort((x, y) => x.Item2.CompareTo(y.Item2));
             }
 
             update_outline = false;

@@ -169,14 +169,15 @@ static int DetectEncode( byte[] bytes, out bool existsBOM )
 	if( IsAscii(bytes) ) { return 6; }
 
 	int sjisHits, eucHits, utf8Hits;
-	var utf8   = IsUTF8( bytes, out utf8Hits, out existsBOM );
+	bool innerBOM;	// 先頭のBOMは上で調べたので、これは途中にあるBOM
+	var utf8   = IsUTF8( bytes, out utf8Hits, out innerBOM );
 	var sjis   = IsShiftJis( bytes, out sjisHits );
 	var euc    = IsEUC( bytes, out eucHits );
 
 	if( utf8 || sjis || euc ) {
 		if(  eucHits > sjisHits &&  eucHits > utf8Hits ) { return 8; }
 		if( sjisHits >  eucHits && sjisHits > utf8Hits ) { return 6; }
-		if( utf8Hits >  eucHits && utf8Hits > sjisHits ) { return existsBOM? 0: 1; }
+		if( utf8Hits >  eucHits && utf8Hits > sjisHits ) { return innerBOM? 0: 1; }
 	}
 	return 6;
 }
@@ -242,7 +243,8 @@ static bool IsJis( byte[] bytes )
 			if( b1 == 0x1b && b2 == 0x24 && b3 == 0x42 ) { // ESC $ B
 				return true;
 			}
-		} else if( i < len-3 ) {
+		}
+		if( i < len-3 ) {
 			byte b2 = bytes[i+1];
 			byte b3 = bytes[i+2];
 			byte b4 = bytes[i+3];
@@ -250,7 +252,8 @@ static bool IsJis( byte[] bytes )
 			if( b1 == 0x1b && b2 == 0x24 && b3 == 0x28 && b4 == 0x44 ) { // ESC $ ( D
 				return true;
 			}
-		} else if( i < len-5 ) {
+		}
+		if( i < len-5 ) {
 			byte b2 = bytes[i+1];
 			byte b3 = bytes[i+2];
 			byte b4 = bytes[i+3];

@@ -1330,7 +1330,7 @@ namespace VALMELIN
 
             Regex rex_op = new Regex(@"^\s*(?<ALL>[=6780dp]<((?<ARG1>.*?)><((?<ARG2>.*?)><)?)?|\\\[|\$\$|----|//)");
             Regex rex_wk = new Regex(@"^\s*(?<HEAD>\[\w+?\]|!{1,4}|#{1,7}|(<){5,7}|:{1,2}|\*+|\++|\|{2,5}|""{2})(?<ARG>.*?)$");
-            Regex rex_gt = new Regex(@"(>){1,}");
+            Regex rex_gt = new Regex(@"(>){1,}$");
             Regex rex_brx = new Regex(@"\(\((brc|nbr|brn)\)\)$");
 
 
@@ -2119,7 +2119,7 @@ namespace VALMELIN
 
                 if (dic["type"].Contains("line"))
                 {
-                    body = dic["type"].Contains("mark") ? "lines + markers" : "lines";
+                    body = dic["type"].Contains("mark") ? "lines+markers" : "lines";
                     sb.AppendLine(" mode:'" + body + "',");
                 }
                 else if (dic["type"].Contains("mark"))

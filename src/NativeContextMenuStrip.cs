@@ -28,6 +28,7 @@ public class NativeContextMenuStrip:NativeWindow
 	ToolStripItem source;
 	// ドロップダウンのハンドルごとに付いているもの
 	static Dictionary<IntPtr, NativeContextMenuStrip> hooked = new Dictionary<IntPtr, NativeContextMenuStrip>();
+	IntPtr hookedHandle;
 
 
 
@@ -43,11 +44,16 @@ public NativeContextMenuStrip( int skip )
 protected override void OnHandleChange()
 {
 	base.OnHandleChange();
+	// 外れたとき（ハンドルの破棄・解放）は、付いていたハンドルの登録を消す
+	NativeContextMenuStrip old;
+	if( hookedHandle != IntPtr.Zero && hooked.TryGetValue( hookedHandle, out old ) && old == this ) {
+		hooked.Remove( hookedHandle );
+	}
+	hookedHandle = Handle;
 	if( Handle == IntPtr.Zero ) {
 		return;
 	}
 	// メニューを作り直したときは、同じドロップダウンに付いていた古いものを外す
-	NativeContextMenuStrip old;
 	if( hooked.TryGetValue( Handle, out old ) && old != this ) {
 		old.ReleaseHandle();
 	}

@@ -381,6 +381,7 @@ namespace VALMELIN
 			}
 
 			path_file_pref = GetUserPath(Constants.prefID+".XML");
+			path_file_define = GetUserPath("define.XML");	//	設定の読み込みで置換されることがある
 		}
 		/// <summary>
 		/// 設定内容を取り込む
@@ -437,7 +438,6 @@ namespace VALMELIN
 		    };
 
 		    //	FilePath
-		    path_file_define = GetUserPath("define.XML");
 		    path_file_html = GetUserPath("temp.html");
 		    path_file_errlog = GetUserPath("ERRLOG.TXT");
 		    path_dir_templates = GetPartsPath("templates");
@@ -1209,7 +1209,7 @@ namespace VALMELIN
 			bool isSuccess = false;
 			try
 			{
-				if (!(inText.StartsWith("#")) && Regex.IsMatch(inText, "^[0-9a-f]{3,6}", RegexOptions.IgnoreCase))
+				if (!(inText.StartsWith("#")) && Regex.IsMatch(inText, "^[0-9a-f]{3,6}$", RegexOptions.IgnoreCase))
 				{	//	"ff0", "ff0000" のような表記を上手く読み込ませるための処置
 					inText = "#" + inText;
 				}

@@ -365,7 +365,7 @@ namespace VALMELIN
 			return inText.Trim().Replace("&", "&&");
 		}
 		public static string Reduce(string inText, int length) {
-			return (inText.Length < length) ? inText : inText.Substring(0, length).TrimEnd() + "…";
+			return (inText.Length <= length) ? inText : inText.Substring(0, length).TrimEnd() + "…";
 		}
 	}
 	public class TooltipExContent
@@ -415,6 +415,7 @@ namespace VALMELIN
 		}
 		public void SetupFont()
 		{
+			nFont?.Dispose(); bFont?.Dispose();
 			nFont = new System.Drawing.Font(DefTool.calendar_font_name, 9.0f);
 			bFont = new System.Drawing.Font(nFont, System.Drawing.FontStyle.Bold);
 		}

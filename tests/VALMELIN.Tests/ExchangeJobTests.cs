@@ -137,7 +137,7 @@ namespace VALMELIN.Tests
 		{
 			var win = TestEnv.StartMain("html");
 			var browser = TestEnv.Get<BrowserClass>(win, "Browser");
-			Db(win).SaveDiary(new Diary(DateTime.Today) { CONTENT = "///冬の日記\n/// winter.html \n!!!!雪\n寒い" });
+			Db(win).SaveDiary(new Diary(DateTime.Today) { CONTENT = "///冬の日記\n/// winter.html \n!!!!雪\n寒い\n<<<<<A > B>>>>>\np<\n1,2\n2,4\n>p" });
 			TestEnv.Call(browser, "OnKeyDownFromJavaScript", "false-false-false-F6");		// F6: the page shows it first
 			TestEnv.Pump(() => !browser.browser_busy && TestEnv.Get<Diary[]>(win, "diaries")[0].DATE == DateTime.Today);
 			string output = Path.Combine(NewDir(), "out.html"), title = null, name = null;
@@ -150,6 +150,8 @@ namespace VALMELIN.Tests
 			string html = File.ReadAllText(output);
 			Assert.Contains("<h2 class=\"date\">冬の日記！</h2>", html);
 			Assert.Contains(">雪</h1>", html);
+			Assert.Contains(">A > B</h5>", html);
+			Assert.Contains("mode:'lines+markers'", html);
 			Assert.DoesNotContain("index.html", html);		// the first template, export.html
 			Assert.Contains("HTMLエクスポート", Status(win));
 			win.Close();
@@ -246,6 +248,11 @@ namespace VALMELIN.Tests
 			Assert.Equal("写真 <<<{2024-01-05-2.gif,400}", Content(db, "2024-01-05"));
 			Assert.Equal("2024-01-06 22:00:00", db.ListupDiary("where date='2024-01-06'")[0].EDIT_SQL);
 			Assert.Equal("メディアファイルを読み込めません", import(ImportMode.wDiary, "txt", ""));
+			// a text without a leading BOM keeps its first letter when a BOM stands inside it
+			string dir = NewDir();
+			File.WriteAllText(Path.Combine(dir, "20240301.txt"), "春\uFEFF分", new UTF8Encoding(false));
+			Assert.Equal("", import(ImportMode.VALMELIN_txt, dir, ""));
+			Assert.Equal("春\uFEFF分", Content(db, "2024-03-01"));
 			win.Close();
 		}
 
@@ -268,7 +275,10 @@ namespace VALMELIN.Tests
 			Assert.Contains("page1.html ★ 完了 ★", run(text));
 			Assert.Contains("page1.txt → page1.html \r\n", run(text));
 			TestEnv.Get<CheckBox>(batch, "C1").Checked = true;
-			Assert.Contains("page1.html ★ 完了 ★", run(text));
+			TestEnv.Call(batch, "GB2_Click", null, EventArgs.Empty);
+			Assert.False(TestEnv.Get<Button>(batch, "GB1").Enabled || TestEnv.Get<Button>(batch, "GB2").Enabled);	// no second run while one converts
+			TestEnv.Pump(() => TestEnv.Get<Button>(batch, "GB2").Enabled);
+			Assert.Contains("page1.html ★ 完了 ★", TestEnv.Get<TextBox>(batch, "RESULT").Text);
 			Assert.Contains("page1.txt → sub/page1.html Not Saved", run(text.Replace("page1.html", "sub/page1.html")));	// no such folder
 			batch.Dispose();
 			win.Close();

@@ -372,6 +372,15 @@ namespace VALMELIN.Tests
 			Assert.Equal(DispMode.検索, PrefTool.startat_data.mode);
 			Assert.Equal("@r <x>", PrefTool.startat_data.keyword);
 			Assert.Equal("where regexps(content) order by date desc", PrefTool.startat_data.query);
+
+			// an old settings file asks for the define file to be replaced: the next start keeps it as .BAK and makes it again
+			File.WriteAllText(PrefTool.path_file_define, "old");
+			File.WriteAllText(PrefTool.path_file_pref, File.ReadAllText(PrefTool.path_file_pref).Replace("<StartAt", "<Config replace=\"define\" /><StartAt"));
+			PrefTool.path_file_define = null;		// a new process
+			PrefTool.SetupPrefPath(new[] { "/" + user });
+			Assert.True(PrefTool.Setup(out _));
+			Assert.Equal("old", File.ReadAllText(Path.ChangeExtension(PrefTool.path_file_define, ".BAK")));
+			Assert.NotEqual("old", File.ReadAllText(PrefTool.path_file_define));
 		}
 }
 }

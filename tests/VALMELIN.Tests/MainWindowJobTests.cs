@@ -106,6 +106,20 @@ namespace VALMELIN.Tests
 			ItemOf(menu.DropDownItems, CommandType.AddBookmark).PerformClick();
 			Assert.Single(PrefTool.bookmarks);
 			Assert.Equal("このページはすでにブックマーク済みです", TestEnv.Get<ToolStripStatusLabel>(win, "Message").Text);
+
+			// another page, scrolled: the bookmark keeps its place
+			Browser(win).CoreWebView2.Navigate("http://valmelin/?to=2026-01-01");
+			TestEnv.Pump(() => TestEnv.Get<DisplayHistory>(win, "history").NowData.query == "where date = '2026-01-01'" && !Browser(win).browser_busy);
+			WebMessage(win, "scroll,30,40");
+			PrefOK();
+			ItemOf(menu.DropDownItems, CommandType.AddBookmark).PerformClick();
+			Assert.Equal((ScrollMode.Body, 30, 40), (PrefTool.bookmarks[1].scroll, PrefTool.bookmarks[1].scr_x, PrefTool.bookmarks[1].scr_y));
+
+			// a web page bookmark whose address cannot be opened tells so
+			PrefTool.bookmarks.Add(new DisplayData { mode = DispMode.Web, query = "http://", title = "bad" });
+			TestEnv.Call(win, "SetupBookmarkMenu");
+			menu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "bad").PerformClick();
+			Assert.StartsWith("[例外エラー]", TestEnv.Get<ToolStripStatusLabel>(win, "Message").Text);
 			win.Close();
 		}
 

@@ -75,6 +75,9 @@ namespace VALMELIN.Tests
 			Assert.True(days[4].Font.Bold && days[4].Font.Italic);
 			Assert.False(days[5].Font.Bold);
 			Assert.Contains("元日", ((TooltipExContent[])TestEnv.Call(cal, "GetTooltipExContents", days[4]))[0].text);
+			string content = Get<Diary[]>(win, "diaries")[0].CONTENT;
+			DefTool.calendar_tt_length = content.Length;		// a text as long as the tooltip's length is not cut
+			Assert.Equal(content.Trim(), ((TooltipExContent[])TestEnv.Call(cal, "GetTooltipExContents", days[4]))[1].text);
 
 			// right-click: edit that diary, or start a new one with or without the template
 			Mouse(cal, days[4], MouseButtons.Right);
@@ -267,6 +270,7 @@ namespace VALMELIN.Tests
 			Assert.True(File.Exists(PrefTool.path_file_define));
 			// values unlike the defaults in each part of the file, and texts that have to be escaped in it
 			DefTool.calendar_bg_annualday = Color.FromArgb(1, 2, 3);
+			DefTool.calendar_fg_holiday = Color.DeepPink;		// written by its name, which begins with hex letters
 			DefTool.calendar_size_celly = 31;
 			DefTool.calendar_tt_upper = true;
 			DefTool.calendar_menu_year = new[] { -3, 0, 3 };
@@ -291,6 +295,7 @@ namespace VALMELIN.Tests
 			DefTool.Setup();
 			DefTool.Load();
 			Assert.Equal(Color.FromArgb(1, 2, 3).ToArgb(), DefTool.calendar_bg_annualday.ToArgb());
+			Assert.Equal(Color.DeepPink.ToArgb(), DefTool.calendar_fg_holiday.ToArgb());
 			Assert.Equal((31, true), (DefTool.calendar_size_celly, DefTool.calendar_tt_upper));
 			Assert.Equal(new[] { -3, 0, 3 }, DefTool.calendar_menu_year);
 			var mk = DefTool.calendar_markers.Single();

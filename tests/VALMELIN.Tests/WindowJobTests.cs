@@ -292,6 +292,7 @@ namespace VALMELIN.Tests
 			Assert.True(File.Exists(Path.ChangeExtension(PrefTool.path_file_define, ".BAK")));
 			Assert.False(DefTool.edited);
 
+			DefTool.calendar_fg_holiday = Color.Empty;		// to be read again from the file
 			DefTool.Setup();
 			DefTool.Load();
 			Assert.Equal(Color.FromArgb(1, 2, 3).ToArgb(), DefTool.calendar_bg_annualday.ToArgb());

@@ -1209,7 +1209,7 @@ namespace VALMELIN
 			bool isSuccess = false;
 			try
 			{
-				if (!(inText.StartsWith("#")) && Regex.IsMatch(inText, "^[0-9a-f]{3,6}$", RegexOptions.IgnoreCase))
+				if (!(inText.StartsWith("#")) && Regex.IsMatch(inText, "^[0-9a-f]{3,8}$", RegexOptions.IgnoreCase))
 				{	//	"ff0", "ff0000" のような表記を上手く読み込ませるための処置
 					inText = "#" + inText;
 				}
